@@ -1,0 +1,11 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class BtnByKeyCode : MonoBehaviour {
+
+    public KeyCode[] Keys;
+
+    void Update() {
+    }
+
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class Comment : MonoBehaviour {
+
+    [Multiline]
+    public string Body;
+
+    void OnEnable() {
+        Destroy(this);
+    }
+}

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class ToggleOpenList : MonoBehaviour
+{
+
+		public GameObject[] ToggleList;
+
+        public void Open (GameObject Target)
+        {
+                foreach (GameObject o in ToggleList) {
+                        o.SetActive (o == Target);
+                }
+        }
+}

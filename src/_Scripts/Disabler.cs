@@ -1,0 +1,21 @@
+using UnityEngine;
+using LitJson;
+using System.Security.Cryptography;
+using System.Xml.Serialization;
+using UnityEngine.UI;
+
+using DG.Tweening;
+using HedgehogTeam.EasyTouch;
+using PaperPlaneTools;
+using Unity.Linq;
+
+public class Disabler : MonoBehaviour
+{
+	public GameObject Target;
+	public bool Flg;
+
+	public void DoAction()
+	{
+		Target.SetActive(Flg);
+	}
+}

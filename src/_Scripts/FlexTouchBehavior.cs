@@ -1,0 +1,7 @@
+using UnityEngine;
+using HedgehogTeam.EasyTouch;
+using Unity.Linq;
+
+public class FlexTouchBehavior : TouchableBehavior
+{
+}
