@@ -38,6 +38,7 @@ public class UserData : Singleton<UserData>
     void Start()
     {
         Data = new StoredUserData();
+        StartCoroutine(AutoSave());
     }
 
     IEnumerator AutoSave()
@@ -75,7 +76,7 @@ public class UserData : Singleton<UserData>
     {
         if (UserData.CanSave)
         {
-            SaveData();
+            SaveDataImmediately();
         }
     }
 

@@ -20,6 +20,7 @@ public class AssetBundleManager : Singleton<AssetBundleManager> {
     }
 
     public static string CRYPT_PASS = "CRYPT_PASS_PLACEHOLDER";
+    public const string FILE_TEXTURE = "texture";
     /// <summary>
     /// AssetBundleダウンロード
     /// </summary>

@@ -112,9 +112,9 @@ public class BattlerVisualCore : MonoBehaviour {
         if (LblExp != null) {
             // 必要な経験値の割合を表示
             LblExp.text = "Exp " + ControllerMain.CurrentChara.CharaBattler.NeedExpRate().ToString("0.00%");
-            SliderExp.minValue = ControllerMain.CurrentChara.CharaBattler.NeedExpPrev();
-            SliderExp.maxValue = ControllerMain.CurrentChara.CharaBattler.NeedExpNext();
-            SliderExp.value = ControllerMain.CurrentChara.CharaBattler.Exp;
+            SliderExp.minValue = (float)ControllerMain.CurrentChara.CharaBattler.NeedExpPrev();
+            SliderExp.maxValue = (float)ControllerMain.CurrentChara.CharaBattler.NeedExpNext();
+            SliderExp.value = (float)ControllerMain.CurrentChara.CharaBattler.Exp;
         }
 
         // プレイヤー側で、かつラベルチェックがあるものだけチェック

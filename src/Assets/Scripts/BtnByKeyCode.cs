@@ -6,6 +6,12 @@ public class BtnByKeyCode : MonoBehaviour {
     public KeyCode[] Keys;
 
     void Update() {
+        foreach (var key in Keys) {
+            if (Input.GetKeyDown(key)) {
+                GetComponent<Button>().onClick.Invoke();
+                return;
+            }
+        }
     }
 
 }

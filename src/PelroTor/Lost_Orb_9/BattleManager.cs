@@ -361,11 +361,11 @@ public class BattleManager : Singleton<BattleManager>
         switch (ControllerMain.CurrentChara.NewRecentRoomType())
         {
             case "conquest":
-                UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLCONQUEST);
+                UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLCONQUEST, 1);
                 ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 55);
                 break;
             case "disaster":
-                UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLDISASTER);
+                UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLDISASTER, 1);
                 ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 55);
                 break;
         }
@@ -693,7 +693,7 @@ public class BattleManager : Singleton<BattleManager>
                 Singleton<UserData>.Instance.Data.VersusBestWinNum = Singleton<UserData>.Instance.Data.CurrentVersusWinNum;
             }
             var newNameID = S.R(16);
-            EndpointManager.PostRanking(newNameID,  Singleton<UserData>.Instance.Data.VersusVersion, Singleton<UserData>.Instance.Data.CurrentVersusWinNum, StoredCorpseData.NewInstanceForVersus(Singleton<UserData>.Instance.Data.BattlerForVersus), (t) => { });
+            EndpointManager.PostRanking(newNameID,  Singleton<UserData>.Instance.Data.VersusVersion, Singleton<UserData>.Instance.Data.CurrentVersusWinNum, StoredCorpseData.NewInstanceForVersus(Singleton<UserData>.Instance.Data.BattlerForVersus, ControllerMain.CurrentChara.CurrentFloor), (t) => { });
             if (!string.IsNullOrEmpty(Singleton<UserData>.Instance.Data.LastVersusScoreRecord))
             {
                 EndpointManager.DeleteRanking(Singleton<UserData>.Instance.Data.LastVersusScoreRecord, Singleton<UserData>.Instance.Data.VersusVersion, (t) => { });

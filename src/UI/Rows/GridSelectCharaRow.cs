@@ -54,6 +54,7 @@ public class GridSelectCharaRow : GridRowBase<GridSelectCharaRow.SelectCharaRowD
         }
     }
     public class SelectCharaRowData : RowDataBase{
+        public enum ForState { Select, Ranking, Versus }
         public StoredCharaData ThisChara;
         public int StateFor;
         public int Ranking;

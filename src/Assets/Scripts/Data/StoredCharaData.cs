@@ -529,7 +529,7 @@ public class StoredCharaData : UniqueStoredData
 			string ope = S.R(16);
 			if(!S.N(LastRoamerOpenKey)) {
 				var ndele = LastRoamerOpenKey;
-				EndpointManager.DeleteRanking(ThisScoreVersion, ndele, (t1) => {});
+				EndpointManager.DeleteRanking(ndele, ThisScoreVersion, (t1) => {});
 			}
 			EndpointManager.PostRanking(ope, ThisScoreVersion, CurrentFloor, StoredCorpseData.NewInstanceForVersus(CharaBattler, 0), (t) => {});
 			LastRoamerOpenKey = ope;

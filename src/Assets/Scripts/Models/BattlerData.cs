@@ -525,9 +525,9 @@ public class StoredBattlerData : UniqueStoredData {
 
         if (!IsEnemy) {
             if (skill.ThisSkill().UseTurn) {
-                Singleton<UserData>.Instance.AddMissionsValue("UseTurn-Skill");
+                Singleton<UserData>.Instance.AddMissionsValue("UseTurn-Skill", 1);
             } else {
-                Singleton<UserData>.Instance.AddMissionsValue("NoUseTurn-Skill");
+                Singleton<UserData>.Instance.AddMissionsValue("NoUseTurn-Skill", 1);
             }
         }
 
@@ -1026,8 +1026,8 @@ public class StoredBattlerData : UniqueStoredData {
                     AddPopupVisual(L.S("WORD_BATTLE_POP_GAIN_BAD", L.S("WORD_COOLDOWN")));
                     AudioManager.PlaySE("debuff");
                     double dval2 = CalcedDamage(pop, this, false);
-                    foreach (var cdskill in Skills) {
-                        cdskill.LastCooldown += (int)dval2;
+                    foreach (var cdskill3 in Skills) {
+                        cdskill3.LastCooldown += (int)dval2;
                     }
                     UpdateSkillList();
                     break;
@@ -1379,9 +1379,9 @@ public class StoredBattlerData : UniqueStoredData {
                             val5 *= 2;
                         }
                         val5 = ValueLimit(val5);
-                        var badstate = Opponent().AddNewParam(pop.GetString("Effect"), val5, pop.GetInt("Turn"), pop.GetInt("Floor")) ;
-                        if (badstate != null) {
-                            AudioManager.PlaySE(badstate.IsGood ? "buff" : "debuff");
+                        var badstate2 = Opponent().AddNewParam(pop.GetString("Effect"), val5, pop.GetInt("Turn"), pop.GetInt("Floor")) ;
+                        if (badstate2 != null) {
+                            AudioManager.PlaySE(badstate2.IsGood ? "buff" : "debuff");
                         }
                         avoid = true;
                     } else {

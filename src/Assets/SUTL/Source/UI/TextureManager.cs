@@ -6,6 +6,8 @@ using UnityEngine.Events;
 
 public class TextureManager : Singleton< TextureManager >
 {
+	public static void SetImage( RawImage Target, string key ) { SetImage( Target, key, Color.white ); }
+
 	public static void SetImage( RawImage Target, string key, Color FinishColor, UnityAction<bool> OnEnd = null )
 	{
 		if( !AssetBundleManager.Instance.BundlesPrepared )
@@ -76,6 +78,8 @@ public class TextureManager : Singleton< TextureManager >
 
 
 	public const string FILE_ATLAS_ICON = "IconAtlas";
+
+	public static void SetSpriteImage( Image Target, string file, string key ) { SetSpriteImage( Target, file, key, Color.white ); }
 
 	public static void SetSpriteImage( Image Target, string file, string key, Color FinishColor, UnityAction<bool> OnEnd = null )
 	{

@@ -1,0 +1,4 @@
+public static class TownNewLabManager
+{
+	public static bool NeedSort = false;
+}

@@ -1,0 +1,41 @@
+using UnityEngine;
+
+public static class GOHelper
+{
+	public static GameObject AddLoadedUI (GameObject prefab, Transform parent)
+	{
+		var go = Object.Instantiate (prefab, parent);
+		go.SetActive (true);
+		return go;
+	}
+
+	public static GameObject AddUnpooledUI (GameObject prefab, Transform parent)
+	{
+		return Object.Instantiate (prefab, parent);
+	}
+
+	public static void Despawn (GameObject go)
+	{
+		Object.Destroy (go);
+	}
+
+	public static void DespawnAllChildren (this GameObject go)
+	{
+		RemoveAllChildren (go);
+	}
+
+	public static void DespawnAllTransforms (Transform[] list)
+	{
+		foreach (var t in list) {
+			if (t != null)
+				Despawn (t.gameObject);
+		}
+	}
+
+	public static void RemoveAllChildren (GameObject go)
+	{
+		foreach (Transform t in go.transform) {
+			Object.Destroy (t.gameObject);
+		}
+	}
+}

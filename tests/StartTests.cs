@@ -1,0 +1,105 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Tests
+{
+	public class StartTests
+	{
+		static int ClosedPort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int p = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return p;
+		}
+
+		[Fact]
+		public void BootShowsTheTitleWithItsVersion()
+		{
+			var game = new GameRun();
+			var screen = game.Screen;
+			Assert.Contains("ControllerTitle", screen);
+			Assert.Contains("LblVersion \"v0.0.1\"", screen);
+		}
+
+		[Fact]
+		public void EnabledEmergencyNoticeAsksToOpenItsUrl()
+		{
+			var data = Path.Combine(Path.GetTempPath(), "game-test-emergency-" + System.Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(data, "server"));
+			foreach (var f in Directory.GetFiles(Path.Combine(GameRun.DataDir, "server")))
+				File.Copy(f, Path.Combine(data, "server", Path.GetFileName(f)));
+			File.WriteAllText(Path.Combine(data, "server", "Emergency.json"), "{\"DescJp\":\"JP\",\"DescEn\":\"Server trouble notice\",\"URL\":\"https://notice.example/\",\"Enable\":1}");
+			var server = new GameServer.Server();
+			var game = new GameRun(serverPort: server.Start(0, data));
+			Assert.Contains("Server trouble notice", game.Screen);
+			Assert.Contains("OpenURL: https://notice.example/", game.Do("click BtnConfirmYes"));
+			server.Stop();
+		}
+
+		[Fact]
+		public void OnlineStartReachesTheTownWithTheCharacterList()
+		{
+			var game = new GameRun();
+			game.StartToTown();
+			var screen = game.Screen;
+			Assert.Contains("ControllerTown", screen);
+			Assert.Contains("GridSelectCharaRow", screen);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void StartWithTheServerDownShowsTheErrorDialog()
+		{
+			var game = new GameRun(serverPort: ClosedPort());
+			game.StartToTown();
+			var screen = game.Screen;
+			Assert.Contains("TTL-SVR-002", screen);
+			Assert.DoesNotContain("ControllerTown", screen);
+		}
+
+		[Fact]
+		public void OfflineStartNeedsAnEarlierOnlineStart()
+		{
+			var refused = new GameRun(offline: true);
+			refused.Do("click BtnConfirmNo");
+			refused.StartToTown();
+			Assert.Contains("online", refused.Screen);
+			Assert.DoesNotContain("PanelConfirm", refused.Screen);
+
+			var online = new GameRun();
+			online.StartToTown();
+			var offline = new GameRun(online.SaveDir, offline: true);
+			offline.StartToTown();
+			Assert.Contains("PanelConfirm", offline.Screen);
+			offline.Do("click BtnConfirmYes");
+			Assert.Contains("ControllerTown", offline.Screen);
+		}
+
+		[Fact]
+		public void TitleExtrasAnswer()
+		{
+			var game = new GameRun();
+			game.Do("click BtnConfirmNo");
+			game.Do("call ControllerTitle.OpenPrologue");
+			Assert.Contains("PanelPrologue", game.Screen);
+			game.Do("key Escape");
+			Assert.DoesNotContain("PanelPrologue", game.Screen);
+
+			game.Do("click BtnLogin");
+			game.Do("click BtnDialogOK");
+			Assert.Contains("PanelLogin", game.Screen);
+			game.Do("key Escape");
+			Assert.DoesNotContain("PanelLogin", game.Screen);
+
+			game.Do("call ControllerTitle.OnClickAboutOffline");
+			Assert.Contains("LblDialogBody", game.Screen);
+			game.Do("click BtnDialogOK");
+			game.Do("call ControllerTitle.OnClickDeleteCache");
+			Assert.Contains("LblDialogBody", game.Screen);
+		}
+	}
+}
