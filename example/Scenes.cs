@@ -8,7 +8,7 @@ using UnityEngine.UI;
 
 namespace Example
 {
-	public static class Scenes
+	public static partial class Scenes
 	{
 		public static readonly string[] MasterNames = "enemy effect skill job food lab dungeon season legendarm soulstone roomstate mission achive shopitem skillmod enemymod".Split(' ');
 
