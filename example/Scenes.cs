@@ -121,6 +121,8 @@ namespace Example
 			close.onClick.AddListener(ct.ClosePrologue);
 			close.gameObject.AddComponent<BtnByKeyCode>().Keys = new[] { KeyCode.Escape };
 			var login = Add<ServerLoginManager>(title, "PanelLogin", false);
+			login.GOUserIDOutside = ct.GOUserID;
+			login.IPFUserIDOutside = ct.IPFUserID;
 			login.gameObject.AddComponent<EscKeyChild>().Message = "OnClickCloseDialog";
 			ct.BtnLogin = Add<Button>(title, "BtnLogin");
 			ct.BtnLogin.onClick.AddListener(login.OnClickOpenDialog);
@@ -142,6 +144,8 @@ namespace Example
 			ct.RankList = Add<SelectCharaListManager>(r.Panels[6], "RankList");
 			Add<RankingManager>(r.Panels[6], "RankingManager").RankList = ct.RankList;
 			Add<UserOptionManager>(r.Panels[7], "UserOptionManager");
+			var sync = Add<NeedToSaveWebManager>(r.Panels[7], "BtnSyncWeb");
+			sync.gameObject.AddComponent<Button>().onClick.AddListener(sync.OnClickSave);
 			var version = Add<BtnCommonVersionInfo>(r.Panels[7], "BtnVersionInfo");
 			version.LblVersion = Add<Text>(version, "LblVersion");
 			Add<TownLabManager>(r.Panels[9], "TownLabManager");
@@ -159,6 +163,8 @@ namespace Example
 			var creation = ct.Creation;
 			creation.GridListJob.RowPrefab = creation.GridListDungeon.RowPrefab = Row(typeof(GridMasterRow));
 			creation.GridListOther.RowPrefab = Row(typeof(GridAnyDictRow));
+			TownShops(ct);
+			TownMenus(ct);
 		}
 	}
 }

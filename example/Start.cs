@@ -54,6 +54,7 @@ namespace Example
 			SceneManager.Register("init", Scenes.Init);
 			SceneManager.Register("title", Scenes.Title);
 			SceneManager.Register("town", Scenes.Town);
+			SceneManager.Register("main", Scenes.Main);
 			SceneManager.LoadScene("init");
 			Engine.Settle();
 		}

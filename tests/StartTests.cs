@@ -100,6 +100,12 @@ namespace Tests
 			game.Do("click BtnDialogOK");
 			game.Do("call ControllerTitle.OnClickDeleteCache");
 			Assert.Contains("LblDialogBody", game.Screen);
+			game.Do("click BtnDialogOK");
+
+			game.StartToTown();
+			game.Do("call ControllerTown.OpenOption");
+			game.Do("call BtnCommonVersionInfo.DoAction");
+			Assert.Contains("Master Version: 1", game.Screen);
 		}
 	}
 }

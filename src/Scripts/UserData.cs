@@ -93,7 +93,7 @@ public class UserData : Singleton<UserData>
             AsyncManager.RunBoolReturn(OnEnd, true);
             return;
         }
-        if (DateTime.Now < UserData.CanSavedTime && !ForceSave)
+        if (tm < UserData.CanSavedTime && !ForceSave)
         {
             AsyncManager.RunBoolReturn(OnEnd, true);
             return;
@@ -101,7 +101,7 @@ public class UserData : Singleton<UserData>
         UserData.CanSave = false;
 
         int span = DeployManager.IsMobile ? Masters.Values.SaveSpanForMobile : Masters.Values.SaveSpanForWeb;
-        UserData.CanSavedTime = DateTime.Now.AddSeconds(span);
+        UserData.CanSavedTime = tm.AddSeconds(span);
 
         NeedToSaveWebManager.SetState(true);
 
@@ -175,6 +175,7 @@ public class UserData : Singleton<UserData>
         {
             Data.NextAutoBackupTime = ServerTimeManager.Now().AddHours(24);
             DoAutoBackup();
+            SaveData();
         }
     }
 
@@ -308,7 +309,7 @@ public class UserData : Singleton<UserData>
 
     public static double CurrentSoulstone {
         get {
-            return UserData.Instance.Data.GainedSoulstone + UserData.Instance.Data.PurchaseSoulstone + UserData.Instance.Data.UsedSoulstone;
+            return UserData.Instance.Data.GainedSoulstone + UserData.Instance.Data.PurchaseSoulstone - UserData.Instance.Data.UsedSoulstone;
         }
     }
 
@@ -335,7 +336,7 @@ public class UserData : Singleton<UserData>
 
     public static bool EnoughSoulstone(double value)
     {
-        return true;
+        return CurrentSoulstone >= value;
     }
 
     public static double TempPayingSoulstone = 0;

@@ -28,6 +28,8 @@ namespace GameServer
 		readonly Dictionary<string, JObject> purchases = new Dictionary<string, JObject>();
 		readonly Random random = new Random();
 
+		public IEnumerable<JObject> StockRows { get { return stock.Values; } }
+
 		class Fail : Exception
 		{
 			public readonly int Status;

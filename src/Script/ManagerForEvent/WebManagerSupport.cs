@@ -21,13 +21,6 @@ public class NeedToSaveWebManager : MonoBehaviour
 		}
 	}
 
-	void OnDisable()
-	{
-		if (GOList.Contains(this)) {
-			GOList.Remove(this);
-		}
-	}
-
 	void OnDestroy()
 	{
 		if (GOList.Contains(this)) {

@@ -478,6 +478,7 @@ public class CharaCreationManager : MonoBehaviour
 		} else {
 			ImgIconFood.color = Color.clear;
 		}
+		OnClickSelectFood (false, null);
 		CalcPayingStones ();
 		OnCloseAllSelector ();
 	}
@@ -493,6 +494,7 @@ public class CharaCreationManager : MonoBehaviour
 		} else {
 			ImgIconAmulet.color = Color.clear;
 		}
+		OnClickSelectAmulet (false, null);
 		CalcPayingStones ();
 		OnCloseAllSelector ();
 	}
@@ -508,6 +510,7 @@ public class CharaCreationManager : MonoBehaviour
 		} else {
 			ImgIconConsumable.color = Color.clear;
 		}
+		OnClickSelectConsumable (false, null);
 		CalcPayingStones ();
 		OnCloseAllSelector ();
 	}
@@ -635,7 +638,7 @@ public class CharaCreationManager : MonoBehaviour
 	{
 		//コスト
 		if (!UserData.EnoughSoulstone (-UserData.TempPayingSoulstone)) {
-			DialogManager.OpenDialog ("ませきが ふそくしています！", L.S ("WORD_CLOSE"));
+			DialogManager.OpenDialog (L.S ("TEXT_NOT_ENOUGH_STONES"), L.S ("WORD_CLOSE"));
 			return;
 		}
 		if (!Singleton<UserData>.Instance.HasJob (CurrentJob.ID)) {
@@ -643,7 +646,7 @@ public class CharaCreationManager : MonoBehaviour
 			LblHeaderSoulstone.SetValues ();
 			ConfirmManager.OpenDialog (
 				L.S("TEXT_CONFIRM_BUY_JOB_IN_CREATE", CurrentJob.DispName, L.S ("WORD_NUMED_SOULSTONES", CurrentJob.CurrentPrice ().ToString ())),
-				"こうにゅう", "やめる", delegate(bool t) {
+				L.S ("WORD_PURCHASE"), L.S ("WORD_CANCEL"), delegate(bool t) {
 				if (!t) {
 					return;
 				}

@@ -87,7 +87,7 @@ public class RoomProgressManager : GridPanelBase
 				break;
 			default:
 				{
-					if (ControllerMain.CurrentChara.CharaBattler.HasParam ("Scount") && UserData.GetFreeValue ("RoomTutorial-Scout") <= 0) {
+					if (ControllerMain.CurrentChara.CharaBattler.HasParam ("Scout") && UserData.GetFreeValue ("RoomTutorial-Scout") <= 0) {
 						UserData.SetFreeValue ("RoomTutorial-Scout", 1);
 						DialogManager.OpenDialog (L.S ("TEXT_ALERT_ABOUT_COLOR_ROOMS"), L.S ("WORD_CLOSE"), null);
 					}

@@ -6,7 +6,7 @@ public class StoredCurrencyData : StoredData {
 
     // 増えていく数値
     public double Current() {
-        return this.Gained + this.Purchased + this.Used + this.Paid;
+        return this.Gained + this.Purchased - this.Used + this.Paid;
     }
     public void Gain(double value) {
         this.Gained += value;
@@ -21,7 +21,7 @@ public class StoredCurrencyData : StoredData {
         this.Paid += value;
     }
     public bool Enough(double value) {
-        return true;
+        return this.Current() >= value;
     }
     public string CurrentForPlusMinus(double value, string format = "") {
         if(value > 0) {

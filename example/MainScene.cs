@@ -1,0 +1,84 @@
+// The dungeon scene "main": ControllerMain with its 15 panels, the battle, the room map and the menus.
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Example
+{
+	public static partial class Scenes
+	{
+		// Puts new objects for the named fields of a component into a panel, as the scene nests them.
+		static void In(GameObject panel, Component target, string fields)
+		{
+			foreach (var name in fields.Split(' '))
+			{
+				var f = target.GetType().GetField(name);
+				var go = Child(panel, name);
+				f.SetValue(target, f.FieldType == typeof(GameObject) ? (object)go : go.AddComponent(f.FieldType));
+			}
+		}
+
+		public static void Main()
+		{
+			var ct = Add<ControllerMain>((Transform)null, "ControllerMain");
+			var r = ct.Rotater = Rotater(ct, "PanelBattle", "PanelEvent", "PanelMap", "PanelEquip", "PanelChara", "PanelSkills", "PanelSkillChange",
+				"PanelGainedItem", "PanelDefeat", "PanelOpenedConquest", "PanelOpenedDisaster", "PanelLog", "PanelAfterProphet", "PanelVersusFinished", "PanelMissions");
+			var p = r.Panels;
+			ct.TxtsNameJp = Start.SceneAsset<TextAsset>("NamesJp");
+			ct.TxtsNameEn = Start.SceneAsset<TextAsset>("NamesEn");
+			ct.Battle = p[0].AddComponent<BattleManager>();
+			In(p[0], ct.Battle, "EnemyBattlerVisual PlayerBattlerVisual SkillList RunawaySkillList");
+			var ev = ct.Battle.EnemyBattlerVisual;
+			In(ev.gameObject, ev, "GOEnemySkill");
+			In(ev.GOEnemySkill, ev, "LblEnemySkill");
+			ev.GOEnemySkill.SetActive(false);
+			In(p[1], ct, "ImgEventCore LblEvent BtnEvent1 BtnEvent2");
+			In(ct.BtnEvent1.gameObject, ct, "LblEventBtn1");
+			In(ct.BtnEvent2.gameObject, ct, "LblEventBtn2");
+			ct.BtnEvent1.onClick.AddListener(() => ct.OnClickConfirmableEvent(false));
+			ct.BtnEvent2.onClick.AddListener(() => ct.OnClickConfirmableEvent(true));
+			var rp = ct.RoomProgress = p[2].AddComponent<RoomProgressManager>();
+			rp.GridRooms = Enumerable.Range(0, 7).Select(i => {
+				var row = Add<GridRoomProgressRow>(p[2], "Room" + i);
+				row.TypesIcons = Enumerable.Range(0, 4).Select(j => Add<GridRoomTypeRow>(row, "Type" + j)).ToArray();
+				row.BtnSelect = Add<Button>(row, "BtnSelect");
+				row.BtnSelect.onClick.AddListener(row.OnClickEvent);
+				return row;
+			}).ToArray();
+			In(p[2], rp, "GONewFloor GridSkillCDs");
+			In(rp.GONewFloor, rp, "LblNewFloor");
+			In(p[3], ct, "ImgVisualChangeEquip LblChangeEquipBody EquipDetailBefore EquipDetailAfter LblBtnReroll IconMissionEquip");
+			In(p[4], ct, "MenuCharaVisual LblBtnCharaParam GOPermaParam");
+			In(ct.GOPermaParam, ct, "PermaParamDetails");
+			ct.EquipDetails = Enumerable.Range(0, 3).Select(i => Add<EquipDetailManager>(p[4], "EquipDetail" + i)).ToArray();
+			In(p[5], ct, "MenuSkillList SkillVisual");
+			In(p[6], ct, "ImgVisualChangeSkill LblChangeSkillBody GOChangeSkill GONewSkill LblBtnRerollSkl IconMissionSkill");
+			In(ct.GOChangeSkill, ct, "SkillRowBefore SkillRowAfter");
+			In(ct.GONewSkill, ct, "SkillRowNew");
+			In(p[7], ct, "LblTitleGainedItem ImgIconGainedItem LblNameGainedItem LblCostHeaderGainedItem LblCostBodyGainedItem LblBodyGainedItem");
+			In(p[8], ct, "LblBodyDefeat GOComment");
+			In(ct.GOComment, ct, "IPFComment");
+			ct.GOComment.SetActive(false);
+			Add<Button>(ct.GOComment, "BtnCloseComment").onClick.AddListener(ct.CloseComment);
+			Add<Button>(p[8], "BtnComment").onClick.AddListener(ct.OpenComment);
+			Add<Button>(p[8], "BtnFinish").onClick.AddListener(() => ct.OnClickConfirmableEvent(true));
+			ct.ImgJobCharas = new[] { 1, 3, 5, 6, 8 }.Select(i => Add<RawImage>(p[i], "ImgJobChara")).ToArray();
+			In(p[11], ct, "LblLogBody");
+			In(p[14], ct, "MissionManager");
+			Add<Button>(ct, "BtnMenu").onClick.AddListener(ct.SwitchGlobalMenu);
+			ct.GOMenu = Child(ct, "GOMenu", false);
+			Add<Button>(ct.GOMenu, "BtnReturnToTown").onClick.AddListener(ct.OnClickReturnToTown);
+			Add<Button>(ct.GOMenu, "BtnAbandon").onClick.AddListener(ct.OnClickAbandon);
+			ct.BattleHeader = Add<BattleHeaderManager>(ct, "BattleHeader");
+			foreach (var t in new[] { LblHeaderSoulstone.LblType.FLOOR, LblHeaderSoulstone.LblType.SCORE, LblHeaderSoulstone.LblType.FLAGOFDEATH })
+				Add<LblHeaderSoulstone>(ct.BattleHeader, "Lbl" + t).ThisLblType = t;
+			Finish(ct);
+			foreach (var c in new Component[] { ev.LblExp, ev.SliderExp, ev.ThisRoomState }) Object.DestroyImmediate(c.gameObject);
+			var popup = new GameObject("Popup");
+			popup.AddComponent<Text>();
+			Engine.Prefab(popup);
+			foreach (var v in ct.GetComponentsInChildren<BattlerVisualCore>(true)) v.PopupPrefab = popup;
+			rp.SkillPrefab = rp.GridSkillCDs.RowPrefab = Row(typeof(GridUsableSkillRow));
+		}
+	}
+}
