@@ -65,6 +65,7 @@ namespace Example
 			ct.ImgJobCharas = new[] { 1, 3, 5, 6, 8 }.Select(i => Add<RawImage>(p[i], "ImgJobChara")).ToArray();
 			In(p[11], ct, "LblLogBody");
 			In(p[14], ct, "MissionManager");
+			Add<Button>(p[13], "BtnVersusHome").onClick.AddListener(MainVersusManager.ReturnToVersusHome);
 			Add<Button>(ct, "BtnMenu").onClick.AddListener(ct.SwitchGlobalMenu);
 			ct.GOMenu = Child(ct, "GOMenu", false);
 			Add<Button>(ct.GOMenu, "BtnReturnToTown").onClick.AddListener(ct.OnClickReturnToTown);

@@ -10,6 +10,25 @@ namespace Example
 	{
 		static void TownShops(ControllerTown ct)
 		{
+			var lab = ct.Rotater.Panels[9].GetComponentInChildren<TownLabManager>(true);
+			Nest(lab.GOPanel, lab.DDJobs, lab.LabDetail, lab.BtnReset, lab.LblBtnClose, lab.LblBtnDo);
+			lab.GOPanel.SetActive(false);
+			lab.DDJobs.onValueChanged.AddListener(i => lab.OnChangeDDJob());
+			lab.BtnReset.onClick.AddListener(lab.OnClickResetRemodel);
+			ct.BtnSeasonEvent.onClick.AddListener(ct.OnClickSeasonEvent);
+			ct.BtnVersus.onClick.AddListener(ct.OpenVersusHome);
+			ct.BtnUnityAds.onClick.AddListener(ct.OnClickUnityAds);
+			ct.BtnUnityAds.gameObject.SetActive(false);
+
+			var home = ct.Rotater.Panels[12].GetComponentInChildren<TownVersusHomeManager>(true);
+			var battler = Child(home, "GOBattler");
+			Nest(battler, home.LblName, home.LblJob, home.ImgHero, home.LblScore);
+			home.GOExistBattlers = new[] { battler };
+			var versus = ct.Rotater.Panels[11].GetComponentInChildren<TownVersusManager>(true);
+			versus.Equips = Enumerable.Range(0, 3).Select(i => Add<EquipDetailManager>(versus, "Equip" + i)).ToArray();
+			Finish(versus);
+			foreach (var c in new Component[] { versus.Visual.LblExp, versus.Visual.SliderExp, versus.Visual.ThisRoomState }) Object.DestroyImmediate(c.gameObject);
+
 			// one row with its IAP button per soulstone product, in table order
 			var stones = ct.Rotater.Panels[2].GetComponentInChildren<StonePurchaseManager>(true);
 			stones.B2IAPButtons = Masters.GetAll("soulstone").Select(m => {

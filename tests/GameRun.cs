@@ -85,8 +85,9 @@ namespace Tests
 		public object Static(string type, string member)
 		{
 			var t = Type(type);
-			var p = t.GetProperty(member);
-			return p != null ? p.GetValue(null) : t.GetField(member).GetValue(null);
+			var flags = BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+			var p = t.GetProperty(member, flags);
+			return p != null ? p.GetValue(null) : t.GetField(member, flags).GetValue(null);
 		}
 
 		public System.Collections.Generic.IEnumerable<Exception> Exceptions()

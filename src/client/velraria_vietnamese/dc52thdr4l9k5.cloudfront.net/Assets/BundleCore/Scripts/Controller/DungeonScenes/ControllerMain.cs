@@ -205,7 +205,7 @@ public class ControllerMain : Singleton<ControllerMain>
 	{
 		get
 		{
-			return false;
+			return CurrentChara != null && CurrentChara == Singleton<UserData>.Instance.Data.CurrentVersusChara;
 		}
 	}
 

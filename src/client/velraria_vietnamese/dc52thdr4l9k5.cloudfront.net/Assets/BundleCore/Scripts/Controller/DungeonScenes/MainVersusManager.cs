@@ -1,3 +1,5 @@
+using UnityEngine.SceneManagement;
+
 public static class MainVersusManager
 {
 	// どちらかが倒れたら対戦終了
@@ -5,5 +7,14 @@ public static class MainVersusManager
 	{
 		var chara = ControllerMain.CurrentChara;
 		return chara.CharaBattler.IsDead () || chara.CurrentEnemyBattler.IsDead ();
+	}
+
+	// 対戦終了画面から対戦ホームへ
+	public static void ReturnToVersusHome ()
+	{
+		Singleton<UserData>.Instance.Data.CurrentVersusChara = null;
+		UserData.SaveDataImmediately ();
+		ControllerTown.AutoOpenVersusHome = true;
+		FadeManager.BlackFadeInOut (() => SceneManager.LoadScene ("town"));
 	}
 }

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+	// Issue 7: the dungeon scene "main", entered from the town and played through the console.
+	public class DungeonTests
+	{
+		const string Skill = "ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)";
+
+		static GameRun Do(GameRun game, params string[] commands)
+		{
+			foreach (var c in commands) game.Do(c);
+			return game;
+		}
+
+		// A new character from the town's creation panel.
+		static GameRun Enter()
+		{
+			var game = new GameRun();
+			game.StartToTown();
+			return Do(game, "click BtnConfirmNo", "click GridSelectCharaRow(Clone)", "call CharaCreationManager.OnClickConfirmChara");
+		}
+
+		static string Room(string screen, int i)
+		{
+			int from = screen.IndexOf("Room" + i + " ");
+			return screen.Substring(from, screen.IndexOf("Room" + (i + 1) + " ") - from);
+		}
+
+		// Plays as a player does until the screen shows what the test waits for: the first skill in a battle, a boss
+		// room or else the first open room on the map, the first button of an event, found loot left, dialogs closed.
+		static string Play(GameRun game, Func<string, bool> until)
+		{
+			for (int i = 0; i < 300; i++)
+			{
+				var s = game.Screen;
+				if (until(s)) return s;
+				game.Do(s.Contains("PanelDialog") ? "click BtnDialogOK" : s.Contains("PanelBattle") ? "click " + Skill
+					: s.Contains("PanelMap") ? (Room(s, 2).Contains("Boss") || Room(s, 1).Contains("[disabled]") ? "click Room2" : "click Room1")
+					: s.Contains("PanelEvent") ? "click BtnEvent1" : s.Contains("PanelEquip") ? "call ControllerMain.OnClickConfirmChangeEquip false"
+					: s.Contains("PanelSkillChange") ? "call ControllerMain.OnClickConfirmChangeSkill false" : "call ControllerMain.OnClickConfirmableEvent true");
+			}
+			throw new Exception("never reached");
+		}
+
+		[Fact]
+		public void NewCharacterEntersTheRoomMapAndMovesIntoABattle()
+		{
+			var game = Enter();
+			var map = game.Screen;
+			Assert.Contains("PanelMap", map);
+			Assert.Contains(">1F<", map);
+			var s = Do(game, "click " + (Room(map, 1).Contains("Type0\n          LblName \"Enemy\"") ? "Room1" : "Room2")).Screen;
+			Assert.Contains("PanelBattle", s);
+			Assert.Contains("LblHP \"60/60\"", s);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void SkillsFollowTheirDataAndTheEnemyAnswers()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelBattle"));
+			var guarded = Do(game, "click " + Skill + "#3").Screen;
+			Assert.Contains("\"<color=#0FF>+Guard</color>\"", guarded);
+			Assert.Contains("LblName \"Guard\"\n            BtnUseThis [disabled]\n            ImgIcon\n            LblCooldown \"4\"", guarded);
+			var hit = Do(game, "click " + Skill + "#2").Screen;
+			Assert.Contains("LblName \"Heavy blow\"\n            BtnUseThis [disabled]\n            ImgIcon\n            LblCooldown \"3\"", hit);
+			Assert.DoesNotContain("LblHP \"60/60\"", hit);
+			Assert.Contains("This skill is cooling down.", Do(game, "click " + Skill + "#2").Screen);
+		}
+
+		[Fact]
+		public void BeatingTheFloorBossGivesFodAndTheNextFloor()
+		{
+			var game = Enter();
+			var s = Play(game, x => x.Contains(">2F<") && x.Contains("PanelMap"));
+			Assert.Contains("LblFLAGOFDEATH\n      LblBody \"1\"", s);
+			Assert.DoesNotContain(" Lv1\"", s);
+			Assert.DoesNotContain("LblSCORE\n      LblBody \"<color=#FFF>0<", s);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void AfterTheRoundsTheRunawaySkillLeavesTheBattle()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelBattle"));
+			var chara = game.Static("ControllerMain", "CurrentChara");
+			var battler = chara.GetType().GetField("CharaBattler").GetValue(chara);
+			battler.GetType().GetField("CanRunawayCount").SetValue(battler, 15); // the rounds fought so far
+			Assert.Contains("LblName \"Run away\"", Do(game, "click " + Skill + "#3").Screen);
+			Do(game, "click ControllerMain/Rotater/PanelBattle/RunawaySkillList/GridList/GridUsableSkillRow(Clone)");
+			Assert.Contains("PanelMap", game.Screen);
+		}
+
+		[Fact]
+		public void DeathPostsTheRankingsWithTheCommentAndDeletesTheCharacter()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelDefeat"));
+			var town = Do(game, "click BtnComment", "type IPFComment Tell them of the halls", "click BtnCloseComment", "click BtnFinish").Screen;
+			Assert.Contains("ControllerTown", town);
+			Assert.DoesNotContain(" the Warrior", town);
+			var details = new List<string>();
+			Action<bool, IEnumerable<object>> got = (ok, rows) => details.AddRange(rows.Select(r => (string)r.GetType().GetField("detail").GetValue(r)));
+			var values = game.Static("DeployManager", "Values");
+			game.Call("EndpointManager", "GetRankingList", values.GetType().GetField("ScoreKey").GetValue(values), got);
+			game.Do("wait 1");
+			Assert.Contains(details, d => d.Contains("Tell them of the halls"));
+		}
+
+		[Fact]
+		public void RetreatKeepsTheCharacterWhereItWasAndAbandonEndsTheRun()
+		{
+			var game = Enter();
+			var map = game.Screen;
+			Assert.Contains(" the Warrior Lv 1", Do(game, "click BtnMenu", "click BtnReturnToTown", "click BtnConfirmYes", "click BtnConfirmNo").Screen);
+			var back = Do(game, "click ControllerTown/Rotater/PanelSelect/CharaList/GridList/GridSelectCharaRow(Clone)").Screen;
+			Assert.Equal(Room(map, 1) + Room(map, 2), Room(back, 1) + Room(back, 2));
+			Assert.Contains("LblBodyDefeat", Do(game, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes").Screen);
+			Assert.DoesNotContain(" the Warrior", Do(game, "click BtnFinish").Screen);
+		}
+	}
+}
