@@ -1,4 +1,4 @@
-// The town's lab, shops, ranking and versus panels: what the scene file held beyond Engine.Fill.
+// The town's lab, versus and soulstone shop panels: what the scene file held beyond Engine.Fill (nesting, listeners, arrays).
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Purchasing;

@@ -1,14 +1,19 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
+using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace Tests
 {
-	// Town II: lab, missions and shops, season event, ranking, versus, soulstone purchase and ad reward.
+	// Issue 6, town II: lab, missions and shops, season event, ranking, versus, soulstone purchase and ad reward.
 	public class TownShopTests
 	{
+		const string Row = "ControllerTown/Rotater/PanelMissions/MissionManager/GridList/GridMissionRow(Clone)";
+
 		static GameRun Town(GameRun game = null)
 		{
 			game = game ?? new GameRun();
@@ -17,127 +22,113 @@ namespace Tests
 			return game;
 		}
 
+		static GameRun Do(GameRun game, params string[] commands)
+		{
+			foreach (var c in commands) game.Do(c);
+			return game;
+		}
+
+		// a restart after a save, as a player's next visit to the town
+		static GameRun Restart(GameRun game)
+		{
+			game.Call("UserData", "SaveDataImmediately", null, true);
+			game.Do("wait 0");
+			return Town(new GameRun(game.SaveDir));
+		}
+
+		static object Get(object target, string field)
+		{
+			return target.GetType().GetField(field).GetValue(target);
+		}
+
+		static object Run(object target, string method, params object[] args)
+		{
+			return target.GetType().GetMethod(method).Invoke(target, args);
+		}
+
 		static object User(GameRun game)
 		{
 			return game.Type("UserData").GetProperty("Instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
 		}
 
-		static object UserData(GameRun game, string field)
-		{
-			var data = game.Type("UserData").GetField("Data").GetValue(User(game));
-			return data.GetType().GetField(field).GetValue(data);
-		}
+		static object Data(GameRun game, string field) { return Get(Get(User(game), "Data"), field); }
+		static object Stones(GameRun game) { return game.Static("UserData", "CurrentSoulstone"); }
+		static object FoD(GameRun game) { return Run(game.Static("UserData", "FoD"), "Current"); }
 
 		// the score rows the server stand-in holds in a category, read through the game's client
-		static List<object> Scores(GameRun game, string category)
+		static List<string> Details(GameRun game, string category)
 		{
-			var rows = new List<object>();
-			var collect = typeof(TownShopTests).GetMethod("Collect", BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(game.Type("RowDataForScore"));
-			var action = typeof(Action<,>).MakeGenericType(typeof(bool), typeof(IEnumerable<>).MakeGenericType(game.Type("RowDataForScore")));
-			game.Call("EndpointManager", "GetRankingList", category, Delegate.CreateDelegate(action, rows, collect));
+			var rows = new List<string>();
+			game.Call("EndpointManager", "GetRankingList", category, new Action<bool, IEnumerable<object>>((ok, got) => { foreach (var r in got) rows.Add((string)Get(r, "detail")); }));
 			game.Do("wait 0");
 			return rows;
 		}
 
-		static void Collect<T>(List<object> into, bool ok, IEnumerable<T> rows)
+		// a new character's battler, and a record of it posted as the dungeon and the arena post theirs
+		static object Battler(GameRun game, string name)
 		{
-			into.AddRange(rows.Cast<object>());
+			var chara = Activator.CreateInstance(game.Type("StoredCharaData"));
+			Run(chara, "Init", name, "JB000001", "", "", "", false);
+			return Get(chara, "CharaBattler");
+		}
+
+		static void Post(GameRun game, string category, double score, string name)
+		{
+			var corpse = game.Call("StoredCorpseData", "NewInstanceForVersus", Battler(game, name), 1);
+			game.Call("EndpointManager", "PostRanking", Guid.NewGuid().ToString("N").Substring(0, 16), category, score, corpse, new Action<bool>(t => { }));
+			game.Do("wait 0");
 		}
 
 		[Fact]
 		public void LabRollsKeepsAbandonsAndResets()
 		{
 			var game = Town();
-			var fod = game.Static("UserData", "FoD");
-			fod.GetType().GetMethod("Gain").Invoke(fod, new object[] { 40.0 });
-			game.Do("call ControllerTown.OnClickLab");
-			game.Do("call TownLabManager.OpenLabMenu");
-			game.Do("call TownLabManager.OnClickLabConfirm");
+			Run(game.Static("UserData", "FoD"), "Gain", 40.0);
+			Do(game, "call ControllerTown.OnClickLab", "call TownLabManager.OpenLabMenu", "call TownLabManager.OnClickLabConfirm");
 			Assert.Contains("LblBtnDo \"Apply\"", game.Screen);
-			game.Do("call TownLabManager.OnClickLabConfirm");
-			Assert.Contains("\"Warrior <color=#0F0>+1</color>\"", game.Screen);
-			Assert.Contains("JB000001", (string)Scores(game, "LabResult").Last().GetType().GetField("detail").GetValue(Scores(game, "LabResult").Last()));
+			Assert.Contains("\"Warrior <color=#0F0>+1</color>\"", Do(game, "call TownLabManager.OnClickLabConfirm").Screen);
+			Assert.Contains(Details(game, "LabResult"), d => d.Contains("JB000001"));
 
-			game.Do("call TownLabManager.OnClickLabConfirm");
-			game.Do("call TownLabManager.CloseLabMenu");
-			game.Do("click BtnConfirmYes");
-			game.Do("call TownLabManager.OnClickLabConfirm");
+			Do(game, "call TownLabManager.OnClickLabConfirm", "call TownLabManager.CloseLabMenu", "click BtnConfirmYes", "call TownLabManager.OnClickLabConfirm");
 			Assert.Contains("Not enough fragments of death.", game.Screen);
-			game.Do("click BtnDialogOK");
-
-			game.Do("click BtnReset");
-			game.Do("click BtnConfirmYes");
-			Assert.Contains("Not enough soulstones.", game.Screen);
-			game.Do("click BtnDialogOK");
+			Assert.Contains("Not enough soulstones.", Do(game, "click BtnDialogOK", "click BtnReset", "click BtnConfirmYes").Screen);
 			game.Call("UserData", "GainSoulstone", 100.0);
-			game.Do("click BtnReset");
-			game.Do("click BtnConfirmYes");
-			Assert.Contains("The lab parts of Warrior were reset.", game.Screen);
-			Assert.Equal(0.0, game.Static("UserData", "CurrentSoulstone"));
-			Assert.Single((System.Collections.IList)UserData(game, "PossLabParts"));
-
-			var again = Town(new GameRun(saveDir: game.SaveDir));
-			again.Do("call ControllerTown.OnClickLab");
-			Assert.Contains("LblCurrency \"10\"", again.Screen);
+			Assert.Contains("The lab parts of Warrior were reset.", Do(game, "click BtnDialogOK", "click BtnReset", "click BtnConfirmYes").Screen);
+			Assert.Equal(0.0, Stones(game));
+			Assert.Single((IList)Data(game, "PossLabParts"));
 			Assert.Empty(game.Exceptions());
-		}
 
-		static object Season(GameRun game)
-		{
-			return game.Call("ExMasterData", "CurrentSeasonEvent");
+			var again = Town(new GameRun(game.SaveDir));
+			Assert.Contains("LblCurrency \"10\"", Do(again, "call ControllerTown.OnClickLab").Screen);
 		}
-
-		static GameRun Restart(GameRun game)
-		{
-			game.Call("UserData", "SaveDataImmediately", null, true);
-			game.Do("wait 0");
-			return Town(new GameRun(saveDir: game.SaveDir));
-		}
-
-		const string Row = "ControllerTown/Rotater/PanelMissions/MissionManager/GridList/GridMissionRow(Clone)";
 
 		[Fact]
-		public void MissionsPayAtTheTownsEntryAndShopsDeliver()
+		public void MissionsPayAtTheTownsEntryOnceADayAndShopsDeliver()
 		{
 			var game = Town();
-			game.Do("call ControllerTown.OnClickOpenMissionDaily");
-			Assert.Contains("\"0/3 0.00%\"", game.Screen);
+			Assert.Contains("\"0/3 0.00%\"", Do(game, "call ControllerTown.OnClickOpenMissionDaily").Screen);
 			Assert.Contains("Defeat a floor boss today.", game.Screen);
-			var user = User(game);
-			user.GetType().GetMethod("AddMissionsValue").Invoke(user, new object[] { "Kill-Monster", 3.0 });
-			user.GetType().GetMethod("AddMissionsValue").Invoke(user, new object[] { "Kill-FloorBoss", 1.0 });
+			Run(User(game), "AddMissionsValue", "Kill-Monster", 3.0);
+			Run(User(game), "AddMissionsValue", "Kill-FloorBoss", 1.0);
 
 			game = Restart(game);
 			Assert.Contains("Mission complete: Defeat 3 monsters.\\nReward: 20 soulstones", game.Screen);
-			game.Do("click BtnDialogOK");
-			Assert.Contains("Mission complete: Defeat a floor boss today.", game.Screen);
-			game.Do("click BtnDialogOK");
-			Assert.Equal(20.0, game.Static("UserData", "CurrentSoulstone"));
-			game.Do("call ControllerTown.OnClickOpenMissionDaily");
-			Assert.DoesNotContain("Defeat", game.Screen);
+			Assert.Contains("Mission complete: Defeat a floor boss today.", Do(game, "click BtnDialogOK").Screen);
+			Assert.Equal(20.0, Stones(Do(game, "click BtnDialogOK")));
+			Assert.DoesNotContain("Defeat a floor boss today.", Do(game, "call ControllerTown.OnClickOpenMissionDaily").Screen);
+			Assert.Contains("\"1/3 33.33%\"", Do(game, "call ControllerTown.OnClickOpenMissionSeason").Screen);
 
-			game.Do("call ControllerTown.OnClickOpenShopSeason");
-			game.Do("click " + Row);
-			Assert.Contains("Not enough to pay 1 EP.", game.Screen);
-			game.Do("click BtnDialogOK");
-			game.Call("UserData", "GainSeasonPoint", Season(game), 1.0);
-			game.Do("click " + Row);
-			game.Do("click BtnConfirmYes");
-			Assert.Contains("Purchase complete.", game.Screen);
-			game.Do("click BtnDialogOK");
-			game.Do("call ControllerTown.OnClickOpenShopPartsBargain");
-			game.Do("click " + Row);
-			game.Do("click BtnConfirmYes");
-			Assert.Contains("Purchase complete.", game.Screen);
-			Assert.Equal(10.0 + 20.0 - 10.0, game.Static("UserData", "FoD").GetType().GetMethod("Current").Invoke(game.Static("UserData", "FoD"), null));
-			Assert.Single((System.Collections.IList)UserData(game, "PossLabParts"));
+			Assert.Contains("Not enough to pay 1 EP.", Do(game, "call ControllerTown.OnClickOpenShopSeason", "click " + Row).Screen);
+			game.Call("UserData", "GainSeasonPoint", game.Call("ExMasterData", "CurrentSeasonEvent"), 1.0);
+			Assert.Contains("Purchase complete.", Do(game, "click BtnDialogOK", "click " + Row, "click BtnConfirmYes").Screen);
+			Do(game, "click BtnDialogOK", "call ControllerTown.OnClickOpenShopPartsBargain", "click " + Row, "click BtnConfirmYes");
+			Assert.Equal(10.0 + 20.0 - 10.0, FoD(game));
+			Assert.Single((IList)Data(game, "PossLabParts"));
 
 			// the next game day deals the daily mission again
-			var data = game.Type("UserData").GetField("Data").GetValue(User(game));
-			data.GetType().GetField("ResetDailyTime").SetValue(data, DateTime.Now.AddDays(-1));
+			Get(User(game), "Data").GetType().GetField("ResetDailyTime").SetValue(Get(User(game), "Data"), DateTime.Now.AddDays(-1));
 			game = Restart(game);
-			game.Do("call ControllerTown.OnClickOpenMissionDaily");
-			Assert.Contains("Defeat a floor boss today.", game.Screen);
+			Assert.Contains("Defeat a floor boss today.", Do(game, "call ControllerTown.OnClickOpenMissionDaily").Screen);
 			Assert.Empty(game.Exceptions());
 		}
 
@@ -145,45 +136,27 @@ namespace Tests
 		public void SeasonEventShowsItsPointsAndPaysItsRewardOnce()
 		{
 			var game = Town();
-			game.Do("call ControllerTown.OnClickSeasonEvent");
-			Assert.Contains("LblSeasonPoint \"0 pts\"", game.Screen);
+			Assert.Contains("LblSeasonPoint \"0 pts\"", Do(game, "click BtnSeasonEvent").Screen);
 			Assert.Contains("OpenURL: https://news.game.example/season1", game.Do("call ControllerTown.OnClickOpenSeasonEventDetail"));
-			game.Do("call ControllerTown.OnClickReceiveSeasonEventRewards");
-			Assert.Contains("received automatically in town", game.Screen);
-			game.Call("UserData", "GainSeasonPoint", Season(game), 1.0);
+			Assert.Contains("received automatically in town", Do(game, "call ControllerTown.OnClickReceiveSeasonEventRewards").Screen);
+			game.Call("UserData", "GainSeasonPoint", game.Call("ExMasterData", "CurrentSeasonEvent"), 1.0);
 
 			game = Restart(game);
 			Assert.Contains("Event Festival of the dead reward: 30 soulstones", game.Screen);
-			game.Do("click BtnDialogOK");
-			Assert.Equal(30.0, game.Static("UserData", "CurrentSoulstone"));
+			Assert.Equal(30.0, Stones(Do(game, "click BtnDialogOK")));
 			game = Restart(game);
 			Assert.DoesNotContain("reward", game.Screen);
-			Assert.Equal(30.0, game.Static("UserData", "CurrentSoulstone"));
-		}
-
-		// a character as the creation makes it, and its record posted as a dead character's is
-		static object Chara(GameRun game, string name)
-		{
-			var chara = Activator.CreateInstance(game.Type("StoredCharaData"));
-			chara.GetType().GetMethod("Init").Invoke(chara, new object[] { name, "JB000001", "", "", "", false });
-			return chara;
-		}
-
-		static void Post(GameRun game, string category, double score, object corpse)
-		{
-			game.Call("EndpointManager", "PostRanking", Guid.NewGuid().ToString("N").Substring(0, 16), category, score, corpse, new Action<bool>(t => { }));
-			game.Do("wait 0");
+			Assert.Equal(30.0, Stones(game));
 		}
 
 		[Fact]
 		public void RankingListsPostedScoresBestFirst()
 		{
 			var game = Town();
-			Post(game, "Score-v1.0.0", 120, game.Call("StoredCorpseData", "NewInstance", Chara(game, "Rankone"), 0));
-			Post(game, "Score-v1.0.0", 900, game.Call("StoredCorpseData", "NewInstance", Chara(game, "Ranktwo"), 0));
-			game.Do("call ControllerTown.OnClickOpenRanking");
-			var screen = game.Screen;
-			Assert.Contains("Score 900", screen);
+			Post(game, "Score-v1.0.0", 120, "Rankone");
+			Post(game, "Score-v1.0.0", 900, "Ranktwo");
+			var screen = Do(game, "call ControllerTown.OnClickOpenRanking").Screen;
+			Assert.Contains("Ranktwo the Warrior Lv 1\\n<color=#FFF>Buried halls</color>1F  Score 900", screen);
 			Assert.True(screen.IndexOf("Ranktwo") < screen.IndexOf("Rankone"));
 			Assert.Empty(game.Exceptions());
 		}
@@ -192,27 +165,20 @@ namespace Tests
 		public void StonesAreBoughtOnlyWhenTheStoreCompletesAndNeverOffline()
 		{
 			var game = Town();
-			game.Do("call ControllerTown.OnClickOpenPurchaseStone");
-			Assert.Contains("100 soulstones  Price: 0.99", game.Screen);
-			game.Do("click BtnStone1");
-			Assert.Contains("A network error occurred.", game.Screen);
-			game.Do("click BtnDialogOK");
-			Assert.Equal(0.0, game.Static("UserData", "CurrentSoulstone"));
+			Assert.Contains("100 soulstones  Price: 0.99", Do(game, "call ControllerTown.OnClickOpenPurchaseStone").Screen);
+			Assert.Contains("A network error occurred.", Do(game, "click BtnStone1").Screen);
+			Assert.Equal(0.0, Stones(Do(game, "click BtnDialogOK")));
 
 			var iap = game.Type("UnityEngine.Object").GetMethod("FindObjectOfType", new[] { typeof(Type) }).Invoke(null, new object[] { game.Type("UnityEngine.Purchasing.IAPButton") });
-			iap.GetType().GetMethod("CompletePurchaseForTest").Invoke(iap, new object[] { "tx-1", "receipt-1" });
+			Run(iap, "CompletePurchaseForTest", "tx-1", "receipt-1");
 			game.Do("wait 0");
-			Assert.Equal(100.0, game.Static("UserData", "CurrentSoulstone"));
-			Assert.Equal(100.0, UserData(game, "PurchaseSoulstone"));
-			game.Do("call StonePurchaseManager.OnClickOpenHistory");
-			Assert.Contains("Purchased: 100", game.Screen);
-
-			var offline = new GameRun(game.SaveDir, offline: true);
-			offline.StartToTown();
-			offline.Do("click BtnConfirmYes");
-			offline.Do("call ControllerTown.OnClickOpenPurchaseStone");
-			Assert.Contains("Purchases need an internet connection.", offline.Screen);
+			Assert.Equal(100.0, Stones(game));
+			Assert.Equal(100.0, Data(game, "PurchaseSoulstone"));
+			Assert.Contains("Purchased: 100", Do(game, "call StonePurchaseManager.OnClickOpenHistory").Screen);
 			Assert.Empty(game.Exceptions());
+
+			var offline = Do(new GameRun(game.SaveDir, offline: true), "call ControllerTitle.OnClickGameStart", "click BtnConfirmYes");
+			Assert.Contains("Purchases need an internet connection.", Do(offline, "call ControllerTown.OnClickOpenPurchaseStone").Screen);
 		}
 
 		[Fact]
@@ -220,25 +186,44 @@ namespace Tests
 		{
 			var game = Town();
 			Assert.DoesNotContain("BtnUnityAds", game.Screen);
-			game.Do("call ControllerTown.OnClickUnityAds");
-			Assert.Contains("The video could not be shown.", game.Screen);
-			Assert.Equal(0.0, game.Static("UserData", "CurrentSoulstone"));
+			Assert.Contains("The video could not be shown.", Do(game, "call ControllerTown.OnClickUnityAds").Screen);
+			Assert.Equal(0.0, Stones(game));
 		}
 
 		[Fact]
-		public void VersusExplore()
+		public void VersusFightsAnOpponentFromTheServerCountsTheWinAndAbandons()
 		{
 			var game = Town();
-			game.Call("UserData", "SetVersusBattler", Chara(game, "Versa").GetType().GetField("CharaBattler").GetValue(Chara(game, "Versa")));
-			var oppo = Chara(game, "Oppo");
-			Post(game, "Score-v1.0.0-Versus", 0, game.Call("StoredCorpseData", "NewInstanceForVersus", oppo.GetType().GetField("CharaBattler").GetValue(oppo), 0));
-			foreach (var c in new[] { "click BtnVersus", "screen", "call TownVersusHomeManager.OnClickPrepareBattle", "screen", "call TownVersusManager.OnClickStartVersus", "screen" })
-				Console.WriteLine(game.Do(c));
-			for (int i = 0; i < 40 && !game.Screen.Contains("PanelVersusFinished"); i++) Console.WriteLine(game.Do("click ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)"));
-			Console.WriteLine(game.Screen);
-			foreach (var c in new[] { "click BtnVersusHome", "screen" })
-				Console.WriteLine(game.Do(c));
-			Console.WriteLine(string.Join("\n", game.Exceptions()));
+			game.Call("UserData", "SetVersusBattler", Battler(game, "Versa")); // as the arena gate at floor 11 would
+			Post(game, "Score-v1.0.0-Versus", 0, "Oppo");
+			Assert.Contains("LblName \"Versa\"", Do(game, "click BtnVersus").Screen);
+			Do(game, "call TownVersusHomeManager.OnClickPrepareBattle", "call TownVersusManager.OnClickStartVersus");
+			Assert.Contains("LblName \"Oppo Lv1\"", game.Screen);
+			for (int i = 0; i < 40 && !game.Screen.Contains("PanelVersusFinished"); i++)
+				game.Do("click ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)");
+			Assert.Contains("LblScore \"1 wins\"", Do(game, "click BtnVersusHome").Screen);
+
+			Assert.Contains("PanelSelect", Do(game, "call TownVersusHomeManager.OnClickAbandonVersus", "click BtnConfirmYes").Screen);
+			Assert.Null(Data(game, "BattlerForVersus"));
+			Assert.Contains(Details(game, "Score-v1.0.0-Versus-Result"), d => d.Contains("Versa"));
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void VersusDisabledInTheDeployConfigSaysSo()
+		{
+			var data = Path.Combine(Path.GetTempPath(), "game-test-noversus-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(data, "server"));
+			foreach (var f in Directory.GetFiles(Path.Combine(GameRun.DataDir, "server"))) File.Copy(f, Path.Combine(data, "server", Path.GetFileName(f)));
+			var deploy = Path.Combine(data, "server", "Deploy.txt");
+			var plain = Encoding.UTF8.GetBytes(AvoEx.AesEncryptor.DecryptString(File.ReadAllText(deploy).Trim()).Replace("\"VersusEnable\":true", "\"VersusEnable\":false"));
+			using (var aes = Aes.Create())
+				File.WriteAllText(deploy, Convert.ToBase64String(aes.CreateEncryptor(Encoding.UTF8.GetBytes(AvoEx.AesEncryptor.Key), Encoding.UTF8.GetBytes(AvoEx.AesEncryptor.IV)).TransformFinalBlock(plain, 0, plain.Length)));
+			var server = new GameServer.Server();
+			var game = Town(new GameRun(serverPort: server.Start(0, data)));
+			Assert.Contains("Versus is closed at the moment.", Do(game, "click BtnVersus").Screen);
+			Assert.Contains("OpenURL: https://game.example/help/versus", game.Do("click BtnConfirmYes"));
+			server.Stop();
 		}
 	}
 }
