@@ -18,6 +18,13 @@ namespace Example
 			}
 		}
 
+		// Buttons whose scene listeners call the given handlers, in order.
+		static void Buttons(GameObject panel, string names, params UnityEngine.Events.UnityAction[] calls)
+		{
+			var n = names.Split(' ');
+			for (int i = 0; i < n.Length; i++) Add<Button>(panel, n[i]).onClick.AddListener(calls[i]);
+		}
+
 		public static void Main()
 		{
 			var ct = Add<ControllerMain>((Transform)null, "ControllerMain");
@@ -48,28 +55,40 @@ namespace Example
 			In(p[2], rp, "GONewFloor GridSkillCDs");
 			In(rp.GONewFloor, rp, "LblNewFloor");
 			In(p[3], ct, "ImgVisualChangeEquip LblChangeEquipBody EquipDetailBefore EquipDetailAfter LblBtnReroll IconMissionEquip");
+			Buttons(p[3], "BtnEquipNo BtnEquipYes BtnReroll", () => ct.OnClickConfirmChangeEquip(false), () => ct.OnClickConfirmChangeEquip(true), ct.OnClickRerollChangeEquip);
+			Buttons(p[4], "BtnCharaParam BtnParamDetails", ct.SwitchPermanentParam, ct.OnClickParameterDetails);
 			In(p[4], ct, "MenuCharaVisual LblBtnCharaParam GOPermaParam");
 			In(ct.GOPermaParam, ct, "PermaParamDetails");
 			ct.EquipDetails = Enumerable.Range(0, 3).Select(i => Add<EquipDetailManager>(p[4], "EquipDetail" + i)).ToArray();
 			In(p[5], ct, "MenuSkillList SkillVisual");
 			In(p[6], ct, "ImgVisualChangeSkill LblChangeSkillBody GOChangeSkill GONewSkill LblBtnRerollSkl IconMissionSkill");
+			Buttons(p[6], "BtnSkillNo BtnSkillYes BtnRerollSkl", () => ct.OnClickConfirmChangeSkill(false), () => ct.OnClickConfirmChangeSkill(true), ct.OnClickRerollChangeSkill);
+			ct.IconMissionEquip.gameObject.AddComponent<Button>().onClick.AddListener(ct.OnClickAboutMissionEquip);
+			ct.IconMissionSkill.gameObject.AddComponent<Button>().onClick.AddListener(ct.OnClickAboutMissionSkill);
 			In(ct.GOChangeSkill, ct, "SkillRowBefore SkillRowAfter");
+			Buttons(ct.GOChangeSkill, "BtnSwitchSlot", ct.OnClickSwitchChangeSkillSlot);
 			In(ct.GONewSkill, ct, "SkillRowNew");
 			In(p[7], ct, "LblTitleGainedItem ImgIconGainedItem LblNameGainedItem LblCostHeaderGainedItem LblCostBodyGainedItem LblBodyGainedItem");
+			Buttons(p[7], "BtnGainedItem", () => ct.OnClickConfirmableEvent(true));
 			In(p[8], ct, "LblBodyDefeat GOComment");
 			In(ct.GOComment, ct, "IPFComment");
 			ct.GOComment.SetActive(false);
 			Add<Button>(ct.GOComment, "BtnCloseComment").onClick.AddListener(ct.CloseComment);
 			Add<Button>(p[8], "BtnComment").onClick.AddListener(ct.OpenComment);
 			Add<Button>(p[8], "BtnFinish").onClick.AddListener(() => ct.OnClickConfirmableEvent(true));
+			Buttons(p[8], "BtnShare", ct.OnClickShareResult);
 			ct.ImgJobCharas = new[] { 1, 3, 5, 6, 8 }.Select(i => Add<RawImage>(p[i], "ImgJobChara")).ToArray();
 			In(p[11], ct, "LblLogBody");
 			In(p[14], ct, "MissionManager");
+			Buttons(p[11], "BtnCloseLog", ct.CloseBattleLog);
+			Buttons(p[14], "BtnCloseMissions", ct.CloseBattleLog);
 			Add<Button>(p[13], "BtnVersusHome").onClick.AddListener(MainVersusManager.ReturnToVersusHome);
 			Add<Button>(ct, "BtnMenu").onClick.AddListener(ct.SwitchGlobalMenu);
+			Buttons(ct.gameObject, "BtnChara", ct.OnClickMenuBtn);
 			ct.GOMenu = Child(ct, "GOMenu", false);
 			Add<Button>(ct.GOMenu, "BtnReturnToTown").onClick.AddListener(ct.OnClickReturnToTown);
 			Add<Button>(ct.GOMenu, "BtnAbandon").onClick.AddListener(ct.OnClickAbandon);
+			Buttons(ct.GOMenu, "BtnSkillList BtnBattleLog BtnMissions", ct.OpenSkillList, ct.OpenBattleLog, ct.OpenMissionList);
 			ct.BattleHeader = Add<BattleHeaderManager>(ct, "BattleHeader");
 			foreach (var t in new[] { LblHeaderSoulstone.LblType.FLOOR, LblHeaderSoulstone.LblType.SCORE, LblHeaderSoulstone.LblType.FLAGOFDEATH })
 				Add<LblHeaderSoulstone>(ct.BattleHeader, "Lbl" + t).ThisLblType = t;

@@ -1,77 +1,171 @@
 using System;
+using System.Collections;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
+	// Issue 8: loot and rerolls, room events, corpses and roamers, camp items, menus, share and notifications.
 	public class DungeonEventTests
 	{
-		readonly ITestOutputHelper o;
-		public DungeonEventTests(ITestOutputHelper o) { this.o = o; }
-
-		static GameRun Enter(int seed = 1)
+		static GameRun Do(GameRun game, params string[] commands)
 		{
-			var game = new GameRun(seed: seed);
-			game.StartToTown();
-			foreach (var c in new[] { "click BtnConfirmNo", "click GridSelectCharaRow(Clone)", "call CharaCreationManager.OnClickConfirmChara" }) game.Do(c);
+			foreach (var c in commands) game.Do(c);
 			return game;
 		}
 
-		static object Chara(GameRun game) { return game.Static("ControllerMain", "CurrentChara"); }
+		static GameRun Enter(GameRun game = null)
+		{
+			(game = game ?? new GameRun()).StartToTown();
+			return Do(game, "click BtnConfirmNo", "click GridSelectCharaRow(Clone)", "call CharaCreationManager.OnClickConfirmChara");
+		}
 
+		// a field path from the current character, e.g. "CharaBattler.HP"
+		static object Get(GameRun game, string path)
+		{
+			object o = game.Static("ControllerMain", "CurrentChara");
+			foreach (var n in path.Split('.')) o = o is IList ? ((IList)o)[int.Parse(n)] : o.GetType().GetField(n).GetValue(o);
+			return o;
+		}
+
+		static object Run(object target, string method, params object[] args)
+		{
+			return target.GetType().GetMethods().First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
+		}
+
+		// puts an event first into the character's room, as the game's events do, and opens it
 		static string Event(GameRun game, string type, int no)
 		{
-			var chara = Chara(game);
-			var room = chara.GetType().GetField("CurrentRoom").GetValue(chara);
-			room.GetType().GetMethod("InsertEvent", new[] { typeof(string), typeof(int) }).Invoke(room, new object[] { type, no });
-			return game.Do("call ControllerMain.OpenCurrentEvent") + "\n" + game.Screen;
+			Run(Get(game, "CurrentRoom"), "InsertEvent", type, no);
+			return Do(game, "call ControllerMain.OpenCurrentEvent").Screen;
 		}
 
-		static string Strip(string s)
+		// the next room on the map holds only these events, in a plain room
+		static void NextRoom(GameRun game, params string[] types)
 		{
-			var lines = s.Split('\n').ToList();
-			int a = lines.IndexOf("System"), b = lines.FindIndex(l => l.StartsWith("    PanelDialog") || l.StartsWith("    PanelConfirm") || l == "ControllerMain");
-			if (a >= 0 && b > a) lines.RemoveRange(a, b - a);
-			return string.Join("\n", lines.Where(l => !l.Contains("ScrollForInit") && !l.Contains("GOIndicator") && !l.Contains("ImgIcon") && !l.Contains("ImgBack")));
-		}
-
-		static string Eval(GameRun game, string path)
-		{
-			object o = Chara(game);
-			foreach (var n in path.Split('.'))
-			{
-				if (o == null) return path + "=null";
-				var t = o.GetType();
-				int idx;
-				if (int.TryParse(n, out idx)) { o = ((System.Collections.IList)o)[idx]; continue; }
-				var f = t.GetField(n); var p = t.GetProperty(n);
-				o = f != null ? f.GetValue(o) : p != null ? p.GetValue(o) : t.GetMethod(n, Type.EmptyTypes).Invoke(o, null);
-			}
-			return path + "=" + (o is System.Collections.IEnumerable && !(o is string) ? Newtonsoft.Json.JsonConvert.SerializeObject(o) : o);
+			var room = Get(game, "ProgressRooms.0");
+			room.GetType().GetField("RoomState").SetValue(room, 0);
+			Run(room, "ClearEvents");
+			foreach (var t in types) Run(room, "AddEvent", t, 0);
 		}
 
 		[Fact]
-		public void Scratch()
+		public void LootOffersEquipAndSkillsWithFreeThenPaidRerolls()
 		{
-			var game = Enter(int.Parse(Environment.GetEnvironmentVariable("SEED") ?? "1"));
-			var log = new System.Text.StringBuilder();
-			Action<string> D = c => { log.AppendLine("> " + c); log.AppendLine(Strip(c == "screen" ? game.Screen : game.Do(c))); };
-			foreach (var line in System.IO.File.ReadAllLines("/tmp/scr/cmds.txt"))
-			{
-				var w = line.Split(' ');
-				if (w[0] == "ev") { log.AppendLine("> " + line); log.AppendLine(Strip(Event(game, w[1], int.Parse(w[2])))); }
-				else if (w[0] == "set") { var ch = Chara(game); var f = ch.GetType().GetField(w[1]); f.SetValue(ch, Convert.ChangeType(w[2], f.FieldType)); }
-				else if (w[0] == "setb") { var ch = Chara(game).GetType().GetField("CharaBattler").GetValue(Chara(game)); var f = ch.GetType().GetField(w[1]); f.SetValue(ch, Convert.ChangeType(w[2], f.FieldType)); }
-				else if (w[0] == "gain") game.Call("UserData", "GainSoulstone", double.Parse(w[1]));
-				else if (w[0] == "stones") log.AppendLine("stones=" + game.Static("UserData", "CurrentSoulstone"));
-				else if (w[0] == "eval") log.AppendLine(Eval(game, w[1]));
-				else if (w[0] == "pause") game.Call("UnityEngine.Engine", "Pause", w[1] == "1");
-				else if (w[0] == "notes") log.AppendLine(string.Join("\n", ((System.Collections.IEnumerable)game.Static("AndroidLocalNotification", "Notifications")).Cast<object>().Select(n => n.GetType().GetField("Message").GetValue(n) + " @" + n.GetType().GetField("Delay").GetValue(n))));
-				else D(line);
-			}
-			log.AppendLine(string.Join("\n", game.Exceptions()));
-			System.IO.File.WriteAllText("/tmp/scr/out.txt", log.ToString());
+			var game = Enter();
+			NextRoom(game);
+			game.Do("click Room1"); // a new room gives the rerolls
+			Assert.Contains("LblBtnReroll \"Reroll 5/5\\nFree\"", Event(game, "coapse", 2));
+			Assert.Contains("LblBtnReroll \"Reroll 4/5\\n5 soulstones\"", Do(game, "click BtnReroll").Screen);
+			Assert.Contains("Not enough soulstones.", Do(game, "click BtnReroll").Screen);
+			game.Call("UserData", "GainSoulstone", 5.0);
+			var s = Do(game, "click BtnDialogOK", "click BtnReroll").Screen;
+			Assert.Contains("LblBtnReroll \"Reroll 3/5\\n5 soulstones\"", s);
+			Assert.Equal(0.0, game.Static("UserData", "CurrentSoulstone"));
+			var offered = s.Substring(s.IndexOf("EquipDetailAfter"), s.IndexOf("LblBtnReroll") - s.IndexOf("EquipDetailAfter"));
+			Do(game, "click BtnEquipYes", "click BtnChara");
+			Assert.Contains(offered.Substring(offered.IndexOf("GridList")), game.Screen);
+			Assert.Contains("GONewSkill", Event(game, "coapse", 1));
+			Do(game, "click BtnSkillYes");
+			Assert.Equal(4, ((IList)Get(game, "CharaBattler.Skills")).Count);
+		}
+
+		[Fact]
+		public void RoomEventsApplyTheirBranch()
+		{
+			var game = Enter();
+			Get(game, "CharaBattler").GetType().GetField("HP").SetValue(Get(game, "CharaBattler"), 9.0);
+			Assert.Contains("A quiet room. You could rest here.", Event(game, "event", 14));
+			Assert.Contains("LblHP \"60/60\"", Do(game, "click BtnEvent2", "click BtnEvent1").Screen);
+			var learn = Event(game, "event", 38);
+			Assert.Contains("SkillRowBefore [tap]\n          LblName \"Slash\"", learn);
+			var skill = Regex.Match(learn, "SkillRowAfter \\[tap\\]\n +(LblName \"[^\"]+\")").Groups[1].Value;
+			Assert.Contains("SkillRowBefore [tap]\n          LblName \"Heavy blow\"", Do(game, "click BtnSwitchSlot").Screen);
+			Assert.Contains("LblName \"Slash\"", Do(game, "click BtnSkillYes", "click BtnMenu", "click BtnSkillList").Screen);
+			Assert.Contains(skill, game.Screen);
+			Assert.DoesNotContain("Heavy blow", game.Screen);
+			Event(game, "event", 13);
+			game.Call("UnityEngine.Random", "InitState", 4);
+			Assert.Contains("The chest was a mimic!", Do(game, "click BtnEvent2").Screen);
+			Assert.Contains("LblName \"Mimic Lv", Do(game, "click BtnEvent1").Screen);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void CorpsesAndRoamersComeFromTheRankingOrAreMadeUp()
+		{
+			int port = new GameServer.Server().Start(0, GameRun.DataDir);
+			var dead = Enter(new GameRun(serverPort: port));
+			var name = (string)Get(dead, "ByName");
+			var lone = Enter(new GameRun(serverPort: port, seed: 3));
+			NextRoom(lone, "roamer");
+			Assert.Contains("A roaming dead adventurer attacks!", Do(lone, "click Room1").Screen);
+			var made = Do(lone, "click BtnEvent1").Screen; // none in the ranking yet: a made-up adventurer
+			Assert.Contains("EnemyBattlerVisual", made);
+			Assert.DoesNotContain(name + " Lv1", made);
+			Do(dead, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes", "click BtnFinish");
+			var game = Enter(new GameRun(serverPort: port, seed: 2));
+			NextRoom(game, "pcorpse");
+			Assert.Contains("The remains of another adventurer lie here.", Do(game, "click Room1").Screen);
+			game.Call("UnityEngine.Random", "InitState", 1); // the search finds equipment
+			Assert.Contains("You find equipment on the remains.", Do(game, "click BtnEvent2").Screen);
+			NextRoom(Do(game, "click BtnEquipNo"), "roamer");
+			Assert.Contains("LblName \"" + name + " Lv1\"", Do(game, "click Room1", "click BtnEvent1").Screen);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void ARoamerWithoutACorpseInTheRoomFightsAMadeUpOne()
+		{
+			var game = Enter();
+			Assert.Contains("A roaming dead adventurer attacks!", Event(game, "roamer", 0));
+			Assert.Contains("EnemyBattlerVisual", Do(game, "click BtnEvent1").Screen);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
+		public void ACampItemUsedFromTheMapAppliesAndCoolsDown()
+		{
+			const string Item = "ControllerMain/Rotater/PanelMap/TFCampItem/GridUsableSkillRow(Clone)";
+			var game = Enter();
+			Event(game, "coapse", 41);
+			Get(game, "CharaBattler").GetType().GetField("HP").SetValue(Get(game, "CharaBattler"), 20.0);
+			var cooldown = Regex.Match(Do(game, "click BtnSkillYes", "click " + Item).Screen, "Cooldown (\\d+) rooms").Groups[1].Value;
+			Assert.Contains("BtnUseThis [disabled]\n          ImgIcon\n          LblCooldown \"" + cooldown + "\"", Do(game, "click BtnConfirmYes").Screen);
+			Assert.True((double)Get(game, "CharaBattler.HP") > 20);
+			Assert.Contains("The camp item is not ready yet.", Do(game, "click " + Item).Screen);
+		}
+
+		[Fact]
+		public void MenusShowTheCharacterSkillsLogAndMissions()
+		{
+			var game = Enter();
+			game.Call("UnityEngine.Random", "InitState", 5); // the loot is armor
+			Assert.Contains("This equipment counts for a mission.", (Event(game, "coapse", 2) + Do(game, "click IconMissionEquip").Screen));
+			Assert.Contains("LblBtnCharaParam \"All parameters\"", Do(game, "click BtnDialogOK", "click BtnEquipNo", "click BtnChara", "click BtnCharaParam", "click BtnCharaParam").Screen);
+			Assert.Contains("<color=#FB0>Vitality</color>", Do(game, "click BtnParamDetails", "click BtnConfirmYes").Screen);
+			Do(game, "click BtnConfirmNo", "click BtnChara", "click BtnMenu", "click BtnSkillList", "click ControllerMain/Rotater/PanelSkills/MenuSkillList/GridList/GridUsableSkillRow(Clone)#2");
+			Assert.Contains("LblDesc \"A slow, crushing blow.", game.Screen);
+			NextRoom(Do(game, "click BtnChara"), "battle");
+			Do(game, "click Room1", "click ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)");
+			Assert.Matches("LblLogBody \".*Slash", Do(game, "click BtnMenu", "click BtnBattleLog").Screen);
+			Assert.Contains("Equip armor found in the dungeon.", Do(game, "click BtnCloseLog", "click BtnMenu", "click BtnMissions").Screen);
+			Assert.Contains("PanelBattle", Do(game, "click BtnCloseMissions").Screen);
+		}
+
+		[Fact]
+		public void TheResultIsSharedAndPausingSchedulesNotifications()
+		{
+			var game = Enter();
+			var notes = (IList)game.Static("AndroidLocalNotification", "Notifications");
+			game.Call("UnityEngine.Engine", "Pause", true);
+			Assert.Equal(6, notes.Count);
+			Assert.Equal("Your adventurer is waiting in the dungeon.", notes[0].GetType().GetField("Message").GetValue(notes[0]));
+			game.Call("UnityEngine.Engine", "Pause", false);
+			Assert.Empty(Do(game, "wait 5").Static("AndroidLocalNotification", "Notifications") as IList);
+			var shared = Do(game, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes").Do("click BtnShare");
+			Assert.Contains("[share] " + Get(game, "ByName") + " died on Buried halls 1F. Score 0 as Warrior.", shared);
 		}
 	}
 }

@@ -421,7 +421,6 @@ public class ControllerMain : Singleton<ControllerMain>
 							DebugHelper.L(string.Empty,"SetCorpse イレギュラー");
 							CurrentChara.CurrentRoom.Recent().SetCorpse(new StoredCorpseData(){ Battler=Singleton<ControllerMain>.Instance.RandomCreatedCharaBattler() });
 							rcorpse = CurrentChara.CurrentRoom.Recent().CurrentCorpse;
-							CurrentChara.AfterSetEnemyBattleInit();
 						}
 						Rotater.OpenPanel(1);
 						SetConfirmableEventScene(rcorpse.Battler.DispImage,(string.IsNullOrEmpty(rcorpse.Message) ? string.Empty : "\"" + rcorpse.Message + "\" ") + L.S("TEXT_EVENT_ROAMER"),L.S("WORD_FIGHT"));
