@@ -126,22 +126,21 @@ namespace UnityEngine
 				|| go.GetComponents<IPointerClickHandler>().Any(h => !(h is Behaviour) || ((Behaviour)h).enabled);
 		}
 
-		// PATH: the slash-separated path as screen prints it, or the name of one active object
+		// PATH: the slash-separated path as screen prints it, or its end when that names one active object
 		static GameObject Find(string path)
 		{
-			GameObject found = null;
-			var level = Engine.Roots.Where(r => r.activeInHierarchy).ToList();
-			foreach (var part in path.Split('/'))
-			{
-				found = level.FirstOrDefault(g => ShownName(g, level) == part);
-				if (found == null) break;
-				level = Children(found);
-			}
-			if (found != null) return found;
-			var named = Engine.Find(typeof(GameObject)).Cast<GameObject>().Where(g => g.name == path).ToList();
-			if (named.Count > 1) throw new InputError("'" + path + "' names " + named.Count + " objects; give the path");
+			var named = Engine.Find(typeof(GameObject)).Cast<GameObject>().Where(g => ("/" + PathOf(g)).EndsWith("/" + path)).ToList();
+			if (named.Count > 1) named = named.Where(g => PathOf(g) == path).ToList();
 			if (named.Count == 0) throw new InputError("no active object at '" + path + "'");
+			if (named.Count > 1) throw new InputError("'" + path + "' names " + named.Count + " objects; give the path");
 			return named[0];
+		}
+
+		static string PathOf(GameObject go)
+		{
+			var parent = go.transform.parent;
+			var siblings = parent == null ? Engine.Roots.Where(r => r.activeInHierarchy).ToList() : Children(parent.gameObject);
+			return (parent == null ? "" : PathOf(parent.gameObject) + "/") + ShownName(go, siblings);
 		}
 
 		static string Click(string path)
