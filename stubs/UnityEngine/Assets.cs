@@ -43,9 +43,8 @@ namespace UnityEngine
 		public AudioClip clip;
 		public float volume = 1f;
 		public bool loop;
-		public bool isPlaying { get; private set; }
-		public void Play() { isPlaying = clip != null; }
-		public void Stop() { isPlaying = false; }
+		public void Play() { }
+		public void Stop() { }
 	}
 
 	public class Camera : Behaviour { }
@@ -176,7 +175,6 @@ namespace UnityEngine
 				.Select(l => { var t = (T)Activator.CreateInstance(typeof(T), true); t.name = l.Trim(); return t; }).ToArray();
 		}
 
-		public void Unload(bool unloadAllLoadedObjects) { }
 	}
 
 	public class AssetBundleRequest : AsyncOperation

@@ -249,7 +249,6 @@ namespace UnityEngine
 			var t = go.transform;
 			var st = src.transform;
 			t.localPosition = st.localPosition;
-			t.localScale = st.localScale;
 			t.localEulerAngles = st.localEulerAngles;
 			((RectTransform)t).anchoredPosition = ((RectTransform)st).anchoredPosition;
 			((RectTransform)t).sizeDelta = ((RectTransform)st).sizeDelta;
@@ -367,7 +366,6 @@ namespace UnityEngine
 	{
 		public virtual bool isDone { get; internal set; }
 		public virtual float progress { get { return isDone ? 1f : 0f; } }
-		public bool allowSceneActivation = true;
 	}
 
 	public sealed class Coroutine : YieldInstruction

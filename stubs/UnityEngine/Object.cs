@@ -7,15 +7,12 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
 	public class Object
 	{
 		static int nextId;
 		readonly int id = ++nextId;
 		string objName = "";
 		internal bool destroyed;
-		public HideFlags hideFlags;
 
 		public string name
 		{
@@ -129,10 +126,6 @@ namespace UnityEngine
 			if (!found) Debug.LogError("SendMessage " + methodName + " has no receiver! @" + name);
 		}
 
-		public static GameObject Find(string name)
-		{
-			return Engine.objects.FirstOrDefault(o => !o.isAsset && o.activeInHierarchy && o.name == name);
-		}
 	}
 
 	public class Component : Object
@@ -185,18 +178,6 @@ namespace UnityEngine
 		public void StopCoroutine(IEnumerator routine) { Engine.StopRoutines(r => r.owner == this && r.Holds(routine)); }
 		public void StopAllCoroutines() { Engine.StopRoutines(r => r.owner == this); }
 
-		public void Invoke(string methodName, float time)
-		{
-			StartCoroutine(InvokeLater(methodName, time));
-		}
-
-		IEnumerator InvokeLater(string methodName, float time)
-		{
-			yield return new WaitForSeconds(time);
-			Engine.Call(this, methodName);
-		}
-
-		public static void print(object message) { Debug.Log(message); }
 	}
 
 	public class Transform : Component, IEnumerable
@@ -204,7 +185,6 @@ namespace UnityEngine
 		internal readonly List<Transform> children = new List<Transform>();
 		Transform parentTransform;
 		public Vector3 localPosition;
-		public Vector3 localScale = Vector3.one;
 		public Vector3 localEulerAngles;
 
 		public Transform parent
@@ -227,21 +207,6 @@ namespace UnityEngine
 		public Transform root { get { return parentTransform == null ? this : parentTransform.root; } }
 		public int childCount { get { return children.Count; } }
 		public Transform GetChild(int index) { return children[index]; }
-		public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.children.IndexOf(this); }
-
-		public void SetAsLastSibling()
-		{
-			if (parentTransform == null) return;
-			parentTransform.children.Remove(this);
-			parentTransform.children.Add(this);
-		}
-
-		public void SetAsFirstSibling()
-		{
-			if (parentTransform == null) return;
-			parentTransform.children.Remove(this);
-			parentTransform.children.Insert(0, this);
-		}
 
 		public Transform Find(string path)
 		{
@@ -266,17 +231,6 @@ namespace UnityEngine
 			set { localEulerAngles = parentTransform == null ? value : value - parentTransform.eulerAngles; }
 		}
 
-		public Quaternion rotation
-		{
-			get { return Quaternion.Euler(eulerAngles); }
-			set { eulerAngles = value.eulerAngles; }
-		}
-
-		public Quaternion localRotation
-		{
-			get { return Quaternion.Euler(localEulerAngles); }
-			set { localEulerAngles = value.eulerAngles; }
-		}
 
 		public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 	}
