@@ -25,6 +25,12 @@ namespace Example
 			for (int i = 0; i < n.Length; i++) Add<Button>(panel, n[i]).onClick.AddListener(calls[i]);
 		}
 
+		// a battler view with no exp bar and no room state, as the enemy's and the town's views are
+		static void WithoutExp(BattlerVisualCore v)
+		{
+			foreach (var c in new Component[] { v.LblExp, v.SliderExp, v.ThisRoomState }) Object.DestroyImmediate(c.gameObject);
+		}
+
 		public static void Main()
 		{
 			var ct = Add<ControllerMain>((Transform)null, "ControllerMain");
@@ -73,27 +79,23 @@ namespace Example
 			In(p[8], ct, "LblBodyDefeat GOComment");
 			In(ct.GOComment, ct, "IPFComment");
 			ct.GOComment.SetActive(false);
-			Add<Button>(ct.GOComment, "BtnCloseComment").onClick.AddListener(ct.CloseComment);
-			Add<Button>(p[8], "BtnComment").onClick.AddListener(ct.OpenComment);
-			Add<Button>(p[8], "BtnFinish").onClick.AddListener(() => ct.OnClickConfirmableEvent(true));
-			Buttons(p[8], "BtnShare", ct.OnClickShareResult);
+			Buttons(ct.GOComment, "BtnCloseComment", ct.CloseComment);
+			Buttons(p[8], "BtnComment BtnFinish BtnShare", ct.OpenComment, () => ct.OnClickConfirmableEvent(true), ct.OnClickShareResult);
 			ct.ImgJobCharas = new[] { 1, 3, 5, 6, 8 }.Select(i => Add<RawImage>(p[i], "ImgJobChara")).ToArray();
 			In(p[11], ct, "LblLogBody");
 			In(p[14], ct, "MissionManager");
 			Buttons(p[11], "BtnCloseLog", ct.CloseBattleLog);
 			Buttons(p[14], "BtnCloseMissions", ct.CloseBattleLog);
-			Add<Button>(p[13], "BtnVersusHome").onClick.AddListener(MainVersusManager.ReturnToVersusHome);
-			Add<Button>(ct, "BtnMenu").onClick.AddListener(ct.SwitchGlobalMenu);
-			Buttons(ct.gameObject, "BtnChara", ct.OnClickMenuBtn);
+			Buttons(p[13], "BtnVersusHome", MainVersusManager.ReturnToVersusHome);
+			Buttons(ct.gameObject, "BtnMenu BtnChara", ct.SwitchGlobalMenu, ct.OnClickMenuBtn);
 			ct.GOMenu = Child(ct, "GOMenu", false);
-			Add<Button>(ct.GOMenu, "BtnReturnToTown").onClick.AddListener(ct.OnClickReturnToTown);
-			Add<Button>(ct.GOMenu, "BtnAbandon").onClick.AddListener(ct.OnClickAbandon);
-			Buttons(ct.GOMenu, "BtnSkillList BtnBattleLog BtnMissions", ct.OpenSkillList, ct.OpenBattleLog, ct.OpenMissionList);
+			Buttons(ct.GOMenu, "BtnReturnToTown BtnAbandon BtnSkillList BtnBattleLog BtnMissions",
+				ct.OnClickReturnToTown, ct.OnClickAbandon, ct.OpenSkillList, ct.OpenBattleLog, ct.OpenMissionList);
 			ct.BattleHeader = Add<BattleHeaderManager>(ct, "BattleHeader");
 			foreach (var t in new[] { LblHeaderSoulstone.LblType.FLOOR, LblHeaderSoulstone.LblType.SCORE, LblHeaderSoulstone.LblType.FLAGOFDEATH })
 				Add<LblHeaderSoulstone>(ct.BattleHeader, "Lbl" + t).ThisLblType = t;
 			Finish(ct);
-			foreach (var c in new Component[] { ev.LblExp, ev.SliderExp, ev.ThisRoomState }) Object.DestroyImmediate(c.gameObject);
+			WithoutExp(ev);
 			var popup = new GameObject("Popup");
 			popup.AddComponent<Text>();
 			Engine.Prefab(popup);

@@ -27,7 +27,7 @@ namespace Example
 			var versus = ct.Rotater.Panels[11].GetComponentInChildren<TownVersusManager>(true);
 			versus.Equips = Enumerable.Range(0, 3).Select(i => Add<EquipDetailManager>(versus, "Equip" + i)).ToArray();
 			Finish(versus);
-			foreach (var c in new Component[] { versus.Visual.LblExp, versus.Visual.SliderExp, versus.Visual.ThisRoomState }) Object.DestroyImmediate(c.gameObject);
+			WithoutExp(versus.Visual);
 
 			// one row with its IAP button per soulstone product, in table order
 			var stones = ct.Rotater.Panels[2].GetComponentInChildren<StonePurchaseManager>(true);
