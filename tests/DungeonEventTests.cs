@@ -15,7 +15,7 @@ namespace Tests
 			return game;
 		}
 
-		static GameRun Enter(GameRun game = null)
+		internal static GameRun Enter(GameRun game = null)
 		{
 			(game = game ?? new GameRun()).StartToTown();
 			return Do(game, "click BtnConfirmNo", "click GridSelectCharaRow(Clone)", "call CharaCreationManager.OnClickConfirmChara");
@@ -35,14 +35,14 @@ namespace Tests
 		}
 
 		// puts an event first into the character's room, as the game's events do, and opens it
-		static string Event(GameRun game, string type, int no)
+		internal static string Event(GameRun game, string type, int no)
 		{
 			Run(Get(game, "CurrentRoom"), "InsertEvent", type, no);
 			return Do(game, "call ControllerMain.OpenCurrentEvent").Screen;
 		}
 
 		// the next room on the map holds only these events, in a plain room
-		static void NextRoom(GameRun game, params string[] types)
+		internal static void NextRoom(GameRun game, params string[] types)
 		{
 			var room = Get(game, "ProgressRooms.0");
 			room.GetType().GetField("RoomState").SetValue(room, 0);
@@ -69,6 +69,19 @@ namespace Tests
 			Assert.Contains("GONewSkill", Event(game, "coapse", 1));
 			Do(game, "click BtnSkillYes");
 			Assert.Equal(4, ((IList)Get(game, "CharaBattler.Skills")).Count);
+		}
+
+		[Fact]
+		public void APotionFromTheRemainsIsUsedUpAndTheBattleGoesOn()
+		{
+			const string Skill = "ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)";
+			var game = Enter();
+			game.Call("UnityEngine.Random", "InitState", 8); // the remains hold a Potion
+			Assert.Contains("LblName \"Potion\"", Event(game, "coapse", 1));
+			NextRoom(Do(game, "click BtnSkillYes"), "battle");
+			Assert.DoesNotContain("Potion", Do(game, "click Room1", "click " + Skill + "#4", "click " + Skill).Screen);
+			Assert.Contains("LblBodyDefeat", Do(game, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes").Screen);
+			Assert.Empty(game.Exceptions());
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Tests
@@ -190,22 +191,32 @@ namespace Tests
 			Assert.Equal(0.0, Stones(game));
 		}
 
-		[Fact]
-		public void VersusFightsAnOpponentFromTheServerCountsTheWinAndAbandons()
+		// a new character that registers for versus at the arena's gate (floor 11) and returns to town: its name on the versus home
+		static string Registered(GameRun game)
 		{
-			var game = Town();
-			game.Call("UserData", "SetVersusBattler", Battler(game, "Versa")); // as the arena gate at floor 11 would
-			Post(game, "Score-v1.0.0-Versus", 0, "Oppo");
-			Assert.Contains("LblName \"Versa\"", Do(game, "click BtnVersus").Screen);
+			Assert.Contains("Register this character for versus?", DungeonEventTests.Event(DungeonEventTests.Enter(game), "register-versus", 0));
+			var home = Do(game, "click BtnEvent2", "click BtnMenu", "click BtnReturnToTown", "click BtnConfirmYes", "click BtnConfirmNo", "click BtnVersus").Screen;
+			return Regex.Match(home, "GOBattler\n +LblName \"(.+)\"").Groups[1].Value;
+		}
+
+		[Fact]
+		public void VersusFightsAnOpponentRegisteredAtTheArenaCountsTheResultAndAbandons()
+		{
+			int port = new GameServer.Server().Start(0, GameRun.DataDir);
+			var oppo = Registered(new GameRun(serverPort: port, seed: 2));
+			var game = new GameRun(serverPort: port, seed: 3); // with this seed the battle is won
+			var mine = Registered(game);
+			Assert.Contains("LblScore \"0 wins\"", game.Screen);
+			Assert.Single(Details(game, "Score-v1.0.0-Versus"), d => d.Contains(mine)); // one row a registration
 			Do(game, "call TownVersusHomeManager.OnClickPrepareBattle", "call TownVersusManager.OnClickStartVersus");
-			Assert.Contains("LblName \"Oppo Lv1\"", game.Screen);
+			Assert.Contains("LblName \"" + oppo + " Lv1\"", game.Screen);
 			for (int i = 0; i < 40 && !game.Screen.Contains("PanelVersusFinished"); i++)
 				game.Do("click ControllerMain/Rotater/PanelBattle/SkillList/GridList/GridUsableSkillRow(Clone)");
 			Assert.Contains("LblScore \"1 wins\"", Do(game, "click BtnVersusHome").Screen);
 
 			Assert.Contains("PanelSelect", Do(game, "call TownVersusHomeManager.OnClickAbandonVersus", "click BtnConfirmYes").Screen);
 			Assert.Null(Data(game, "BattlerForVersus"));
-			Assert.Contains(Details(game, "Score-v1.0.0-Versus-Result"), d => d.Contains("Versa"));
+			Assert.Contains(Details(game, "Score-v1.0.0-Versus-Result"), d => d.Contains(mine));
 			Assert.Empty(game.Exceptions());
 		}
 

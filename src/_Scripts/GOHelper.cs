@@ -14,9 +14,10 @@ public static class GOHelper
 		return Object.Instantiate (prefab, parent);
 	}
 
+	// back to the pool: deactivated, not destroyed, so that its holders can still read it
 	public static void Despawn (GameObject go)
 	{
-		Object.Destroy (go);
+		go.SetActive (false);
 	}
 
 	public static void DespawnAllChildren (this GameObject go)

@@ -832,7 +832,7 @@ public class ControllerMain : Singleton<ControllerMain>
 									int recentPos = CurrentChara.CharaBattler.Skills.Count < ControllerMain.BATTLER_SKILL_NUM_MAX ? 99 : 0;
 									ExMasterData pick = CurrentChara.PickupRandomNewSkill(1,4);
 									// 同スキル複数所持対策
-									int equippedNum = CurrentChara.CharaBattler.Skills.Where(s => s.SkillID == CurrentChara.ChangingSkillID).Count();
+									int equippedNum = CurrentChara.CharaBattler.Skills.Where(s => s.SkillID == pick.ID).Count();
 									if(equippedNum > 0){
 										pick = CurrentChara.PickupRandomNewSkill(1,4);
 									}
@@ -1197,7 +1197,7 @@ public class ControllerMain : Singleton<ControllerMain>
 				CurrentChara.SetProgressRoom(1);
 				CurrentChara.SetProgressRoom(2);
 				Singleton<UserData>.Instance.AddAdventureLog("VERSUS2",CurrentChara.ByName,CurrentChara.ThisJob().DispName);
-				EndpointManager.PostRanking(S.R(16),CurrentChara.ThisScoreVersion,0,StoredCorpseData.NewInstanceForVersus(CurrentChara.CharaBattler,0),bl => {});
+				UserData.SetVersusBattler(CurrentChara.CharaBattler);
 			}
 
 			CurrentChara.AlreadyVersusRegistered = true;
