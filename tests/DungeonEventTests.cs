@@ -171,12 +171,10 @@ namespace Tests
 		public void TheResultIsSharedAndPausingSchedulesNotifications()
 		{
 			var game = Enter();
-			var notes = (IList)game.Static("AndroidLocalNotification", "Notifications");
-			game.Call("UnityEngine.Engine", "Pause", true);
-			Assert.Equal(6, notes.Count);
-			Assert.Equal("Your adventurer is waiting in the dungeon.", notes[0].GetType().GetField("Message").GetValue(notes[0]));
-			game.Call("UnityEngine.Engine", "Pause", false);
-			Assert.Empty(Do(game, "wait 5").Static("AndroidLocalNotification", "Notifications") as IList);
+			var shown = game.Do("home");
+			Assert.Equal(6, Regex.Matches(shown, "\\[notification in \\d+ s\\] Buriedbornes: ").Count);
+			Assert.Contains("[notification in 3600 s] Buriedbornes: Your adventurer is waiting in the dungeon.", shown);
+			Assert.Empty(game.Static("AndroidLocalNotification", "Notifications") as IList); // cancelled on coming back
 			var shared = Do(game, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes").Do("click BtnShare");
 			Assert.Contains("[share] " + Get(game, "ByName") + " died on Buried halls 1F. Score 0 as Warrior.", shared);
 		}

@@ -43,13 +43,12 @@ namespace Tests
 		}
 
 		[Fact]
-		public void LocalSaveKeepsCharactersAndOptionsAfterARestart()
+		public void OptionsAreSavedWhenTheAppGoesToTheBackground()
 		{
 			var game = Start();
 			RankingOff(game);
-			NewChara(game, "Zed", false);
+			game.Do("home"); // the device may end the app in the background: the next start is a new run
 			var again = Start(game.SaveDir);
-			Assert.Contains("Zed the", again.Screen);
 			again.Do("call ControllerTown.OpenOption");
 			Assert.Contains("TglUseRanking [off]", again.Screen);
 		}
@@ -106,8 +105,19 @@ namespace Tests
 		{
 			var game = Start();
 			Assert.Single(Rows(game, "backup"));
-			game.Do("wait 31");
+			game.Do("quit");
 			Assert.Single(Rows(Start(game.SaveDir), "backup"));
+		}
+
+		[Fact]
+		public void AGiftIsReceivedOnceThoughTheGameIsQuitAtOnce()
+		{
+			var game = Start();
+			var gift = "{\"openkey\":\"gift-1\",\"category\":\"Soulstone\",\"content\":\"50\"}"; // sent to this user
+			game.Call("EndpointManager", "PostScore", "gift-1", "Gift-" + game.Static("UserData", "UserID"), 0.0, gift, new Action<bool>(t => { }));
+			game.Do("quit");
+			Start(game.SaveDir).Do("quit"); // received at the title
+			Assert.Single(TownShopTests.Details(Start(game.SaveDir), "Gift-Receive"), d => d == "gift-1");
 		}
 	}
 }

@@ -57,7 +57,7 @@ namespace Tests
 		static object FoD(GameRun game) { return Run(game.Static("UserData", "FoD"), "Current"); }
 
 		// the score rows the server stand-in holds in a category, read through the game's client
-		static List<string> Details(GameRun game, string category)
+		internal static List<string> Details(GameRun game, string category)
 		{
 			var rows = new List<string>();
 			game.Call("EndpointManager", "GetRankingList", category, new Action<bool, IEnumerable<object>>((ok, got) => { foreach (var r in got) rows.Add((string)Get(r, "detail")); }));

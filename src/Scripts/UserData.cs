@@ -61,10 +61,15 @@ public class UserData : Singleton<UserData>
 
     void OnApplicationQuit()
     {
+        SaveDataImmediately(null, true);
     }
 
     void OnApplicationPause(bool pause)
     {
+        if (pause)
+        {
+            SaveDataImmediately(null, true);
+        }
     }
 
     public static void SaveData()

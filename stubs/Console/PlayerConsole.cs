@@ -13,7 +13,7 @@ namespace UnityEngine
 {
 	public static class PlayerConsole
 	{
-		const string Help = "commands: screen | click PATH | call Type.Method [args] | type PATH TEXT | select PATH INDEX | key NAME | wait SECONDS | quit";
+		const string Help = "commands: screen | click PATH | call Type.Method [args] | type PATH TEXT | select PATH INDEX | key NAME | wait SECONDS | home | quit";
 
 		public static void Run(TextReader input, TextWriter output)
 		{
@@ -34,7 +34,11 @@ namespace UnityEngine
 			string cmd = sp < 0 ? line : line.Substring(0, sp);
 			string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
 			if (cmd == "screen") return Screen();
-			if (cmd == "quit") return "bye";
+			if (cmd == "quit")
+			{
+				Engine.QuitApplication();
+				return "bye";
+			}
 			string result;
 			try { result = Command(cmd, rest); }
 			catch (InputError e) { result = "error: " + e.Message; }
@@ -65,6 +69,11 @@ namespace UnityEngine
 				if (!Enum.TryParse(rest, true, out key)) return "error: unknown key '" + rest + "'";
 				Input.Press(key);
 				return "pressed " + key;
+			case "home": // the device's home button: the app goes to the background, then the player comes back
+				Engine.Pause(true);
+				Engine.Settle();
+				Engine.Pause(false);
+				return "back from the home screen";
 			case "wait":
 				float seconds;
 				if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) return "error: wait needs SECONDS";

@@ -68,6 +68,7 @@ public static class AndroidLocalNotification
 	{
 		CancelNotification(id);
 		Notifications.Add(new Scheduled { Id = id, Delay = delay, Title = title, Message = message });
+		Engine.Out.WriteLine("[notification in " + delay + " s] " + title + ": " + message);
 	}
 
 	public static void CancelNotification(int id)

@@ -117,6 +117,14 @@ namespace UnityEngine
 			foreach (var mb in behaviours.ToList()) if (mb.isActiveAndEnabled) Call(mb, "OnApplicationPause", paused);
 		}
 
+		// The app ends (Application.Quit or the console's quit): OnApplicationQuit on the live behaviours, once.
+		public static void QuitApplication()
+		{
+			if (Quit) return;
+			foreach (var mb in behaviours.ToList()) if (mb.isActiveAndEnabled) Call(mb, "OnApplicationQuit");
+			Quit = true;
+		}
+
 		internal static void Added(MonoBehaviour mb)
 		{
 			behaviours.Add(mb);

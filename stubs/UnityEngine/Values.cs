@@ -125,7 +125,7 @@ namespace UnityEngine
 		public static string persistentDataPath = Path.Combine(Path.GetTempPath(), "game-save");
 		public static int targetFrameRate = 30;
 		public static void OpenURL(string url) { Engine.Out.WriteLine("OpenURL: " + url); }
-		public static void Quit() { Engine.Quit = true; Engine.Out.WriteLine("Application.Quit"); }
+		public static void Quit() { Engine.Out.WriteLine("Application.Quit"); Engine.QuitApplication(); }
 	}
 
 	public static class Screen
