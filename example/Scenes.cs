@@ -127,6 +127,8 @@ namespace Example
 			ct.BtnLogin = Add<Button>(title, "BtnLogin");
 			ct.BtnLogin.onClick.AddListener(login.OnClickOpenDialog);
 			Finish(ct);
+			login.OpenURL.URLLang = "URL_ABOUT_LOGIN";
+			login.OpenURL.URLTitleLang = "WORD_ABOUT_LOGIN";
 		}
 
 		public static void Town()

@@ -43,6 +43,8 @@ namespace Example
 			var close = Add<Button>(option, "BtnCloseOption");
 			close.onClick.AddListener(option.SetDataToUser);
 			close.onClick.AddListener(ct.CloseAnyMenu);
+			foreach (var i in new[] { 5, 6, 8, 10, 13, 14 }) Buttons(p[i], "BtnClose", ct.CloseAnyMenu);
+			Buttons(ct.GOGrandMenu, "BtnCloseGrandMenu", ct.CloseGrandMenu);
 
 			// one line of the records per stored count, and the whole collection's completion
 			var records = p[14].GetComponentInChildren<UserAnalyticsManager>(true);
@@ -56,11 +58,13 @@ namespace Example
 				return t;
 			}).ToArray();
 
-			Add<Button>(ct.GONewsList, "BtnCloseNews").onClick.AddListener(() => ct.GONewsList.SetActive(false));
+			Buttons(ct.GONewsList, "BtnCloseNews", () => ct.GONewsList.SetActive(false));
 			var visual = ct.GetComponentInChildren<DictVisualManager>(true);
 			Nest(visual.GOPanel, visual.ImgVisual);
 			visual.GOPanel.SetActive(false);
-			Add<Button>(visual.GOPanel, "BtnCloseVisual").onClick.AddListener(visual.CloseDialog);
+			Buttons(visual.GOPanel, "BtnCloseVisual", visual.CloseDialog);
+			// the back key presses the close button shown last (EscKeyChild, as in the title's scene)
+			foreach (var b in ct.GetComponentsInChildren<Button>(true).Where(b => b.name.StartsWith("BtnClose"))) b.gameObject.AddComponent<EscKeyChild>().Message = "OnSubmit";
 		}
 	}
 }

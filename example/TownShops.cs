@@ -16,6 +16,11 @@ namespace Example
 			lab.DDJobs.onValueChanged.AddListener(i => lab.OnChangeDDJob());
 			lab.BtnReset.onClick.AddListener(lab.OnClickResetRemodel);
 			ct.BtnSeasonEvent.onClick.AddListener(ct.OnClickSeasonEvent);
+			Nest(ct.Rotater.Panels[8], ct.LblSeasonPoint);
+			ct.PlaceForSeasonPrefab = Child(ct.Rotater.Panels[8], "PlaceForSeasonPrefab");
+			var ranking = ct.Rotater.Panels[6].GetComponentInChildren<RankingManager>(true);
+			Nest(ct.Rotater.Panels[6], ct.DDRankingJobs);
+			ct.DDRankingJobs.onValueChanged.AddListener(i => ranking.OnChangeRankingJob());
 			ct.BtnVersus.onClick.AddListener(ct.OpenVersusHome);
 			ct.BtnUnityAds.onClick.AddListener(ct.OnClickUnityAds);
 			ct.BtnUnityAds.gameObject.SetActive(false);

@@ -92,6 +92,8 @@ namespace Tests
 			game.Do("click BtnLogin");
 			game.Do("click BtnDialogOK");
 			Assert.Contains("PanelLogin", game.Screen);
+			Assert.Contains("Open About login?\\nhttps://game.example/help/login", game.Do("call ServerLoginManager.OnClickAbout") + game.Screen);
+			Assert.Contains("OpenURL: https://game.example/help/login", game.Do("click BtnConfirmYes"));
 			game.Do("key Escape");
 			Assert.DoesNotContain("PanelLogin", game.Screen);
 

@@ -44,7 +44,7 @@ namespace Tests
 
 		static object Run(object target, string method, params object[] args)
 		{
-			return target.GetType().GetMethod(method).Invoke(target, args);
+			return target.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 		}
 
 		static object User(GameRun game)
@@ -65,17 +65,12 @@ namespace Tests
 			return rows;
 		}
 
-		// a new character's battler, and a record of it posted as the dungeon and the arena post theirs
-		static object Battler(GameRun game, string name)
+		// a record of a new character of that job, posted as the dungeon posts a run
+		static void Post(GameRun game, string category, double score, string name, string job = "JB000001")
 		{
 			var chara = Activator.CreateInstance(game.Type("StoredCharaData"));
-			Run(chara, "Init", name, "JB000001", "", "", "", false);
-			return Get(chara, "CharaBattler");
-		}
-
-		static void Post(GameRun game, string category, double score, string name)
-		{
-			var corpse = game.Call("StoredCorpseData", "NewInstanceForVersus", Battler(game, name), 1);
+			Run(chara, "Init", name, job, "", "", "", false);
+			var corpse = game.Call("StoredCorpseData", "NewInstanceForVersus", Get(chara, "CharaBattler"), 1);
 			game.Call("EndpointManager", "PostRanking", Guid.NewGuid().ToString("N").Substring(0, 16), category, score, corpse, new Action<bool>(t => { }));
 			game.Do("wait 0");
 		}
@@ -137,7 +132,8 @@ namespace Tests
 		public void SeasonEventShowsItsPointsAndPaysItsRewardOnce()
 		{
 			var game = Town();
-			Assert.Contains("LblSeasonPoint \"0 pts\"", Do(game, "click BtnSeasonEvent").Screen);
+			Assert.Contains("PanelSeason\n      LblSeasonPoint \"0 pts\"\n      PlaceForSeasonPrefab\n        SeasonMain-SE000001(Clone)", Do(game, "click BtnSeasonEvent").Screen);
+			Assert.Empty(game.Exceptions());
 			Assert.Contains("OpenURL: https://news.game.example/season1", game.Do("call ControllerTown.OnClickOpenSeasonEventDetail"));
 			Assert.Contains("received automatically in town", Do(game, "call ControllerTown.OnClickReceiveSeasonEventRewards").Screen);
 			game.Call("UserData", "GainSeasonPoint", game.Call("ExMasterData", "CurrentSeasonEvent"), 1.0);
@@ -151,14 +147,19 @@ namespace Tests
 		}
 
 		[Fact]
-		public void RankingListsPostedScoresBestFirst()
+		public void RankingListsPostedScoresBestFirstAndByJob()
 		{
 			var game = Town();
 			Post(game, "Score-v1.0.0", 120, "Rankone");
-			Post(game, "Score-v1.0.0", 900, "Ranktwo");
+			Post(game, "Score-v1.0.0", 900, "Ranktwo", "JB000002");
+			Post(game, "Score-v1.0.0-JB000002", 900, "Ranktwo", "JB000002");
 			var screen = Do(game, "call ControllerTown.OnClickOpenRanking").Screen;
-			Assert.Contains("Ranktwo the Warrior Lv 1\\n<color=#FFF>Buried halls</color>1F  Score 900", screen);
+			Assert.Contains("Ranktwo the Mage Lv 1\\n<color=#FFF>Buried halls</color>1F  Score 900", screen);
 			Assert.True(screen.IndexOf("Ranktwo") < screen.IndexOf("Rankone"));
+			Assert.Contains("DDRankingJobs [dropdown 0 of \"All jobs\" | \"Warrior\" | \"Mage\"]", screen);
+			var mages = Do(game, "select DDRankingJobs 2").Screen;
+			Assert.Contains("Ranktwo the Mage", mages);
+			Assert.DoesNotContain("Rankone", mages);
 			Assert.Empty(game.Exceptions());
 		}
 

@@ -108,6 +108,30 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TheBackKeyClosesTheTownsMenusTheNewestFirst()
+		{
+			var game = Town();
+			var user = game.Static("UserData", "Instance");
+			user.GetType().GetMethod("AddNewEnemyToDict").Invoke(user, new object[] { "EN000002" }); // a goblin was met
+			game.Do("call ControllerTown.OnClickOpenEnemyDict");
+			game.Do("click GridAnyDictRow(Clone)#2");
+			Assert.Contains("DictVisualManager\n    GOPanel", game.Screen);
+			var dict = game.Do("key Escape") + game.Screen;
+			Assert.DoesNotContain("GOPanel", dict);
+			Assert.Contains("PanelDict", dict);
+			Assert.Contains("PanelSelect", game.Do("key Escape") + game.Screen);
+
+			game.Do("call ControllerTown.OpenOption");
+			game.Do("select TglUseRanking 0");
+			Assert.Contains("PanelSelect", game.Do("key Escape") + game.Screen);
+			var data = game.Type("UserData").GetField("Data").GetValue(user);
+			Assert.Equal(false, data.GetType().GetField("UseRanking").GetValue(data));
+			game.Do("call ControllerTown.OpenGrandMenu");
+			Assert.DoesNotContain("GOGrandMenu", game.Do("key Escape") + game.Screen);
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
 		public void MenusNewsListLinksAndQuitAnswer()
 		{
 			var game = Town();

@@ -1,4 +1,4 @@
-// Stand-in for the device plugins: Easy Save 2, AvoEx AES, MobileNative dialogs/share and Android local notifications.
+// Stand-in for the device plugins: Easy Save 2, AvoEx AES, MobileNative update prompt/share and Android local notifications.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,10 +39,9 @@ namespace AvoEx
 
 public static class MobileNative
 {
-	// what the device's native dialog would show
+	// the store's update prompt: the store here holds no version newer than the running one, so it shows nothing
 	public static void UpgradeTest(string title, string message, string yes, string no, Action onNo, string url)
 	{
-		Engine.Out.WriteLine("[dialog] " + title + ": " + message + " [" + yes + (no != null ? " | " + no : "") + "] -> " + url);
 	}
 
 	public static void ShareScreenshot(string text)

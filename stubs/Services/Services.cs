@@ -114,8 +114,8 @@ namespace UnityEngine.Purchasing
 			onPurchaseFailed.Invoke(NewProduct(null, null), PurchaseFailureReason.PurchasingUnavailable);
 		}
 
-		// the test's own call: what the store would report after a paid purchase
-		public void CompletePurchaseForTest(string transactionId, string receipt)
+		// the test's own call (not public: no scene or console reaches it): what the store would report after a paid purchase
+		internal void CompletePurchaseForTest(string transactionId, string receipt)
 		{
 			onPurchaseComplete.Invoke(NewProduct(transactionId, receipt));
 		}

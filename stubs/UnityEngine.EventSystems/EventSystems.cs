@@ -1,7 +1,11 @@
 // Stand-in for UnityEngine.EventSystems: the pointer handler interfaces and their event data.
 namespace UnityEngine.EventSystems
 {
-	public class PointerEventData
+	public class BaseEventData
+	{
+	}
+
+	public class PointerEventData : BaseEventData
 	{
 	}
 

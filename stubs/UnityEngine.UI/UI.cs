@@ -1,6 +1,7 @@
 // Stand-in for Unity UI (UnityEngine.UI): the widgets' state, their value events and taps.
 using System.Collections.Generic;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
@@ -65,6 +66,12 @@ namespace UnityEngine.UI
 		public class ButtonClickedEvent : UnityEvent { }
 
 		public ButtonClickedEvent onClick = new ButtonClickedEvent();
+
+		// ISubmitHandler: a submit (the back key's EscKeyChild message) presses the button
+		public void OnSubmit(BaseEventData eventData)
+		{
+			if (interactable) onClick.Invoke();
+		}
 	}
 
 	public class Toggle : Selectable

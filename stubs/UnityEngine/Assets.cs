@@ -88,6 +88,12 @@ namespace UnityEngine
 				finished = true;
 				return;
 			}
+			if (Application.internetReachability == NetworkReachability.NotReachable)
+			{
+				errorText = "Cannot resolve destination host";
+				finished = true;
+				return;
+			}
 			var message = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, target);
 			if (postData != null) message.Content = new ByteArrayContent(postData);
 			if (headers != null)

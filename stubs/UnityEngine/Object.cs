@@ -121,7 +121,7 @@ namespace UnityEngine
 				var m = Engine.FindMethod(mb.GetType(), methodName);
 				if (m == null) continue;
 				found = true;
-				m.Invoke(mb, null);
+				m.Invoke(mb, m.GetParameters().Length == 0 ? null : new object[1]);
 			}
 			if (!found) Debug.LogError("SendMessage " + methodName + " has no receiver! @" + name);
 		}
