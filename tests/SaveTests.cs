@@ -115,6 +115,7 @@ namespace Tests
 			var game = Start();
 			var gift = "{\"openkey\":\"gift-1\",\"category\":\"Soulstone\",\"content\":\"50\"}"; // sent to this user
 			game.Call("EndpointManager", "PostScore", "gift-1", "Gift-" + game.Static("UserData", "UserID"), 0.0, gift, new Action<bool>(t => { }));
+			game.Do("wait 0");
 			game.Do("quit");
 			Start(game.SaveDir).Do("quit"); // received at the title
 			Assert.Single(TownShopTests.Details(Start(game.SaveDir), "Gift-Receive"), d => d == "gift-1");
