@@ -112,16 +112,19 @@ namespace UnityEngine
 			catch (Exception e) { Report(e); }
 		}
 
-		public static void Pause(bool paused)
+		// an application message to the live behaviours
+		static void Broadcast(string message, params object[] args)
 		{
-			foreach (var mb in behaviours.ToList()) if (mb.isActiveAndEnabled) Call(mb, "OnApplicationPause", paused);
+			foreach (var mb in behaviours.ToList()) if (mb.isActiveAndEnabled) Call(mb, message, args);
 		}
+
+		public static void Pause(bool paused) { Broadcast("OnApplicationPause", paused); }
 
 		// The app ends (Application.Quit or the console's quit): OnApplicationQuit on the live behaviours, once.
 		public static void QuitApplication()
 		{
 			if (Quit) return;
-			foreach (var mb in behaviours.ToList()) if (mb.isActiveAndEnabled) Call(mb, "OnApplicationQuit");
+			Broadcast("OnApplicationQuit");
 			Quit = true;
 		}
 
