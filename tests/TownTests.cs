@@ -49,6 +49,8 @@ namespace Tests
 			Assert.Contains("Bo the Warrior", game.Screen);
 			Assert.DoesNotContain("LblNew", game.Screen);
 			Assert.DoesNotContain("PanelConfirm", game.Screen);
+			game.Do("call ControllerTown.OpenAchive"); // the first entry was the last achievement but the one for all others
+			Assert.Contains("LblTitle \"Completionist\"", game.Screen);
 			Assert.Empty(game.Exceptions());
 		}
 

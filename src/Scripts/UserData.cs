@@ -533,10 +533,10 @@ public class UserData : Singleton<UserData>
         if (!HasJob(jobid))
         {
             var job = Masters.GetByID(jobid);
-            var verQ = Masters.GetByCond("job", e => e.Version == job.Version);
+            var verQ = Masters.GetByCond("job", e => e.Version == job.Version && !e.IsDefault);
             int allAmulet = verQ.Count;
             var gained = Data.GainedJob.Where(s => Masters.GetByID(s).Version == job.Version);
-            int gainedAmulet = gained.Count();
+            int gainedAmulet = gained.Count() + 1;
             if (gainedAmulet >= allAmulet)
             {
                 CheckAchiveValue("AllJob-v" + job.Version, 1);
@@ -582,7 +582,7 @@ public class UserData : Singleton<UserData>
             var verQ = Masters.GetByCond("food", e => e.Version == food.Version);
             int allAmulet = verQ.Count;
             var gained = Data.GainedFood.Where(s => Masters.GetByID(s).Version == food.Version);
-            int gainedAmulet = gained.Count();
+            int gainedAmulet = gained.Count() + 1;
             if (gainedAmulet >= allAmulet)
             {
                 CheckAchiveValue("AllFood-v" + food.Version, 1);
@@ -609,10 +609,10 @@ public class UserData : Singleton<UserData>
         if (!HasAmulet(amuletid))
         {
             var amulet = Masters.GetByID(amuletid);
-            var verQ = Masters.GetByCond("skill", e => e.Version == amulet.Version);
+            var verQ = Masters.GetByCond("skill", e => e.ForAmulet && e.Version == amulet.Version);
             int allAmulet = verQ.Count;
             var gained = Data.GainedAmulet.Where(s => Masters.GetByID(s).Version == amulet.Version);
-            int gainedAmulet = gained.Count();
+            int gainedAmulet = gained.Count() + 1;
             if (gainedAmulet >= allAmulet)
             {
                 CheckAchiveValue("AllAmulet-v" + amulet.Version, 1);
@@ -666,7 +666,7 @@ public class UserData : Singleton<UserData>
                 var verQ = Masters.GetByCond("enemy", e => e.BossFlg == 3 && e.Version == enemy.Version);
                 int allBosses = verQ.Count;
                 var conq = Data.DictEnemy.Where(s => Masters.GetByID(s).BossFlg == 3 && Masters.GetByID(s).Version == enemy.Version);
-                int conqCount = conq.Count();
+                int conqCount = conq.Count() + 1;
                 if (conqCount >= allBosses)
                 {
                     CheckAchiveValue("AllConquest-v" + enemy.Version, 1);
@@ -677,7 +677,7 @@ public class UserData : Singleton<UserData>
                 var verQ = Masters.GetByCond("enemy", e => e.BossFlg == 4 && e.Version == enemy.Version);
                 int allBosses = verQ.Count;
                 var trga = Data.DictEnemy.Where(s => Masters.GetByID(s).BossFlg == 4 && Masters.GetByID(s).Version == enemy.Version);
-                int trgaCount = trga.Count();
+                int trgaCount = trga.Count() + 1;
                 if (trgaCount >= allBosses)
                 {
                     CheckAchiveValue("AllDisaster-v" + enemy.Version, 1);
@@ -687,7 +687,7 @@ public class UserData : Singleton<UserData>
             var verQ0 = Masters.GetByCond("enemy", e => e.Version == enemy.Version);
             int allEnemies = verQ0.Count;
             var letto = Data.DictEnemy.Where(s => Masters.GetByID(s).Version == enemy.Version);
-            int lettoCount = letto.Count();
+            int lettoCount = letto.Count() + 1;
             if (lettoCount >= allEnemies)
             {
                 CheckAchiveValue("AllMonster-v" + enemy.Version, 1);
@@ -713,7 +713,7 @@ public class UserData : Singleton<UserData>
             var verQ = Masters.GetByCond("legendarm", e => e.Version == legenadry.Version);
             int allLegendaries = verQ.Count;
             var gained = Data.GainedLegenadry.Where(s => Masters.GetByID(s).Version == legenadry.Version);
-            int gainedLegendaries = gained.Count();
+            int gainedLegendaries = gained.Count() + 1;
             if (gainedLegendaries >= allLegendaries)
             {
                 CheckAchiveValue("AllLegendary-v" + legenadry.Version, 1);
@@ -737,10 +737,10 @@ public class UserData : Singleton<UserData>
             if (recursive)
             {
                 var allAchive = Masters.GetOneByCond("achive", a => a.CondKey == "AllAchive-v" + achive.Version);
-                var verQ = Masters.GetByCond("achive", e => e.Version == achive.Version);
+                var verQ = Masters.GetByCond("achive", e => e.Version == achive.Version && e != allAchive);
                 int allAchives = verQ.Count;
-                var achived = Data.GainedAchive.Where(s => Masters.GetByID(s).Version == achive.Version);
-                int achivedCount = achived.Count();
+                var achived = Data.GainedAchive.Where(s => s != allAchive.ID && Masters.GetByID(s).Version == achive.Version);
+                int achivedCount = achived.Count() + 1;
                 if (achivedCount >= allAchives)
                 {
                     CheckAchiveValue("AllAchive-v" + achive.Version, 1, false);
