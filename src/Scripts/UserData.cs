@@ -1549,8 +1549,8 @@ public class UserData : Singleton<UserData>
             DevLabPartsStock = original.DevLabPartsStock,
             FlagOfDeath = new NumberSet()
             {
-                gain = original.FlagmentOfDeath.Gained,
-                used = original.FlagmentOfDeath.Used,
+                gain = original.FlagmentOfDeath == null ? 0 : original.FlagmentOfDeath.Gained,
+                used = original.FlagmentOfDeath == null ? 0 : original.FlagmentOfDeath.Used,
             },
             Soulstone = new Currency()
             {
@@ -1617,7 +1617,7 @@ public class UserData : Singleton<UserData>
         newdata.PossKeys["NextAds"] = original.NextUnityAdsTime.ToString();
         newdata.PossKeys["ResetDaily"] = original.ResetDailyTime.ToString();
 
-        foreach (var k in original.GainedSeasonPoint.Keys)
+        foreach (var k in (original.GainedSeasonPoint ?? new Dictionary<string, double>()).Keys)
         {
             newdata.SeasonPoint.Set(k, original.GainedSeasonPoint[k]);
         }
