@@ -255,7 +255,10 @@ public class ControllerTown : Singleton<ControllerTown> {
 								if(t2) {
 									OnClickOpenPurchaseStone ();
 								}
+								ReceiveSeasonRewardsByAuto();
 							});
+					} else {
+						ReceiveSeasonRewardsByAuto();
 					}
 				});
 		}
@@ -286,7 +289,7 @@ public class ControllerTown : Singleton<ControllerTown> {
     }
 
     bool IsVisibleUnityAds() {
-		if (UnityEngine.Advertisements.Advertisement.IsReady ()) {
+		if (UnityEngine.Advertisements.Advertisement.IsReady () && Singleton<UserData>.Instance.Data.NextUnityAdsTime <= DateTime.Now) {
 			return true;
 		}
 
@@ -360,6 +363,10 @@ public class ControllerTown : Singleton<ControllerTown> {
 	public void OnClickOpenSeasonEventDetail()
 	{
 		var eve = ExMasterData.CurrentSeasonEvent ();
+		if (eve == null) {
+			DialogManager.OpenDialog (L.S ("TEXT_ALERT_NO_SEASON"), L.S ("WORD_CLOSE"), null);
+			return;
+		}
 
         WebHelper.OpenURL(eve.DescURL);
 	}
