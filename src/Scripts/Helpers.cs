@@ -50,8 +50,8 @@ public class DateHelper : ScriptableObject
 
 		public static string SecToTimeFormat (long sec)
 		{
-				TimeSpan span = DateTime.Now.AddSeconds (sec) - DateTime.Now;
-				return string.Format ("{0}:{1}:{2}", span.Hours.ToString ("00"), span.Minutes.ToString ("00"), span.Seconds.ToString ("00"));
+				TimeSpan span = TimeSpan.FromSeconds (sec);
+				return string.Format ("{0}:{1}:{2}", ((long)span.TotalHours).ToString ("00"), span.Minutes.ToString ("00"), span.Seconds.ToString ("00"));
 		}
 
 		public static bool IsInLifespanTime (DateTime Target, DateTime MinVal, DateTime MaxVal)

@@ -41,7 +41,7 @@ public class StoredAnalyticsData
 	public void AddJobValue(string jid, UserData.ANALYTICS_KEY target, double val)
 	{
 		string key = target.ToString();
-		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData();
+		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData() { JobId = jid };
 		if (!Jobs[jid].Values.ContainsKey(key))
 			Jobs[jid].Values[key] = 0;
 		Jobs[jid].Values[key] += val;
@@ -51,7 +51,7 @@ public class StoredAnalyticsData
 	public void SetJobValue(string jid, UserData.ANALYTICS_KEY target, double val)
 	{
 		string key = target.ToString();
-		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData();
+		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData() { JobId = jid };
 		if (!Jobs[jid].Values.ContainsKey(key))
 			Jobs[jid].Values[key] = 0;
 		if (val > Jobs[jid].Values[key])
@@ -69,7 +69,7 @@ public class StoredAnalyticsData
 	public void SetJobCleared(string jid, UserData.ANALYTICS_CLEAR target) { SetJobCleared(jid, target.ToString()); }
 	public void SetJobCleared(string jid, string key)
 	{
-		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData();
+		if (!Jobs.ContainsKey(jid)) Jobs[jid] = new StoredJobAnalyticsData() { JobId = jid };
 		if (!Jobs[jid].Cleared.ContainsKey(key)) Jobs[jid].Cleared[key] = false;
 		Jobs[jid].Cleared[key] = true;
 	}

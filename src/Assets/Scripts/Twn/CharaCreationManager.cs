@@ -178,8 +178,8 @@ public class CharaCreationManager : MonoBehaviour
 			if (ExMasterData.GetAvailableDungeons ().Contains (newD)) {
 				CurrentDungeon = newD;
 			}
-			LblDistDungeon.text = CurrentDungeon.DispName;
 		}
+		LblDistDungeon.text = CurrentDungeon.DispName;
 		OnClickSelectDungeon (false, null);
 		CalcPayingStones ();
 

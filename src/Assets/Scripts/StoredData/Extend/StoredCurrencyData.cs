@@ -29,7 +29,7 @@ public class StoredCurrencyData : StoredData {
         } else if(value < 0) {
             return string.Format("<color=#F00>{0}</color>", (this.Current() + value).ToString(format));
         } else {
-            return this.Current().ToString();
+            return this.Current().ToString(format);
         }
     }
 }
