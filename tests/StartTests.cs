@@ -25,18 +25,36 @@ namespace Tests
 			Assert.Contains("LblVersion \"v0.0.1\"", screen);
 		}
 
-		[Fact]
-		public void EnabledEmergencyNoticeAsksToOpenItsUrl()
+		// a run against a server stand-in whose data/server holds this text as the named file
+		static GameRun WithServerFile(string file, string text, out GameServer.Server server)
 		{
-			var data = Path.Combine(Path.GetTempPath(), "game-test-emergency-" + System.Guid.NewGuid().ToString("N"));
+			var data = Path.Combine(Path.GetTempPath(), "game-test-server-" + System.Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(data, "server"));
 			foreach (var f in Directory.GetFiles(Path.Combine(GameRun.DataDir, "server")))
 				File.Copy(f, Path.Combine(data, "server", Path.GetFileName(f)));
-			File.WriteAllText(Path.Combine(data, "server", "Emergency.json"), "{\"DescJp\":\"JP\",\"DescEn\":\"Server trouble notice\",\"URL\":\"https://notice.example/\",\"Enable\":1}");
-			var server = new GameServer.Server();
-			var game = new GameRun(serverPort: server.Start(0, data));
+			File.WriteAllText(Path.Combine(data, "server", file), text);
+			server = new GameServer.Server();
+			return new GameRun(serverPort: server.Start(0, data));
+		}
+
+		[Fact]
+		public void EnabledEmergencyNoticeAsksToOpenItsUrl()
+		{
+			GameServer.Server server;
+			var game = WithServerFile("Emergency.json", "{\"DescJp\":\"JP\",\"DescEn\":\"Server trouble notice\",\"URL\":\"https://notice.example/\",\"Enable\":1}", out server);
 			Assert.Contains("Server trouble notice", game.Screen);
 			Assert.Contains("OpenURL: https://notice.example/", game.Do("click BtnConfirmYes"));
+			server.Stop();
+		}
+
+		[Fact]
+		public void ANewsItemWithoutItsDateStillReachesTheTown()
+		{
+			GameServer.Server server;
+			var game = WithServerFile("news.rss", "<rss><channel><item><title>Hi</title><link>https://news.game.example/hi</link></item></channel></rss>", out server);
+			game.Do("click BtnConfirmNo");
+			game.StartToTown();
+			Assert.Contains("ControllerTown", game.Screen);
 			server.Stop();
 		}
 

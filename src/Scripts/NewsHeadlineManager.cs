@@ -25,15 +25,21 @@ public class NewsHeadlineManager : Singleton<NewsHeadlineManager>
 			yield break;
 		}
 
-		var doc = new XmlDocument ();
-		doc.LoadXml (w.text);
-		StockedNews.Clear ();
-		foreach (XmlNode item in doc.SelectNodes ("/rss/channel/item")) {
-			StockedNews.Add (new RSSNews () {
-				Title = item ["title"].InnerText,
-				TargetURL = item ["link"].InnerText,
-				pubDate = item ["pubDate"].InnerText
-			});
+		try {
+			var doc = new XmlDocument ();
+			doc.LoadXml (w.text);
+			StockedNews.Clear ();
+			foreach (XmlNode item in doc.SelectNodes ("/rss/channel/item")) {
+				StockedNews.Add (new RSSNews () {
+					Title = item ["title"].InnerText,
+					TargetURL = item ["link"].InnerText,
+					pubDate = item ["pubDate"].InnerText
+				});
+			}
+		} catch (Exception e) {
+			Debug.LogWarning ("NewsHeadlineManager LoadNews Failed! @" + e.Message);
+			OnEnd (false);
+			yield break;
 		}
 		OnEnd (true);
 	}
