@@ -112,6 +112,10 @@ namespace Tests
 			Assert.Contains("PanelLogin", game.Screen);
 			Assert.Contains("Open About login?\\nhttps://game.example/help/login", game.Do("call ServerLoginManager.OnClickAbout") + game.Screen);
 			Assert.Contains("OpenURL: https://game.example/help/login", game.Do("click BtnConfirmYes"));
+			var link = game.Type("UnityEngine.Object").GetMethod("FindObjectOfType", new[] { typeof(System.Type) }).Invoke(null, new object[] { game.Type("NewsPrefabRowManager") });
+			link.GetType().GetField("URLLang").SetValue(link, ""); // a link with its own URLs and no language key
+			link.GetType().GetField("URLEn").SetValue(link, "https://game.example/en");
+			Assert.Contains("OpenURL: https://game.example/en", game.Do("call ServerLoginManager.OnClickAbout") + game.Do("click BtnConfirmYes"));
 			game.Do("key Escape");
 			Assert.DoesNotContain("PanelLogin", game.Screen);
 

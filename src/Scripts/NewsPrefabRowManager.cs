@@ -28,7 +28,7 @@ public class NewsPrefabRowManager : GridRowBase<RowDataBase>
 				if (!S.N (URLLang)) {
 						url = L.S (URLLang);
 				} else {
-						url = L.S (URLLang);
+						url = DeployManager.IsJp ? URLJp : URLEn;
 				}
 				if (!S.N (URLTitleLang)) {
 						title = L.S (URLTitleLang);
