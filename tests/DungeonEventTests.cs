@@ -175,6 +175,9 @@ namespace Tests
 			Assert.Equal(6, Regex.Matches(shown, "\\[notification in \\d+ s\\] Buriedbornes: ").Count);
 			Assert.Contains("[notification in 3600 s] Buriedbornes: Your adventurer is waiting in the dungeon.", shown);
 			Assert.Empty(game.Static("AndroidLocalNotification", "Notifications") as IList); // cancelled on coming back
+			foreach (var pause in new[] { true, false, true }) game.Call("UnityEngine.Engine", "Pause", pause); // away again while they are cancelled
+			game.Do("wait 4");
+			Assert.Equal(6, (game.Static("AndroidLocalNotification", "Notifications") as IList).Count);
 			var shared = Do(game, "click BtnMenu", "click BtnAbandon", "click BtnConfirmYes").Do("click BtnShare");
 			Assert.Contains("[share] " + Get(game, "ByName") + " died on Buried halls 1F. Score 0 as Warrior.", shared);
 		}

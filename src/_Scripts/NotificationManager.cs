@@ -30,15 +30,17 @@ public class NotificationManager : Singleton<NotificationManager>
 
 	public static void ResetNotification ()
 	{
-		Singleton<NotificationManager>.Instance.StartCoroutine (Singleton<NotificationManager>.Instance._CancelNotification ());
 		NotificationManager.id = 0;
+		Singleton<NotificationManager>.Instance.StartCoroutine (Singleton<NotificationManager>.Instance._CancelNotification ());
 	}
 
 	public IEnumerator _CancelNotification ()
 	{
 		int i = 0;
 		while (i < 100) {
-			AndroidLocalNotification.CancelNotification (i);
+			// an id below id was scheduled after the reset: keep it
+			if (i >= NotificationManager.id)
+				AndroidLocalNotification.CancelNotification (i);
 			yield return null;
 			i++;
 		}
