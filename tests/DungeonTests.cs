@@ -74,6 +74,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TheDungeonMusicAskedForWhileItFadesOutPlaysAgain()
+		{
+			var game = Enter();
+			game.Call("AudioManager", "PlayBGM", "boss"); // a battle starts
+			for (int i = 0; i < 5; i++) game.Call("UnityEngine.Engine", "Step");
+			game.Call("AudioManager", "PlayBGM", "dungeon"); // and is left before the dungeon music has faded out
+			game.Do("wait 2");
+			var audio = game.Static("AudioManager", "Instance");
+			Assert.True((bool)audio.GetType().GetMethod("IsPlayingBGM").Invoke(audio, new object[] { "dungeon" }));
+		}
+
+		[Fact]
 		public void BeatingTheFloorBossGivesFodAndTheNextFloor()
 		{
 			var game = Enter();

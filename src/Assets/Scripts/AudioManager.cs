@@ -83,7 +83,8 @@ public class AudioManager : Singleton<AudioManager> {
 
     public bool IsPlayingBGM(string key) {
         foreach(AudioSource sources in Instance.GetComponents<AudioSource>()) {
-            if(sources.clip == null) {
+            // a source fading out (no longer looping) is on its way out
+            if(sources.clip == null || !sources.loop) {
                 continue;
             }
             if(sources.clip.name == key) {
