@@ -129,6 +129,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TheMissionListAskedForTwiceAtOnceOrWithItsGridHiddenFinishesOnce()
+		{
+			var game = Do(Town(), "call ControllerTown.OnClickOpenMissionDaily");
+			var missions = Get(game.Static("ControllerTown", "Instance"), "MissionManager");
+			Run(missions, "SetListForDaily");
+			Run(missions, "SetListForSeason"); // the season tab within the same frame
+			Assert.Equal(3, Regex.Matches(Do(game, "wait 0").Screen, "GridMissionRow").Count); // its mission and the two about rows
+			Run(Get(missions, "GridList"), "SetActive", false);
+			Do(game, "call ControllerTown.OnClickOpenMissionDaily");
+			Assert.Empty(game.Exceptions());
+		}
+
+		[Fact]
 		public void SeasonEventShowsItsPointsAndPaysItsRewardOnce()
 		{
 			var game = Town();

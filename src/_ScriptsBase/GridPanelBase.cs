@@ -60,6 +60,9 @@ public class GridPanelBase : MonoBehaviour
 			if (PrefixPrefab.Length > 0) {
 				foreach (var pr in PrefixPrefab)
 				{
+					if (ThisRunningToken != RunningToken) {
+						yield break;
+					}
 					if (!IsDestroy) {
 						var go = GOHelper.AddLoadedUI (pr, GridList.transform);
 						go.SetActive (false);
@@ -77,12 +80,14 @@ public class GridPanelBase : MonoBehaviour
 
 		foreach (T row in RowList) {
 			if (ThisRunningToken != RunningToken) {
-				break;
+				yield break;
 			}
 			if (!IsDestroy) {
 				var go = this.AddNewRow (row);
-				go.SetActive (false);
-				gos.Add(go);
+				if (go != null) {
+					go.SetActive (false);
+					gos.Add(go);
+				}
 			}
 			if (UseIndicator) {
 				if (idx % 10 == 0) {
@@ -96,6 +101,9 @@ public class GridPanelBase : MonoBehaviour
 			if (SuffixPrefab.Length > 0) {
 				foreach (var pr in SuffixPrefab)
 				{
+					if (ThisRunningToken != RunningToken) {
+						yield break;
+					}
 					if (!IsDestroy) {
 						var go = GOHelper.AddLoadedUI (pr, GridList.transform);
 						go.SetActive (false);
@@ -116,7 +124,7 @@ public class GridPanelBase : MonoBehaviour
 				if (go != null) go.SetActive (true);
 			});
 		yield return null;
-		if (!IsDestroy)
+		if (!IsDestroy && ThisRunningToken == RunningToken)
 			this.AfterSetData ();
 	}
 
