@@ -53,6 +53,10 @@ public class TextureManager : Singleton< TextureManager >
 					}
 				}
 			}
+			else
+			{
+				AsyncManager.RunBoolReturn( OnEnd, false );
+			}
 		});
 	}
 
@@ -127,6 +131,10 @@ public class TextureManager : Singleton< TextureManager >
 					}
 				}
 			}
+			else
+			{
+				AsyncManager.RunBoolReturn( OnEnd, false );
+			}
 		} );
 	}
 
@@ -137,9 +145,9 @@ public class TextureManager : Singleton< TextureManager >
 		if( SpritePool == null )
 			SpritePool = new Dictionary<string, Sprite>();
 
-		if( SpritePool.ContainsKey( key ) )
+		if( SpritePool.ContainsKey( file + "/" + key ) )
 		{
-			OnEnd( true, SpritePool[ key ] );
+			OnEnd( true, SpritePool[ file + "/" + key ] );
 			return;
 		}
 
@@ -151,7 +159,7 @@ public class TextureManager : Singleton< TextureManager >
 				OnEnd( false, null );
 				return;
 			}
-			SpritePool[ key ] = spr;
+			SpritePool[ file + "/" + key ] = spr;
 			OnEnd( true, spr );
 		} );
 	}
