@@ -22,7 +22,9 @@ public static class GOHelper
 
 	public static void DespawnAllChildren (this GameObject go)
 	{
-		RemoveAllChildren (go);
+		foreach (Transform t in go.transform) {
+			Despawn (t.gameObject);
+		}
 	}
 
 	public static void DespawnAllTransforms (Transform[] list)
