@@ -11,7 +11,8 @@ public class PrefabDialogManager : Singleton<PrefabDialogManager>
 		GOHelper.RemoveAllChildren (Singleton<PrefabDialogManager>.Instance.TFGrid.gameObject);
 		OnEndDialog = OnEnd;
 		AssetBundleManager.GetAsset<GameObject> ("prefab", prefab, (bool t, GameObject pf) => {
-			GOHelper.AddUnpooledUI (pf, Singleton<PrefabDialogManager>.Instance.TFGrid);
+			if (t)
+				GOHelper.AddUnpooledUI (pf, Singleton<PrefabDialogManager>.Instance.TFGrid);
 		});
 	}
 

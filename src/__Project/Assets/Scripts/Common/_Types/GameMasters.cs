@@ -24,6 +24,7 @@ public class Masters:Singleton<Masters>
 	{
 		AllMasterList.Clear();
 		MasterIDList.Clear();
+		LoadedMasterList.Clear();
 		sumnum = MasterNames.Length;
 		LoadMasterByAB(MasterNames.First(),MasterNames.Skip(1).ToArray(), OnEnd);
 	}
