@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -22,16 +23,39 @@ namespace Tests
 		}
 
 		// a field path from the current character, e.g. "CharaBattler.HP"
-		static object Get(GameRun game, string path)
+		internal static object Get(GameRun game, string path)
 		{
 			object o = game.Static("ControllerMain", "CurrentChara");
 			foreach (var n in path.Split('.')) o = o is IList ? ((IList)o)[int.Parse(n)] : o.GetType().GetField(n).GetValue(o);
 			return o;
 		}
 
-		static object Run(object target, string method, params object[] args)
+		internal static object Run(object target, string method, params object[] args)
 		{
 			return target.GetType().GetMethods().First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
+		}
+
+		// an effect row (levels at 2 and 3) for a parameter the masters hold none of
+		internal static void Effect(GameRun game, string key, string levelPower2 = "0")
+		{
+			if (game.Call("ExMasterData", "GetParamByKey", key) != null) return;
+			var slow = game.Call("ExMasterData", "GetParamByKey", "Slow");
+			var data = new Dictionary<string, string>((Dictionary<string, string>)slow.GetType().GetField("Data").GetValue(slow));
+			data["ID"] = "EF-" + key; data["ParamKey"] = key; data["LevelPower2"] = levelPower2;
+			var row = Activator.CreateInstance(slow.GetType());
+			row.GetType().GetField("MasterType").SetValue(row, "effect");
+			Run(row, "SetData", data);
+			var masters = game.Static("Masters", "Instance");
+			((IList)masters.GetType().GetField("AllMasterList").GetValue(masters)).Add(row);
+			((IDictionary)masters.GetType().GetField("MasterIDList").GetValue(masters))[data["ID"]] = row;
+		}
+
+		// gives a battler a lasting parameter
+		internal static void Param(GameRun game, object battler, string key, double value, string levelPower2 = "0")
+		{
+			Effect(game, key, levelPower2);
+			Run(battler, "AddFoodParam", key, value);
+			Run(battler, "SetCurrentParamList");
 		}
 
 		// puts an event first into the character's room, as the game's events do, and opens it

@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static Tests.DungeonEventTests;
 
 namespace Tests
 {
@@ -94,6 +96,32 @@ namespace Tests
 			Assert.DoesNotContain(" Lv1\"", s);
 			Assert.DoesNotContain("LblSCORE\n      LblBody \"<color=#FFF>0<", s);
 			Assert.Empty(game.Exceptions());
+		}
+
+		static Dictionary<string, string> Data(object master)
+		{
+			return (Dictionary<string, string>)master.GetType().GetField("Data").GetValue(master);
+		}
+
+		[Fact]
+		public void AnEnemysHitAndDeathEffectsFollowTheirRolls()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelBattle"));
+			object player = Get(game, "CharaBattler"), enemy = Get(game, "CurrentEnemyBattler");
+			Func<string> gear = () => (string)game.Call("LitJson.JsonMapper", "ToJson", Get(game, "CharaBattler.Equips"));
+			Func<int> cooldowns = () => ((IEnumerable)Get(game, "CharaBattler.Skills")).Cast<object>().Sum(k => (int)k.GetType().GetField("LastCooldown").GetValue(k));
+			var worn = gear();
+			Param(game, enemy, "AddAcid", 100);
+			Run(enemy, "AfterAttackHit", 1.0, false); // its hit lands
+			Assert.NotEqual(worn, worn = gear());
+			foreach (var key in new[] { "Grudge", "Sticky", "Sealed" }) Param(game, enemy, key, 1); // sealed: its ailments never hit
+			Data(Run(game.Static("ControllerMain", "CurrentChara"), "ThisDungeon"))["DataJson"] = "[\"EnemyAcid,100\"]";
+			var cooled = cooldowns();
+			Run(enemy, "TakeDamage", 9999.0, false); // it dies
+			Assert.Equal(cooled, cooldowns());
+			Assert.False((bool)Run(player, "HasParam", "Slow"));
+			Assert.NotEqual(worn, gear());
 		}
 
 		[Fact]

@@ -1529,7 +1529,7 @@ public class StoredBattlerData : UniqueStoredData {
             Opponent().AddCooldownToRandomSkill(1);
         }
 
-        if (HasParam("AddAcid") && GetParamValue("AddAcid") < NumberHelper.Dice(0, 100)) {
+        if (HasParam("AddAcid") && NumberHelper.Dice(0, 100) < GetParamValue("AddAcid")) {
             Opponent().DoAcidEffect();
         }
 
@@ -2280,10 +2280,9 @@ public class StoredBattlerData : UniqueStoredData {
             }
             if (GetParamValue("Grudge") > 0 && dead) {
                 AddPopupVisual(L.S("WORD_BATTLE_GRUDGE"));
-                if (Random.Range(0, 100) < CalcedAilmentHitrate(null, Opponent())) {
+                if (Random.Range(0, 100) >= CalcedAilmentHitrate(null, Opponent())) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
-                }
-                if (Opponent().BarrierActivate()) {
+                } else if (Opponent().BarrierActivate()) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
                 } else {
                     Opponent().AddCooldownToRandomSkill(GetParamValue("Grudge"));
@@ -2293,10 +2292,9 @@ public class StoredBattlerData : UniqueStoredData {
             if (HasParam("Sticky") && dead) {
                 AddPopupVisual(L.S("WORD_BATTLE_STICKY"));
                 int sticky = CalcedAilmentHitrate(null, Opponent());
-                if (Random.Range(0, 100) < sticky) {
+                if (Random.Range(0, 100) >= sticky) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
-                }
-                if (Opponent().BarrierActivate()) {
+                } else if (Opponent().BarrierActivate()) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
                 } else {
                     Opponent().AddNewParam("Slow", GetParamValue("Sticky"), 10);
@@ -2306,10 +2304,9 @@ public class StoredBattlerData : UniqueStoredData {
             if (HasParam("Solute") && dead) {
                 AddPopupVisual(L.S("WORD_BATTLE_SOLUTE"));
                 int sticky = CalcedAilmentHitrate(null, Opponent()) - 100 + (int)GetParamValue("Solute");
-                if (Random.Range(0, 100) < sticky) {
+                if (Random.Range(0, 100) >= sticky) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
-                }
-                if (Opponent().BarrierActivate()) {
+                } else if (Opponent().BarrierActivate()) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
                 } else {
                     Opponent().DoAcidEffect();
@@ -2322,10 +2319,10 @@ public class StoredBattlerData : UniqueStoredData {
                     Opponent().AddCooldownToRandomSkill(Masters.Values.CooldownAddOnNightmare);
                 }
             }
-            if (ControllerMain.CurrentChara.ThisDungeon().DungeonValue("EnemyAcid") > 0 && ControllerMain.CurrentChara.ThisDungeon().DungeonValue("EnemyAcid") < NumberHelper.Dice(0, 100) && !IsBoss && dead) {
+            if (ControllerMain.CurrentChara.ThisDungeon().DungeonValue("EnemyAcid") > 0 && NumberHelper.Dice(0, 100) < ControllerMain.CurrentChara.ThisDungeon().DungeonValue("EnemyAcid") && !IsBoss && dead) {
                 Opponent().DoAcidEffect();
             }
-            if (ControllerMain.CurrentChara.ThisDungeon().DungeonValue("BossAcid") > 0 && ControllerMain.CurrentChara.ThisDungeon().DungeonValue("BossAcid") < NumberHelper.Dice(0, 100) && IsBoss && dead) {
+            if (ControllerMain.CurrentChara.ThisDungeon().DungeonValue("BossAcid") > 0 && NumberHelper.Dice(0, 100) < ControllerMain.CurrentChara.ThisDungeon().DungeonValue("BossAcid") && IsBoss && dead) {
                 Opponent().DoAcidEffect();
             }
 
