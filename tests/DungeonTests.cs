@@ -125,6 +125,27 @@ namespace Tests
 		}
 
 		[Fact]
+		public void StatesThatChangeHandsInAStepKeepTheBattleGoing()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelBattle"));
+			object player = Get(game, "CharaBattler"), enemy = Get(game, "CurrentEnemyBattler");
+			Effect(game, "DelayDamage");
+			Param(game, player, "Shinto", 1); // a hit taken gives a guard state
+			Run(player, "AddNewParam", "DelayDamage", 1.0, 1, 0, true);
+			player.GetType().GetField("Shield").SetValue(player, 0.0);
+			Run(player, "PastBattlerTurn"); // the delayed damage comes
+			Param(game, enemy, "PowerDrain", 1); // states given to its foe go to it
+			Run(enemy, "AddNewParam", "Slow", 10.0, 3, 0, true);
+			Run(player, "DoSkillEffect", new List<Dictionary<string, string>> { new Dictionary<string, string> { { "Type", "StealBuffs" } } }, true);
+			Assert.Empty((IList)Get(game, "CurrentEnemyBattler.TempParamList"));
+			Param(game, player, "Distortedlove", 1); // a dying foe's states go to it
+			Run(enemy, "AddNewParam", "Slow", 10.0, 3, 0, true);
+			Run(enemy, "TakeDamage", 9999.0, false);
+			Assert.NotEmpty((IList)Get(game, "CurrentEnemyBattler.TempParamList"));
+		}
+
+		[Fact]
 		public void AfterTheRoundsTheRunawaySkillLeavesTheBattle()
 		{
 			var game = Enter();

@@ -702,7 +702,7 @@ public class StoredBattlerData : UniqueStoredData {
             }
         }
 
-        foreach (var state in TempParamList) {
+        foreach (var state in TempParamList.ToList()) {
             if (state.LastTurn > 0) {
                 int val = 1;
                 if (!state.ThisEffect().IsGood && HasP("Toughness")) {
@@ -1160,7 +1160,7 @@ public class StoredBattlerData : UniqueStoredData {
                 case "StealBuffs":
                     if (Opponent() != null) {
                         Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_DISPELL"));
-                        foreach (var state in Opponent().TempParamList) {
+                        foreach (var state in Opponent().TempParamList.ToList()) {
                             AddNewParam(state.ParamKey, state.value, state.LastTurn);
                         }
                         Shield += Opponent().Shield;
@@ -2328,7 +2328,7 @@ public class StoredBattlerData : UniqueStoredData {
 
             // 狂愛
             if (Opponent().HasP("Distortedlove")) {
-                TempParamList.ForEach(t => Opponent().AddNewParam(t.ParamKey, t.value, t.LastTurn));
+                TempParamList.ToList().ForEach(t => Opponent().AddNewParam(t.ParamKey, t.value, t.LastTurn));
             }
         }
 
