@@ -146,6 +146,24 @@ namespace Tests
 		}
 
 		[Fact]
+		public void GuardsAndPowerRaisesApplyOnce()
+		{
+			var game = Enter();
+			Play(game, s => s.Contains("PanelBattle"));
+			object player = Get(game, "CharaBattler"), enemy = Get(game, "CurrentEnemyBattler");
+			player.GetType().GetField("HP").SetValue(player, Get(game, "CharaBattler.MaxHP"));
+			var hit = Activator.CreateInstance(game.Type("StoredBattlerData+SkillEffectData"), new Dictionary<string, string> { { "Type", "Attack" }, { "Relate", "STR" }, { "Power", "800" } });
+			Func<double> damage = () => { game.Call("UnityEngine.Random", "InitState", 1); return (double)Run(enemy, "CalcedDamage", hit, player, false, true); };
+			var plain = damage();
+			Param(game, player, "Refuge2", 3); // level 2, at full HP
+			Assert.InRange(damage(), plain / 4 - 1, plain / 4 + 1);
+			Param(game, player, "Rationalism", 1);
+			player.GetType().GetField("LastMod", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(player, "Double");
+			var effects = ((IEnumerable)Run(player, "GetNewSkillEffects", Get(game, "CharaBattler.Skills.0"))).Cast<Dictionary<string, string>>();
+			Assert.Equal(new[] { "150", "150" }, effects.Take(2).Select(e => e["Power"]));
+		}
+
+		[Fact]
 		public void AfterTheRoundsTheRunawaySkillLeavesTheBattle()
 		{
 			var game = Enter();

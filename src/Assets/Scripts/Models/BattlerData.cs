@@ -190,8 +190,10 @@ public class StoredBattlerData : UniqueStoredData {
         Skills.Sort((a, b) => {
             if (a.ThisSkill().Cooldown > b.ThisSkill().Cooldown) {
                 return -1;
-            } else {
+            } else if (a.ThisSkill().Cooldown < b.ThisSkill().Cooldown) {
                 return 1;
+            } else {
+                return 0;
             }
         });
     }
@@ -482,7 +484,7 @@ public class StoredBattlerData : UniqueStoredData {
     public List<Dictionary<string, string>> GetNewSkillEffects(StoredUsingSkillData skill) {
         List<Dictionary<string, string>> SkillEffects = skill.ThisSkill().SkillDetailByJson();
         if (LastMod == "Double") {
-            SkillEffects = SkillEffects.Concat(SkillEffects).ToList();
+            SkillEffects = SkillEffects.Concat(skill.ThisSkill().SkillDetailByJson()).ToList();
         }
 
         SkillEffects = SetAdditionalSkillEffectsByParam(skill, SkillEffects);
@@ -2050,8 +2052,7 @@ public class StoredBattlerData : UniqueStoredData {
                     if (target.PVal("Refuge2") > 0 && target.HP >= target.MaxHP) {
                         if (target.PVal("Refuge2") >= ExMasterData.GetParamByKey("Refuge2").NeedLevel2) {
                             val *= 0.25f;
-                        }
-                        if (target.PVal("Refuge2") >= ExMasterData.GetParamByKey("Refuge2").NeedLevel1) {
+                        } else if (target.PVal("Refuge2") >= ExMasterData.GetParamByKey("Refuge2").NeedLevel1) {
                             val *= 0.5f;
                         } else {
                             val *= 0.75f;
@@ -2184,7 +2185,7 @@ public class StoredBattlerData : UniqueStoredData {
             value = 0;
         }
         // 不撓: 受けるダメージの最大値は「最大HP+シールド-1」
-        if (HasParam("Endure") && value > MaxHP + Shield) {
+        if (HasParam("Endure") && value >= MaxHP + Shield) {
             value = MaxHP + Shield - 1;
         }
 
