@@ -98,6 +98,21 @@ namespace Tests
 			Assert.Empty(game.Exceptions());
 		}
 
+		[Fact]
+		public void RoomStatesTheMastersLackAreLeftOut()
+		{
+			var game = new GameRun();
+			game.StartToTown();
+			Data(game.Call("Masters", "GetByID", "DG000000"))["RoomStates"] = "RS000009";
+			Assert.Contains("PanelMap", Do(game, "click BtnConfirmNo", "click GridSelectCharaRow(Clone)", "call CharaCreationManager.OnClickConfirmChara").Screen);
+			Param(game, Get(game, "CharaBattler"), "Royalroad", 1);
+			var room = Get(game, "ProgressRooms.0");
+			room.GetType().GetField("RoomState").SetValue(room, 9);
+			room.GetType().GetField("Closed").SetValue(room, false);
+			Assert.Contains("PanelMap", Do(game, "call ControllerMain.OpenCurrentEvent").Screen);
+			Assert.Empty(game.Exceptions());
+		}
+
 		static Dictionary<string, string> Data(object master)
 		{
 			return (Dictionary<string, string>)master.GetType().GetField("Data").GetValue(master);

@@ -857,6 +857,10 @@ public class ExMasterData : MasterData
 		RoomStates.Split(',').ToList().ForEach(delegate(string r) {
 			UnityEngine.Debug.Log("random roomstate ID:" + r);
 			ExMasterData m = Masters.GetByID(r);
+			if (m == null)
+			{
+				return;
+			}
 			UnityEngine.Debug.Log("random roomstate NM:" + m.DispName);
 			UnityEngine.Debug.Log("random roomstate Rank:" + m.Rank);
 			UnityEngine.Debug.Log("random roomstate Enable:" + m.Enable);

@@ -77,7 +77,7 @@ public class GridRoomTypeRow : MonoBehaviour {
 
 	public void SetRoomState(ExMasterData state){
 		gameObject.SetActive(true);
-        if( ControllerMain.CurrentChara != null && ControllerMain.CurrentChara.CharaBattler != null && ControllerMain.CurrentChara.CharaBattler.HasParam("Royalroad") ){
+        if( ControllerMain.CurrentChara != null && ControllerMain.CurrentChara.CharaBattler != null && ControllerMain.CurrentChara.CharaBattler.HasParam("Royalroad") && state != null ){
             LblName.text = L.S("MasterName-EFL00009");
             TextureManager.SetSpriteImage(ImgIcon, L.S("WORD_IMAGE_ROYAL_ROAD"), state.DispImage);
         }else if( state != null ){

@@ -2554,12 +2554,12 @@ public class StoredCharaData : UniqueStoredData
 	{
 		// JPDiff 計算を食わされる
 		ThisDungeon().RandomRoomState(0).ForEach( r => Debug.Log("picking room " + r.DispName) );
-		return (int)ThisDungeon().RandomRoomState(0).OrderBy(r => NumberHelper.Dice(0,100)).FirstOrDefault().Order;
+		return ThisDungeon().RandomRoomState(0).OrderBy(r => NumberHelper.Dice(0,100)).Select(r => (int)r.Order).FirstOrDefault();
 	}
 	
 	public int FillLaterRoomState()
 	{
-		return (int)ThisDungeon().RandomFillRoomState().OrderBy(r => NumberHelper.Dice(0,100)).FirstOrDefault().Order;
+		return ThisDungeon().RandomFillRoomState().OrderBy(r => NumberHelper.Dice(0,100)).Select(r => (int)r.Order).FirstOrDefault();
 	}
 
 	public string NewRecentRoomType()
