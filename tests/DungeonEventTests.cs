@@ -172,6 +172,21 @@ namespace Tests
 			Assert.Contains("BtnUseThis [disabled]\n          ImgIcon\n          LblCooldown \"" + cooldown + "\"", Do(game, "click BtnConfirmYes").Screen);
 			Assert.True((double)Get(game, "CharaBattler.HP") > 20);
 			Assert.Contains("The camp item is not ready yet.", Do(game, "click " + Item).Screen);
+			Param(game, Get(game, "CharaBattler"), "Survival", 3, "100"); // level 2: every use is free
+			var item = Get(game, "CampItem");
+			item.GetType().GetField("LastCooldown").SetValue(item, 0);
+			Do(game, "click BtnDialogOK", "click " + Item, "click BtnConfirmYes");
+			Assert.Equal(0, (int)Get(game, "CampItem.LastCooldown"));
+		}
+
+		[Fact]
+		public void PassingThroughOpensTheGratedNearRoom()
+		{
+			var game = Enter();
+			Param(game, Get(game, "CharaBattler"), "Grate", 1);
+			Param(game, Get(game, "CharaBattler"), "Through", 1);
+			NextRoom(game, "battle");
+			Assert.Contains("PanelBattle", Do(game, "call ControllerMain.OpenCurrentEvent", "click Room1").Screen);
 		}
 
 		[Fact]

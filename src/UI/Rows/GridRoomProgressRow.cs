@@ -134,7 +134,7 @@ public class GridRoomProgressRow : GridRowBase<GridRoomProgressRow.RoomRowData> 
 	}
 	public override void OnClickEvent(){
 		base.OnClickEvent();
-        if( ThisData.index == 1 &&  ControllerMain.CurrentChara.CharaBattler.GetParamValue("Grate") > 0 ) return;
+        if( ThisData.index == 1 &&  ControllerMain.CurrentChara.CharaBattler.GetParamValue("Grate") > 0 && !ControllerMain.CurrentChara.CharaBattler.HasParam("Through") ) return;
         if(ThisData.ThisRoom.Closed){return;}
         if( ThisData.index == 1 || ThisData.index == 2 ){
 			FindObjectOfType<RoomProgressManager>().OnClickSelectNextRoom( ThisData.index - 1 );

@@ -119,8 +119,7 @@ public class RoomProgressManager : GridPanelBase
 									double surpow = ExMasterData.GetParamByKey ("Survival").LevelPower0;
 									if (ControllerMain.CurrentChara.CharaBattler.PVal ("Survival") >= ExMasterData.GetParamByKey ("Survival").NeedLevel2) {
 										surpow = ExMasterData.GetParamByKey ("Survival").LevelPower2;
-									}
-									if (ControllerMain.CurrentChara.CharaBattler.PVal ("Survival") >= ExMasterData.GetParamByKey ("Survival").NeedLevel1) {
+									} else if (ControllerMain.CurrentChara.CharaBattler.PVal ("Survival") >= ExMasterData.GetParamByKey ("Survival").NeedLevel1) {
 										surpow = ExMasterData.GetParamByKey ("Survival").LevelPower1;
 									}
 
