@@ -91,7 +91,10 @@ namespace Tests
 		public void BeatingTheFloorBossGivesFodAndTheNextFloor()
 		{
 			var game = Enter();
+			var chara = game.Static("ControllerMain", "CurrentChara");
+			chara.GetType().GetField("SeasonBossFloor").SetValue(chara, 1); // the event boss's floor is behind
 			var s = Play(game, x => x.Contains(">2F<") && x.Contains("PanelMap"));
+			Assert.InRange((int)Get(game, "SeasonBossFloor"), 6, 8); // 4 to 6 floors on
 			Assert.Contains("LblFLAGOFDEATH\n      LblBody \"1\"", s);
 			Assert.DoesNotContain(" Lv1\"", s);
 			Assert.DoesNotContain("LblSCORE\n      LblBody \"<color=#FFF>0<", s);

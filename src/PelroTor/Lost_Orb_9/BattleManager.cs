@@ -479,7 +479,7 @@ public class BattleManager : Singleton<BattleManager>
             }
             if (ControllerMain.CurrentChara.SeasonBossFloor > 0 && ControllerMain.CurrentChara.CurrentFloor > ControllerMain.CurrentChara.SeasonBossFloor)
             {
-                ControllerMain.CurrentChara.SeasonBossFloor = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMinOnFragrance, Masters.Values.SeasonBossAppearFloorAddMaxOnFragrance + 1);
+                ControllerMain.CurrentChara.SeasonBossFloor = ControllerMain.CurrentChara.CurrentFloor + (ControllerMain.CurrentChara.CharaBattler.GetParamValue("Fragrance") > 0 ? UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMinOnFragrance, Masters.Values.SeasonBossAppearFloorAddMaxOnFragrance + 1) : UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMin, Masters.Values.SeasonBossAppearFloorAddMax + 1));
                 if(ControllerMain.CurrentChara.CharaBattler.GetParamValue("Fragrance") > 0)
                 {
                     ControllerMain.CurrentChara.SeasonBossRoomNum = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearRoomMinOnFragrance, Masters.Values.SeasonBossAppearRoomMaxOnFragrance + 1);
@@ -491,7 +491,7 @@ public class BattleManager : Singleton<BattleManager>
             if (ControllerMain.CurrentChara.ProphetBossFloor > 0 && ControllerMain.CurrentChara.CurrentFloor > ControllerMain.CurrentChara.ProphetBossFloor)
             {
                 ControllerMain.CurrentChara.ProphetBossFloor = UnityEngine.Random.Range(ControllerMain.CurrentChara.CurrentFloor + 1, ControllerMain.CurrentChara.CurrentFloor + 4);
-                ControllerMain.CurrentChara.ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin, Masters.Values.ProphetBossAppearRoomMax);
+                ControllerMain.CurrentChara.ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin, Masters.Values.ProphetBossAppearRoomMax + 1);
             }
             if (ControllerMain.CurrentChara.CharaBattler.HasP("Placetohide"))
             {

@@ -454,7 +454,7 @@ public class StoredCharaData : UniqueStoredData
 		// JPDiff 確率低下の代わりに、「リソグラフを得た後にダンジョンに出る」ように条件変更
 		if (UserData.GetFreeValue("LITHOGRAPH") >= 5) {
 			ProphetBossFloor = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearFloorStartMin , Masters.Values.ProphetBossAppearFloorStartMax + 1);
-			ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin , Masters.Values.ProphetBossAppearRoomMax);
+			ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin , Masters.Values.ProphetBossAppearRoomMax + 1);
 		}
 		
 		if (Singleton<UserData>.Instance.Data.ChallengedCount % 16 == 0) {

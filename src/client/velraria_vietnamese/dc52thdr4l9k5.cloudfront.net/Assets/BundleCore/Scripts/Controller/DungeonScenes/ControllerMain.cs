@@ -1665,7 +1665,7 @@ public class ControllerMain : Singleton<ControllerMain>
 						UserData.AddFreeValue("LITHOGRAPH",1);
 						if(UserData.GetFreeValue("LITHOGRAPH") >= 5){
 							CurrentChara.ProphetBossFloor = CurrentChara.CurrentFloor + UnityEngine.Random.Range(3,9);
-							CurrentChara.ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin,Masters.Values.ProphetBossAppearRoomMax);
+							CurrentChara.ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin,Masters.Values.ProphetBossAppearRoomMax + 1);
 						}
 						CurrentChara.CurrentRoom.Recent().SetEvent(ROOM_EVENT_TYPE_ONLYTEXT_RESULT,body,L.S("WORD_IMAGE_GRAVE"));
 					}
