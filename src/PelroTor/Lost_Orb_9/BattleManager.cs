@@ -693,12 +693,18 @@ public class BattleManager : Singleton<BattleManager>
                 Singleton<UserData>.Instance.Data.VersusBestWinNum = Singleton<UserData>.Instance.Data.CurrentVersusWinNum;
             }
             var newNameID = S.R(16);
-            EndpointManager.PostRanking(newNameID,  Singleton<UserData>.Instance.Data.VersusVersion, Singleton<UserData>.Instance.Data.CurrentVersusWinNum, StoredCorpseData.NewInstanceForVersus(Singleton<UserData>.Instance.Data.BattlerForVersus, ControllerMain.CurrentChara.CurrentFloor), (t) => { });
-            if (!string.IsNullOrEmpty(Singleton<UserData>.Instance.Data.LastVersusScoreRecord))
+            EndpointManager.PostRanking(newNameID,  Singleton<UserData>.Instance.Data.VersusVersion, Singleton<UserData>.Instance.Data.CurrentVersusWinNum, StoredCorpseData.NewInstanceForVersus(Singleton<UserData>.Instance.Data.BattlerForVersus, ControllerMain.CurrentChara.CurrentFloor), (posted) =>
             {
-                EndpointManager.DeleteRanking(Singleton<UserData>.Instance.Data.LastVersusScoreRecord, Singleton<UserData>.Instance.Data.VersusVersion, (t) => { });
-            }
-            Singleton<UserData>.Instance.Data.LastVersusScoreRecord = newNameID;
+                if (!posted)
+                {
+                    return;
+                }
+                if (!string.IsNullOrEmpty(Singleton<UserData>.Instance.Data.LastVersusScoreRecord))
+                {
+                    EndpointManager.DeleteRanking(Singleton<UserData>.Instance.Data.LastVersusScoreRecord, Singleton<UserData>.Instance.Data.VersusVersion, (t) => { });
+                }
+                Singleton<UserData>.Instance.Data.LastVersusScoreRecord = newNameID;
+            });
         }
         LoadingManager.OpenLoading();
         UserData.SaveDataImmediately((t) =>
