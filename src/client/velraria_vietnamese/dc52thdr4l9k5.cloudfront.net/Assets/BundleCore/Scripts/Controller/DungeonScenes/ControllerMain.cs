@@ -665,7 +665,8 @@ public class ControllerMain : Singleton<ControllerMain>
 									CurrentChara.ChangingSkillID = pick.ID;
 									int equippedNum = CurrentChara.CharaBattler.Skills.Where(s => s.SkillID == CurrentChara.ChangingSkillID).Count();
 									if(equippedNum > 0){
-										CurrentChara.ChangingSkillID = CurrentChara.PickupRandomNewSkillRare().ID;
+										pick = CurrentChara.PickupRandomNewSkillRare();
+										CurrentChara.ChangingSkillID = pick.ID;
 									}
 
 									DebugHelper.L(CurrentChara.CurrentRoom.RoomParam(),"skill mod??");
@@ -2481,7 +2482,7 @@ Debug.Log(pick);
 		// スキル
 		if(NumberHelper.Dice(0,100) < Masters.Values.DungeonDropSkillFromCorpse && CurrentChara.CharaBattler.Skills.Count >= ControllerMain.BATTLER_SKILL_NUM_MAX){ return ROOM_EVENT_TYPE_CHANGE_SKILL; }
 		// スクロール
-		if(NumberHelper.Dice(0,100) < Masters.Values.DungeonDropSkillFromCorpseWithFewSkill){ return ROOM_EVENT_TYPE_CHANGE_SKILL; }
+		if(NumberHelper.Dice(0,100) < Masters.Values.DungeonDropSkillFromCorpseWithFewSkill && CurrentChara.CharaBattler.Skills.Count < ControllerMain.BATTLER_SKILL_NUM_MAX){ return ROOM_EVENT_TYPE_CHANGE_SKILL; }
 		// 他職業装備
 		if(NumberHelper.Dice(0,100) < Masters.Values.DungeonDropOtherJobFromCorpse){ return ROOM_EVENT_TYPE_PICK_OTHER_EQUIP; }
 		// キャンプ道具未所持
