@@ -479,12 +479,13 @@ public class BattleManager : Singleton<BattleManager>
             }
             if (ControllerMain.CurrentChara.SeasonBossFloor > 0 && ControllerMain.CurrentChara.CurrentFloor > ControllerMain.CurrentChara.SeasonBossFloor)
             {
-                ControllerMain.CurrentChara.SeasonBossFloor = ControllerMain.CurrentChara.CurrentFloor + (ControllerMain.CurrentChara.CharaBattler.GetParamValue("Fragrance") > 0 ? UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMinOnFragrance, Masters.Values.SeasonBossAppearFloorAddMaxOnFragrance + 1) : UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMin, Masters.Values.SeasonBossAppearFloorAddMax + 1));
                 if(ControllerMain.CurrentChara.CharaBattler.GetParamValue("Fragrance") > 0)
                 {
+                    ControllerMain.CurrentChara.SeasonBossFloor = ControllerMain.CurrentChara.CurrentFloor + UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMinOnFragrance, Masters.Values.SeasonBossAppearFloorAddMaxOnFragrance + 1);
                     ControllerMain.CurrentChara.SeasonBossRoomNum = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearRoomMinOnFragrance, Masters.Values.SeasonBossAppearRoomMaxOnFragrance + 1);
                 }else
                 {
+                    ControllerMain.CurrentChara.SeasonBossFloor = ControllerMain.CurrentChara.CurrentFloor + UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorAddMin, Masters.Values.SeasonBossAppearFloorAddMax + 1);
                     ControllerMain.CurrentChara.SeasonBossRoomNum = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearRoomMin, Masters.Values.SeasonBossAppearRoomMax + 1);
                 }
             }

@@ -145,9 +145,10 @@ public class TextureManager : Singleton< TextureManager >
 		if( SpritePool == null )
 			SpritePool = new Dictionary<string, Sprite>();
 
-		if( SpritePool.ContainsKey( file + "/" + key ) )
+		string poolKey = file + "/" + key;
+		if( SpritePool.ContainsKey( poolKey ) )
 		{
-			OnEnd( true, SpritePool[ file + "/" + key ] );
+			OnEnd( true, SpritePool[ poolKey ] );
 			return;
 		}
 
@@ -159,7 +160,7 @@ public class TextureManager : Singleton< TextureManager >
 				OnEnd( false, null );
 				return;
 			}
-			SpritePool[ file + "/" + key ] = spr;
+			SpritePool[ poolKey ] = spr;
 			OnEnd( true, spr );
 		} );
 	}
