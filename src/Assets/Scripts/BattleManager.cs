@@ -347,11 +347,11 @@ public class BattleManager : Singleton<BattleManager>
             Singleton<UserData>.Instance.AddMissionsValue("Kill-Enemy-" + ControllerMain.CurrentChara.CurrentEnemyBattler.EnemyID + "-" + ControllerMain.CurrentChara.ThisDungeon().ID, 1);
 
             ControllerMain.CurrentChara.AddCharaLog(0, ControllerMain.CurrentChara.CurrentEnemyBattler.EnemyID);
-            if (ControllerMain.CurrentChara.ThisDungeonTypes == 1)
+            if (ControllerMain.CurrentChara.ThisDungeonTypes == ControllerMain.DUNGEON_TYPE_HARD)
             {
                 Singleton<UserData>.Instance.AddMissionsValue("Kill-NMEnemy-" + ControllerMain.CurrentChara.CurrentEnemyBattler.EnemyID, 1);
             }
-            else if (ControllerMain.CurrentChara.ThisDungeonTypes == 2)
+            else if (ControllerMain.CurrentChara.ThisDungeonTypes == ControllerMain.DUNGEON_TYPE_HELL)
             {
                 Singleton<UserData>.Instance.AddMissionsValue("Kill-HLEnemy-" + ControllerMain.CurrentChara.CurrentEnemyBattler.EnemyID, 1);
             }
@@ -362,11 +362,11 @@ public class BattleManager : Singleton<BattleManager>
         {
             case "conquest":
                 UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLCONQUEST, 1);
-                ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 55);
+                ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", ControllerMain.ROOM_EVENT_TYPE_LAB_PARTS_RARE);
                 break;
             case "disaster":
                 UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLDISASTER, 1);
-                ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 55);
+                ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", ControllerMain.ROOM_EVENT_TYPE_LAB_PARTS_RARE);
                 break;
         }
         if (ControllerMain.CurrentChara.NewRecentRoomType() == "d-boss-battle")
@@ -385,20 +385,20 @@ public class BattleManager : Singleton<BattleManager>
                 var gainBossScore = NumberHelper.Round((double)Masters.Values.SeasonGainScoreBy25FBoss * ControllerMain.CurrentChara.ThisDungeon().DungeonValue("SeasonPoint") / 100);
                 ControllerMain.CurrentChara.GainNewSeasonPoint(gainBossScore);
             }
-            ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 55);
+            ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", ControllerMain.ROOM_EVENT_TYPE_LAB_PARTS_RARE);
         }
         if (ControllerMain.CurrentChara.NewRecentRoomType() == "pbattle")
         {
             UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLPROPHET, 1);
             switch (ControllerMain.CurrentChara.ThisDungeonTypes)
             {
-                case 0:
+                case ControllerMain.DUNGEON_TYPE_NORMAL:
                     UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.NORMAL_PRO);
                     break;
-                case 1:
+                case ControllerMain.DUNGEON_TYPE_HARD:
                     UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.NM_PRO);
                     break;
-                case 2:
+                case ControllerMain.DUNGEON_TYPE_HELL:
                     UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.HL_PRO);
                     break;
             }            UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, ControllerMain.CurrentChara.ThisDungeon().ID + "-Last");
@@ -446,32 +446,32 @@ public class BattleManager : Singleton<BattleManager>
                 Singleton<UserData>.Instance.CheckAchiveValue("ClearJob-" + ControllerMain.CurrentChara.JobID, 1, true);
                 UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.NORMAL);
             }
-            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == 1)
+            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == ControllerMain.DUNGEON_TYPE_HARD)
             {
                 Singleton<UserData>.Instance.CheckAchiveValue("ClearNM-" + ControllerMain.CurrentChara.JobID, 1, true);
                 UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.NM);
             }
-            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == 2)
+            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == ControllerMain.DUNGEON_TYPE_HELL)
             {
                 Singleton<UserData>.Instance.CheckAchiveValue("ClearHL-" + ControllerMain.CurrentChara.JobID, 1, true);
                 UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_CLEAR.HL);
             }
-            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == 3)
+            if (ControllerMain.CurrentChara.CurrentFloor > 10 && ControllerMain.CurrentChara.ThisDungeonTypes == ControllerMain.DUNGEON_TYPE_KARMA)
             {
                 Singleton<UserData>.Instance.CheckAchiveValue("ClearKR-" + ControllerMain.CurrentChara.JobID, 1, true);
             }
             UserData.AnalyticsSetJobCleared(ControllerMain.CurrentChara.JobID, ControllerMain.CurrentChara.ThisDungeon().ID);
             switch (ControllerMain.CurrentChara.ThisDungeonTypes)
             {
-                case 1:
+                case ControllerMain.DUNGEON_TYPE_HARD:
                     UserData.AnalyticsSetValue(UserData.ANALYTICS_KEY.CLEARFLOORNM, ControllerMain.CurrentChara.CurrentFloor - 1);
                     UserData.AnalyticsSetJobValue(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_KEY.CLEARFLOOR, ControllerMain.CurrentChara.CurrentFloor - 1);
                     break;
-                case 2:
+                case ControllerMain.DUNGEON_TYPE_HELL:
                     UserData.AnalyticsSetValue(UserData.ANALYTICS_KEY.CLEARFLOORHL, ControllerMain.CurrentChara.CurrentFloor - 1);
                     UserData.AnalyticsSetJobValue(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_KEY.CLEARFLOOR, ControllerMain.CurrentChara.CurrentFloor - 1);
                     break;
-                case 0:
+                case ControllerMain.DUNGEON_TYPE_NORMAL:
                 default:
                     UserData.AnalyticsSetValue(UserData.ANALYTICS_KEY.CLEARFLOOR, ControllerMain.CurrentChara.CurrentFloor - 1);
                     UserData.AnalyticsSetJobValue(ControllerMain.CurrentChara.JobID, UserData.ANALYTICS_KEY.CLEARFLOOR, ControllerMain.CurrentChara.CurrentFloor - 1);
@@ -542,7 +542,7 @@ public class BattleManager : Singleton<BattleManager>
             LblHeaderSoulstone.SetValues();
         }else if(ControllerMain.CurrentChara.NewRecentRoomType() == "jbattle-d")
         {
-            ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", 36);
+            ControllerMain.CurrentChara.CurrentRoom.AddEvent("event", ControllerMain.ROOM_EVENT_TYPE_JOB_DRAGOON);
         }
         ControllerMain.CurrentChara.RemoveRecentEvent();
         if (ControllerMain.CurrentChara.IsChangedRoom())
@@ -567,7 +567,7 @@ public class BattleManager : Singleton<BattleManager>
             ControllerMain.CurrentChara.CurrentRoom.AddEvent(new StoredRoomEventData()
             {
                 RoomType = "coapse",
-                RoomEventType = 25,
+                RoomEventType = ControllerMain.ROOM_EVENT_TYPE_CAPTURE,
                 PickingPos = newEq.ThisPos,
                 PickingItem = newEq,
             });
@@ -581,7 +581,7 @@ public class BattleManager : Singleton<BattleManager>
                 ControllerMain.CurrentChara.CurrentRoom.AddEvent(new StoredRoomEventData()
                 {
                     RoomType = "coapse",
-                    RoomEventType = 26,
+                    RoomEventType = ControllerMain.ROOM_EVENT_TYPE_STEELEYES,
                     PickingPos = 0,
                     PickingSkillID = skillToSteal.ID,
                 });
@@ -597,7 +597,7 @@ public class BattleManager : Singleton<BattleManager>
                 ControllerMain.CurrentChara.CurrentRoom.AddEvent(new StoredRoomEventData()
                 {
                     RoomType = "coapse",
-                    RoomEventType = 25,
+                    RoomEventType = ControllerMain.ROOM_EVENT_TYPE_CAPTURE,
                     PickingPos = newEq.ThisPos,
                     PickingItem = newEq,
                 });
@@ -614,7 +614,7 @@ public class BattleManager : Singleton<BattleManager>
                 ControllerMain.CurrentChara.CurrentRoom.AddEvent(new StoredRoomEventData()
                 {
                     RoomType = "coapse",
-                    RoomEventType = 26,
+                    RoomEventType = ControllerMain.ROOM_EVENT_TYPE_STEELEYES,
                     PickingPos = 0,
                     PickingSkillID = skillToSteal.SkillID,
                 });

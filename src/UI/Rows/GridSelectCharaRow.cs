@@ -7,7 +7,7 @@ public class GridSelectCharaRow : GridRowBase<GridSelectCharaRow.SelectCharaRowD
     public Text LblNew;
     public override void SetVisual(){
         base.SetVisual();
-        if(ThisData.StateFor == 1 && ThisData.ContainChara()){
+        if(ThisData.StateFor == (int)SelectCharaRowData.ForState.Ranking && ThisData.ContainChara()){
 			ImgChara.gameObject.SetActive(true);
 			TextureManager.SetImage(ImgChara, ThisData.ThisChara.DispImage);
 			LblName.text = L.S("WORD_SET_RANKING_ROW",
@@ -21,7 +21,7 @@ public class GridSelectCharaRow : GridRowBase<GridSelectCharaRow.SelectCharaRowD
 				ControllerMain.DungeonNameForShareWithColor( ThisData.ThisChara.CharaBattler.ThisDungeonTypes ));
 			LblName.gameObject.SetActive(true);
 			LblNew.gameObject.SetActive(false);
-        }else if(ThisData.StateFor == 2 && ThisData.ContainChara()){
+        }else if(ThisData.StateFor == (int)SelectCharaRowData.ForState.Versus && ThisData.ContainChara()){
 			ImgChara.gameObject.SetActive(true);
 			TextureManager.SetImage(ImgChara, ThisData.ThisChara.DispImage);
 			LblName.text = L.S("WORD_SET_VERSUS_RANKING_ROW",

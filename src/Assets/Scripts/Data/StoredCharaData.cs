@@ -417,7 +417,7 @@ public class StoredCharaData : UniqueStoredData
 			Singleton<UserData>.Instance.AddNewSkillToDict(consu);
 		}
 
-		if (CharaBattler.Skills.Count < 5 && !S.N(ThisJob().BlankSkill) )
+		if (CharaBattler.Skills.Count < ControllerMain.BATTLER_SKILL_NUM_MAX && !S.N(ThisJob().BlankSkill) )
 		{
 			newskill = new StoredUsingSkillData();
 			newskill.Init(CharaBattler, ThisJob().BlankSkill, 0, string.Empty);
@@ -452,7 +452,7 @@ public class StoredCharaData : UniqueStoredData
 		}
 		
 		// JPDiff 確率低下の代わりに、「リソグラフを得た後にダンジョンに出る」ように条件変更
-		if (UserData.GetFreeValue("LITHOGRAPH") >= 5) {
+		if (UserData.GetFreeValue("LITHOGRAPH") >= UserData.LITHOGRAPH_MAX) {
 			ProphetBossFloor = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearFloorStartMin , Masters.Values.ProphetBossAppearFloorStartMax + 1);
 			ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin , Masters.Values.ProphetBossAppearRoomMax + 1);
 		}
@@ -2137,218 +2137,218 @@ public class StoredCharaData : UniqueStoredData
 		}
 		if (UnityEngine.Random.Range(0, 10000) < ffAmuRecu)
 		{
-			return 13;
+			return ControllerMain.ROOM_EVENT_TYPE_CHEST;
 		}
 
 		//heal
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Heal)
 		{
-			return 3;
+			return ControllerMain.ROOM_EVENT_TYPE_HEAL;
 		}
 		//light
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Light)
 		{
-			return 4;
+			return ControllerMain.ROOM_EVENT_TYPE_LIGHT;
 		}
 		//shortcut
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Shortcut)
 		{
-			return 5;
+			return ControllerMain.ROOM_EVENT_TYPE_SHORTCUT;
 		}
 		//vit
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Vit)
 		{
-			return 6;
+			return ControllerMain.ROOM_EVENT_TYPE_VIT;
 		}
 		//hide
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Hide)
 		{
-			return 7;
+			return ControllerMain.ROOM_EVENT_TYPE_HIDE;
 		}
 		//glyph
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Glyph)
 		{
-			return 8;
+			return ControllerMain.ROOM_EVENT_TYPE_GLYPH;
 		}
 		//map
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Map)
 		{
-			return 9;
+			return ControllerMain.ROOM_EVENT_TYPE_MAP;
 		}
 		//voice
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Voice)
 		{
-			return 10;
+			return ControllerMain.ROOM_EVENT_TYPE_VOICE;
 		}
 		//luck
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Luck)
 		{
-			return 23;
+			return ControllerMain.ROOM_EVENT_TYPE_LUCK;
 		}
 		//forge
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Forge)
 		{
-			return 11;
+			return ControllerMain.ROOM_EVENT_TYPE_FORGE;
 		}
 		//shield
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Shield)
 		{
-			return 27;
+			return ControllerMain.ROOM_EVENT_TYPE_SHIELD;
 		}
 		//armor
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Armor)
 		{
-			return 29;
+			return ControllerMain.ROOM_EVENT_TYPE_ARMOR;
 		}
 		//powerup
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Powerup)
 		{
-			return 28;
+			return ControllerMain.ROOM_EVENT_TYPE_POWERUP;
 		}
 		//learn skill
-		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_LearnSkill && CharaBattler.Skills.Count >= 5)
+		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_LearnSkill && CharaBattler.Skills.Count >= ControllerMain.BATTLER_SKILL_NUM_MAX)
 		{
-			return 38;
+			return ControllerMain.ROOM_EVENT_TYPE_LEARN_SKILL;
 		}
 		//refine
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Refine)
 		{
-			return 39;
+			return ControllerMain.ROOM_EVENT_TYPE_REFINE;
 		}
 		//skill mod
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_SkillMod && CharaBattler.Skills.Count > 0)
 		{
-			return 42;
+			return ControllerMain.ROOM_EVENT_TYPE_SKILL_MOD;
 		}
 		//speedup
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Speedup)
 		{
-			return 31;
+			return ControllerMain.ROOM_EVENT_TYPE_SPEEDUP;
 		}
 		//teleport
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Teleport)
 		{
-			return 32;
+			return ControllerMain.ROOM_EVENT_TYPE_TELEPORT;
 		}
 		//glint
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Glint)
 		{
-			return 33;
+			return ControllerMain.ROOM_EVENT_TYPE_GLINT;
 		}
 		//rummage
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Rumamge)
 		{
-			return 34;
+			return ControllerMain.ROOM_EVENT_TYPE_RUMMAGE;
 		}
 		//coffin
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Coffin)
 		{
-			return 35;
+			return ControllerMain.ROOM_EVENT_TYPE_COFFIN;
 		}
 		if (CurrentFloor > 5)
 		{
 			//	hgJobDragoon
 			if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobDragoon)
 			{
-				return 36;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_DRAGOON;
 			}
 			//	hgJobDragoonRe
 			if(UserData.GetFreeValue("EVENT_JOB_DRAGOON") > 0 && UserData.GetFreeValue("EVENT_JOB_DRAGOON") < 10 && UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobDragoon_Re) {
-				return 36;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_DRAGOON;
 			}
 			//	hgJobSaint
 			if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobSaint)
 			{
-				return 30;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_SAINT;
 			}
 			//	hgJobSaintRe
 			if(UserData.GetFreeValue("EVENT_JOB_SAINT") > 0 && UserData.GetFreeValue("EVENT_JOB_SAINT") < 10 && UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobSaint_Re) {
-				return 30;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_SAINT;
 			}
 			//	hgJobDarkelf
 			if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobDarkelf)
 			{
-				return 40;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_DARKELF;
 			}
 			//	hgJobDarkelfRe
 			if(UserData.GetFreeValue("EVENT_JOB_DARKELF") > 0 && UserData.GetFreeValue("EVENT_JOB_DARKELF") < 10 && UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_JobDarkelf_Re) {
-				return 40;
+				return ControllerMain.ROOM_EVENT_TYPE_JOB_DARKELF;
 			}
 		}
 		//	hgLighograph
-		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Lithograph && UserData.GetFreeValue("LITHOGRAPH") < 5 && CurrentFloor > 10)
+		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Lithograph && UserData.GetFreeValue("LITHOGRAPH") < UserData.LITHOGRAPH_MAX && CurrentFloor > 10)
 		{
-			return 37;
+			return ControllerMain.ROOM_EVENT_TYPE_LITHOGRAPH;
 		}
 
 		//rest
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Rest)
 		{
-			return 14;
+			return ControllerMain.ROOM_EVENT_TYPE_REST;
 		}
 		//explode
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Explode)
 		{
-			return 15;
+			return ControllerMain.ROOM_EVENT_TYPE_EXPLODE;
 		}
 		//trap
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Trap)
 		{
-			return 16;
+			return ControllerMain.ROOM_EVENT_TYPE_TRAP;
 		}
 		//acid
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Acid)
 		{
-			return 17;
+			return ControllerMain.ROOM_EVENT_TYPE_ACID;
 		}
 		//paralyze
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Paralyze)
 		{
-			return 18;
+			return ControllerMain.ROOM_EVENT_TYPE_PARALYZE;
 		}
 		//maze
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Maze)
 		{
-			return 19;
+			return ControllerMain.ROOM_EVENT_TYPE_MAZE;
 		}
 		//grate
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Grate)
 		{
-			return 20;
+			return ControllerMain.ROOM_EVENT_TYPE_IRON;
 		}
 		//alarm
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Alarm)
 		{
-			return 21;
+			return ControllerMain.ROOM_EVENT_TYPE_ALARM;
 		}
 		//seal
 		if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Seal)
 		{
-			return 22;
+			return ControllerMain.ROOM_EVENT_TYPE_SEAL;
 		}
 		else if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_NoArmor)
 		{
-			return 51;
+			return ControllerMain.ROOM_EVENT_TYPE_NOARMOR;
 		}
 		else if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Slow)
 		{
-			return 52;
+			return ControllerMain.ROOM_EVENT_TYPE_SLOW;
 		}
 		else if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_Bleed)
 		{
-			return 53;
+			return ControllerMain.ROOM_EVENT_TYPE_BLEED;
 		}
 		else if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_LabParts)
 		{
-			return 54;
+			return ControllerMain.ROOM_EVENT_TYPE_LAB_PARTS;
 		}
 		else if (UnityEngine.Random.Range(0, 10000) < Masters.Values.DungeonEventAppearRate_LabPartsRare)
 		{
-			return 55;
+			return ControllerMain.ROOM_EVENT_TYPE_LAB_PARTS_RARE;
 		}
 		else
 		{
-			return 13;
+			return ControllerMain.ROOM_EVENT_TYPE_CHEST;
 		}
 	}
 

@@ -85,7 +85,7 @@ public class ControllerMain : Singleton<ControllerMain>
 	public const int ROOM_EVENT_TYPE_LITHOGRAPH = 37;		// 石版
 	public const int ROOM_EVENT_TYPE_LEARN_SKILL = 38;    // スキル学習
 	public const int ROOM_EVENT_TYPE_REFINE = 39;		// 精錬屋
-	public const int ROOM_EVENT_TYPE_JOB_DARDELF = 40;		// ジョブ固有イベント・闇エルフ
+	public const int ROOM_EVENT_TYPE_JOB_DARKELF = 40;		// ジョブ固有イベント・闇エルフ
 	public const int ROOM_EVENT_TYPE_CHANGE_CAMPITEM = 41;    // キャンプ道具獲得/入れ替え
 	public const int ROOM_EVENT_TYPE_SKILL_MOD = 42;    // スキルMod
 
@@ -591,7 +591,7 @@ public class ControllerMain : Singleton<ControllerMain>
 								}
 								SetConfirmableEventScene(L.S("WORD_IMAGE_JOB_SAINT"),L.S("TEXT_BODY_EVENT_JOB_SAINT_" + jsre),L.S("WORD_PROGRESS"));
 								break;
-							case ROOM_EVENT_TYPE_JOB_DARDELF :
+							case ROOM_EVENT_TYPE_JOB_DARKELF :
 								int deve = (int)UserData.GetFreeValue("EVENT_JOB_DARKELF");
 								if(deve > 10){
 									CurrentChara.CurrentRoom.SetCurrentEventContentNo(CurrentChara.PickupThisRoomEvent());
@@ -1653,7 +1653,7 @@ public class ControllerMain : Singleton<ControllerMain>
 								CurrentChara.CharaBattler.AddCooldownToRandomSkill(25);
 							}
 						}
-						CurrentChara.CurrentRoom.Recent().SetEvent(ROOM_EVENT_TYPE_ONLYTEXT_RESULT,coffinLog,coffimID);
+						CurrentChara.CurrentRoom.Recent().SetEvent(ROOM_EVENT_TYPE_ONLYTEXT_RESULT,coffinLog,coffinID);
 					}
 					else{
 						CurrentChara.RemoveRecentEvent();
@@ -1664,7 +1664,7 @@ public class ControllerMain : Singleton<ControllerMain>
 					if(result){
 						string body = L.S("TEXT_EVENT_LITHOGRAPH_" + UserData.GetFreeValue("LITHOGRAPH"));
 						UserData.AddFreeValue("LITHOGRAPH",1);
-						if(UserData.GetFreeValue("LITHOGRAPH") >= 5){
+						if(UserData.GetFreeValue("LITHOGRAPH") >= UserData.LITHOGRAPH_MAX){
 							CurrentChara.ProphetBossFloor = CurrentChara.CurrentFloor + UnityEngine.Random.Range(3,9);
 							CurrentChara.ProphetBossRoomNum = UnityEngine.Random.Range(Masters.Values.ProphetBossAppearRoomMin,Masters.Values.ProphetBossAppearRoomMax + 1);
 						}
@@ -1766,7 +1766,7 @@ public class ControllerMain : Singleton<ControllerMain>
 					UserData.AddFreeValue("EVENT_JOB_SAINT",1);
 					FadeManager.BlackFadeInOut(OpenCurrentEvent);
 					break;
-				case ROOM_EVENT_TYPE_JOB_DARDELF :
+				case ROOM_EVENT_TYPE_JOB_DARKELF :
 					int deve = (int)UserData.GetFreeValue("EVENT_JOB_DARKELF");
 					switch(deve){
 						case 2 :
@@ -2516,7 +2516,7 @@ Debug.Log(pick);
 		}
 		current.CharaBattler.SetCurrentParamList();
 		current.CharaBattler.Skills.Clear();
-		for(int i = 0 ; i < 5 ; i ++){
+		for(int i = 0 ; i < BATTLER_SKILL_NUM_MAX ; i ++){
 			current.CharaBattler.Skills.Add(new StoredUsingSkillData(){ LastCooldown=0,SkillID=current.PickupRandomNewSkill(1,4).ID });
 		}
 		return current.CharaBattler;
