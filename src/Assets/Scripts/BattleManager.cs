@@ -315,9 +315,9 @@ public class BattleManager : Singleton<BattleManager>
         if(ControllerMain.CurrentChara.CurrentEnemyBattler.GetParamValue("DropSoulstone") > 0)
         {
             delay = delay + 0.5f;
-            var seedNum = ControllerMain.CurrentChara.GainedStone(UnityEngine.Random.Range(Masters.Values.DropSoulstonesMin, Masters.Values.DropSoulstonesMax + 1));
-            UserData.GainSoulstone(seedNum);
-            ControllerMain.CurrentChara.CharaBattler.AddPopupVisual(string.Format("<color=#FF0>+{0}!</color>",L.S("WORD_NUMED_SOULSTONES",seedNum.ToString())));
+            var dropStone = ControllerMain.CurrentChara.GainedStone(UnityEngine.Random.Range(Masters.Values.DropSoulstonesMin, Masters.Values.DropSoulstonesMax + 1));
+            UserData.GainSoulstone(dropStone);
+            ControllerMain.CurrentChara.CharaBattler.AddPopupVisual(string.Format("<color=#FF0>+{0}!</color>",L.S("WORD_NUMED_SOULSTONES",dropStone.ToString())));
             LblHeaderSoulstone.SetValues();
         }
         if (ControllerMain.CurrentChara.NewRecentRoomType() == "seasonboss")
@@ -536,9 +536,9 @@ public class BattleManager : Singleton<BattleManager>
             UserData.AnalyticsAddValue(UserData.ANALYTICS_KEY.KILLPCORPSE, 1);
             
             delay = delay + 0.5f;
-            var seedNum = ControllerMain.CurrentChara.GainedFod(Masters.Values.GainFoDByVersus);
-            UserData.FoD.Gain(seedNum);
-            ControllerMain.CurrentChara.CharaBattler.AddPopupVisual(L.CL(L.S("WORD_POPUP_EARN_DOF", seedNum.ToString()), "F0F"));
+            var versusFod = ControllerMain.CurrentChara.GainedFod(Masters.Values.GainFoDByVersus);
+            UserData.FoD.Gain(versusFod);
+            ControllerMain.CurrentChara.CharaBattler.AddPopupVisual(L.CL(L.S("WORD_POPUP_EARN_DOF", versusFod.ToString()), "F0F"));
             LblHeaderSoulstone.SetValues();
         }else if(ControllerMain.CurrentChara.NewRecentRoomType() == "jbattle-d")
         {

@@ -141,9 +141,9 @@ public class ExMasterData : MasterData
 		List<StoredStateData> ret = new List<StoredStateData>();
 		string state = SecretState;
 		List<string> states = JsonMapper.ToObject<List<string>>(state);
-		foreach (string foodState in states)
+		foreach (string secretState in states)
 		{
-			string[] content = foodState.Split(',');
+			string[] content = secretState.Split(',');
 			string strID = content.FirstOrDefault();
 			double val = double.Parse(content.LastOrDefault());
 			ExMasterData data = Masters.GetOneByCond("effect", delegate(ExMasterData r) {

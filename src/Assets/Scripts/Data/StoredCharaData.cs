@@ -445,10 +445,10 @@ public class StoredCharaData : UniqueStoredData
 		SeasonBossFloor = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearFloorStartMin , Masters.Values.SeasonBossAppearFloorStartMax + 1);
 		SeasonBossRoomNum = UnityEngine.Random.Range(Masters.Values.SeasonBossAppearRoomMin , Masters.Values.SeasonBossAppearRoomMax + 1);
 		
-		var seasonEvento = ExMasterData.CurrentSeasonEvent();
-		if( seasonEvento != null )
+		var seasonEvent = ExMasterData.CurrentSeasonEvent();
+		if( seasonEvent != null )
 		{
-			ThisSeasonID = seasonEvento.ID;
+			ThisSeasonID = seasonEvent.ID;
 		}
 		
 		// JPDiff 確率低下の代わりに、「リソグラフを得た後にダンジョンに出る」ように条件変更
@@ -881,7 +881,7 @@ public class StoredCharaData : UniqueStoredData
 			}
 			case "disaster":
 			{
-				nenemy = CurrentEnemyDisastger();
+				nenemy = CurrentEnemyDisaster();
 				CurrentEnemyBattler = new StoredBattlerData();
 				CurrentEnemyBattler.IsEnemy = true;
 				CurrentEnemyBattler.IsBoss = true;
@@ -1445,7 +1445,7 @@ public class StoredCharaData : UniqueStoredData
 		}
 	}
 	
-	public ExMasterData CurrentEnemyDisastger()
+	public ExMasterData CurrentEnemyDisaster()
 	{
 		int maxidx = 1;
 		int mvalue = 0;

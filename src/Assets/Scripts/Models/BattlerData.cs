@@ -623,17 +623,17 @@ public class StoredBattlerData : UniqueStoredData {
                 percentage = 100;
             }
             if (NumberHelper.Dice(0, 100) < percentage) {
-                var randama = Skills.Where(s => s.LastCooldown > 0).OrderBy(s => Random.Range(0, 100)).FirstOrDefault();
-                if (randama != null) {
-                    randama.ReduceCooldown(1, 0);
+                var randomSkill = Skills.Where(s => s.LastCooldown > 0).OrderBy(s => Random.Range(0, 100)).FirstOrDefault();
+                if (randomSkill != null) {
+                    randomSkill.ReduceCooldown(1, 0);
                 }
             }
         }
 
         if (GetParamValue("Adversity") > 0 && Random.Range(0, 100) < (100f - HPRate() * 100) * 50) {
-            var randama = Skills.Where(s => s.LastCooldown > 0).OrderBy(s => Random.Range(0, 100)).FirstOrDefault();
-            if (randama != null) {
-                randama.ReduceCooldown(1, 0);
+            var randomSkill = Skills.Where(s => s.LastCooldown > 0).OrderBy(s => Random.Range(0, 100)).FirstOrDefault();
+            if (randomSkill != null) {
+                randomSkill.ReduceCooldown(1, 0);
             }
         }
 
@@ -1114,10 +1114,10 @@ public class StoredBattlerData : UniqueStoredData {
                     break;
                 case "CallDisaster":
                     if (!ControllerMain.IsVersusMode) {
-                        int randama = Random.Range(2, 7);
-                        if (ControllerMain.CurrentChara.ProgressRooms.Count > randama) {
-                            ControllerMain.CurrentChara.ProgressRooms[randama].NewRoomEvents.Clear();
-                            ControllerMain.CurrentChara.ProgressRooms[randama].AddEvent(new StoredRoomEventData() {
+                        int roomIndex = Random.Range(2, 7);
+                        if (ControllerMain.CurrentChara.ProgressRooms.Count > roomIndex) {
+                            ControllerMain.CurrentChara.ProgressRooms[roomIndex].NewRoomEvents.Clear();
+                            ControllerMain.CurrentChara.ProgressRooms[roomIndex].AddEvent(new StoredRoomEventData() {
                                 RoomType = "disaster",
                             });
                         }
@@ -1179,10 +1179,8 @@ public class StoredBattlerData : UniqueStoredData {
                     break;
                 case "Reforge":
                     if (!ControllerMain.IsVersusMode) {
-                        int randama3 = Random.Range(0, 3);
-                        StoredEquipData old = Equips[randama3];
-                        StoredEquipData newO = ControllerMain.CurrentChara.CreateRefinedEquip(randama3);
-                        Equips[randama3] = newO;
+                        int equipIndex = Random.Range(0, 3);
+                        Equips[equipIndex] = ControllerMain.CurrentChara.CreateRefinedEquip(equipIndex);
                         SetEquipParamList();
                         SetCurrentParamList();
                     }
@@ -2304,8 +2302,8 @@ public class StoredBattlerData : UniqueStoredData {
 
             if (HasParam("Solute") && dead) {
                 AddPopupVisual(L.S("WORD_BATTLE_SOLUTE"));
-                int sticky = CalcedAilmentHitrate(null, Opponent()) - 100 + (int)GetParamValue("Solute");
-                if (Random.Range(0, 100) >= sticky) {
+                int soluteRate = CalcedAilmentHitrate(null, Opponent()) - 100 + (int)GetParamValue("Solute");
+                if (Random.Range(0, 100) >= soluteRate) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
                 } else if (Opponent().BarrierActivate()) {
                     Opponent().AddPopupVisual(L.S("WORD_BATTLE_POP_RESIST"));
@@ -2496,11 +2494,11 @@ public class StoredBattlerData : UniqueStoredData {
         ret -= GetParamValue("RedPower");
 
         if (HasOpponent()) {
-            int nagativeCount = Opponent().TempParamList.Where(t => !t.ThisEffect().IsGood).Count();
+            int negativeCount = Opponent().TempParamList.Where(t => !t.ThisEffect().IsGood).Count();
 
             // 知略（相手にかかっている劣状態数×25％［ 合力］）
-            if (nagativeCount > 0 && HasParam("Knowledge")) {
-                ret *= (1 + 0.25f * nagativeCount);
+            if (negativeCount > 0 && HasParam("Knowledge")) {
+                ret *= (1 + 0.25f * negativeCount);
             }
         }
 
@@ -2759,18 +2757,18 @@ public class StoredBattlerData : UniqueStoredData {
             }
         } else {
             if (!IsEnemy) {
-                var randamaPlayer = Equips.Skip(Random.Range(0, Equips.Count)).FirstOrDefault();
-                var randamaState = randamaPlayer.States.Skip(Random.Range(0, randamaPlayer.States.Count)).FirstOrDefault();
-                if (randamaState != null) {
-                    if (randamaState.ThisEffect().LevelRelated) {
-                        randamaState.value = NumberHelper.Round(randamaState.value / 2);
+                var randomEquip = Equips.Skip(Random.Range(0, Equips.Count)).FirstOrDefault();
+                var randomState = randomEquip.States.Skip(Random.Range(0, randomEquip.States.Count)).FirstOrDefault();
+                if (randomState != null) {
+                    if (randomState.ThisEffect().LevelRelated) {
+                        randomState.value = NumberHelper.Round(randomState.value / 2);
                     } else {
-                        randamaPlayer.States.Remove(randamaState);
+                        randomEquip.States.Remove(randomState);
                     }
                     SetEquipParamList();
                     SetCurrentParamList();
                     if (ThisVisual() != null) {
-                        AddPopupVisual(L.S("WORD_BATTLE_POP_LOSE_GOOD", randamaState.ThisEffect().DispName));
+                        AddPopupVisual(L.S("WORD_BATTLE_POP_LOSE_GOOD", randomState.ThisEffect().DispName));
                         ThisVisual().SetVisualInstantly();
                     }
                 }

@@ -1637,14 +1637,14 @@ public class ControllerMain : Singleton<ControllerMain>
 				case ROOM_EVENT_TYPE_COFFIN :
 					if(result){
 						string coffinLog = string.Empty;
-						string coffimID = L.S("WORD_IMAGE_GOLDS");
+						string coffinID = L.S("WORD_IMAGE_GOLDS");
 						if(CoffinResult()){
-							coffimID = L.S("WORD_IMAGE_GOLDS");
+							coffinID = L.S("WORD_IMAGE_GOLDS");
 							coffinLog = L.S("TEXT_EVENT_COFFIN_RESULT_OK");
 							CurrentChara.AddLastEvent(ROOM_TYPE_CORPSE_LEGEND);
 						}
 						else{
-							coffimID = L.S("WORD_IMAGE_COFFIN");
+							coffinID = L.S("WORD_IMAGE_COFFIN");
 							coffinLog = L.S("TEXT_EVENT_COFFIN_RESULT_NG");
 							if(CurrentChara.CharaBattler.GetParamValue("AvoidTrap") > 0){
 								coffinLog = L.S("TEXT_EVENT_COFFIN_RESULT_AVOID");
