@@ -70,8 +70,7 @@ public class StoredUsingSkillData : StoredData
         {
             return num;
         }
-        string key = this.ModKey();
-        switch (key)
+        switch (this.ModKey())
         {
             case "Scout":
                 num += 10;

@@ -642,7 +642,7 @@ public class BattleManager : Singleton<BattleManager>
         }
         ControllerMain.CurrentChara.CurrentRoom.NewRoomEvents.ForEach(e =>
         {
-            DebugHelper.W((object)e.RoomType, "Last Room Events " + ControllerMain.CurrentChara.CurrentFloor + "F");
+            DebugHelper.W(e.RoomType, "Last Room Events " + ControllerMain.CurrentChara.CurrentFloor + "F");
         });
         AsyncManager.AddDelayedAction(delay, () =>
         {

@@ -225,8 +225,7 @@ public class BattlerVisualCore : MonoBehaviour {
     /// </summary>
     /// <param name="body"></param>
     public void DoActionPopup(string body) {
-        var ThisPopKey = 0;
-        ThisPopKey = EnemyActionPopKey = UnityEngine.Random.Range(0,100000000);
+        var ThisPopKey = EnemyActionPopKey = UnityEngine.Random.Range(0,100000000);
         GOEnemySkill.SetActive(true);
         LblEnemySkill.text = body;
         AsyncManager.AddDelayedAction(1.5f, () => {

@@ -11,8 +11,8 @@ public class GridPopupTextRow : MonoBehaviour {
 	void OnEnable(){
         AutoDelete = AutoDeleteTime;
 		transform.DOLocalMove(Vector2.zero,0).OnComplete( ()=>{
-			if(MoveTo.x != 0){transform.DOLocalMoveX( (float)MoveTo.x,MoveTime).SetEase(Ease.OutQuad);}
-			if(MoveTo.y != 0){transform.DOLocalMoveY( (float)MoveTo.y,MoveTime).SetEase(Ease.OutQuad);}
+			if(MoveTo.x != 0){transform.DOLocalMoveX( MoveTo.x,MoveTime).SetEase(Ease.OutQuad);}
+			if(MoveTo.y != 0){transform.DOLocalMoveY( MoveTo.y,MoveTime).SetEase(Ease.OutQuad);}
 		});
 	}
 

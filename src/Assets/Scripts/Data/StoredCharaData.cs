@@ -528,8 +528,7 @@ public class StoredCharaData : UniqueStoredData
 		{
 			string ope = S.R(16);
 			if(!S.N(LastRoamerOpenKey)) {
-				var ndele = LastRoamerOpenKey;
-				EndpointManager.DeleteRanking(ndele, ThisScoreVersion, (t1) => {});
+				EndpointManager.DeleteRanking(LastRoamerOpenKey, ThisScoreVersion, (t1) => {});
 			}
 			EndpointManager.PostRanking(ope, ThisScoreVersion, CurrentFloor, StoredCorpseData.NewInstanceForVersus(CharaBattler, 0), (t) => {});
 			LastRoamerOpenKey = ope;
@@ -1567,8 +1566,7 @@ public class StoredCharaData : UniqueStoredData
 
 	public int GetCurrentEnemyLevel(float pdiv = 5, float fmlt = 3, int fmin = 2)
 	{
-		int level = (int)Mathf.Max(1 + NumberHelper.Round(ProgressSum / pdiv), CurrentFloor * fmlt - fmin);
-		return level;
+		return (int)Mathf.Max(1 + NumberHelper.Round(ProgressSum / pdiv), CurrentFloor * fmlt - fmin);
 	}
 
 	public List<StoredStateData> SortedStateList( List<StoredStateData> list )
@@ -1969,8 +1967,7 @@ public class StoredCharaData : UniqueStoredData
 			str = NumberHelper.Round(str * state.ThisEffect().ScoreRate / 100d);
 		}
 		
-		int ret = (int)NumberHelper.Round(level * str / 100d);
-		return ret;
+		return (int)NumberHelper.Round(level * str / 100d);
 	}
 
 	public int StateCalcedItemRarity( List<StoredStateData> states, int min = 1, int max = 5, int luck = -1 )
@@ -1988,9 +1985,7 @@ public class StoredCharaData : UniqueStoredData
 		}
 		min = NumberHelper.Range(1, min, 5);
 		
-		int ret = LuckedRangingValue( min, 5, -1 );
-
-		return ret;
+		return LuckedRangingValue( min, 5, -1 );
 	}
 
 	
@@ -2009,8 +2004,7 @@ public class StoredCharaData : UniqueStoredData
 			foreach (StoredStateData val in CharaBattler.Equips[pos].States )
 			{
 				var nparam = val.ThisEffect();
-				double mvalue = nparam.DefaultValue;
-				newequip.States.Add(new StoredStateData() { EffectID = nparam.ID, ParamKey = nparam.ParamKey, value = mvalue });
+				newequip.States.Add(new StoredStateData() { EffectID = nparam.ID, ParamKey = nparam.ParamKey, value = nparam.DefaultValue });
 			}
 		}
 

@@ -2485,10 +2485,8 @@ public class StoredBattlerData : UniqueStoredData {
     }
 
     public double GetBaseParamValue(string bkey) {
-        string bonusKey = "Rate";
-        string redKey = "Red";
-        bonusKey = bkey + "Rate";
-        redKey = bkey + "Red";
+        string bonusKey = bkey + "Rate";
+        string redKey = bkey + "Red";
         double ret = NumberHelper.Round(GetParamValue(bkey) * (100 + NumberHelper.Range(-100, GetParamValue(bonusKey) - GetParamValue(redKey), int.MaxValue)) / 100);
         ret += GetParamValue("IncPower");
         ret -= GetParamValue("RedPower");

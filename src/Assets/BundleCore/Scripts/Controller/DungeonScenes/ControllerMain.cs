@@ -1227,8 +1227,7 @@ public class ControllerMain : Singleton<ControllerMain>
 					if(result){
 						string log = string.Empty;
 						if(UnityEngine.Random.Range(0,100) < 65){
-							int rnd0 = 9;
-							switch(UnityEngine.Random.Range(0,rnd0)){
+							switch(UnityEngine.Random.Range(0,9)){
 								case 0 :
 									log = L.S("TEXT_EVENT_POWERUP") + "\n" + L.S("TEXT_EVENT_PARAM_GROW_ALL");
 									CurrentChara.CharaBattler.AddFoodParam("IncPower",25);
