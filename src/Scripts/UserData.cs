@@ -159,10 +159,10 @@ public class UserData : Singleton<UserData>
     {
         UnityEngine.Debug.Log("SaveErrorRestart()!");
 
-        var lblh = GameObject.FindObjectOfType<ControllerTown>();
-        if (lblh != null)
+        var contt = GameObject.FindObjectOfType<ControllerTown>();
+        if (contt != null)
         {
-            GameObject.Destroy(lblh.gameObject);
+            GameObject.Destroy(contt.gameObject);
         }
         var contm = GameObject.FindObjectOfType<ControllerMain>();
         if (contm != null)
@@ -534,10 +534,10 @@ public class UserData : Singleton<UserData>
         {
             var job = Masters.GetByID(jobid);
             var verQ = Masters.GetByCond("job", e => e.Version == job.Version && !e.IsDefault);
-            int allAmulet = verQ.Count;
+            int allJobs = verQ.Count;
             var gained = Data.GainedJob.Where(s => Masters.GetByID(s).Version == job.Version);
-            int gainedAmulet = gained.Count() + 1;
-            if (gainedAmulet >= allAmulet)
+            int gainedJobs = gained.Count() + 1;
+            if (gainedJobs >= allJobs)
             {
                 CheckAchiveValue("AllJob-v" + job.Version, 1);
             }
@@ -580,10 +580,10 @@ public class UserData : Singleton<UserData>
         {
             var food = Masters.GetByID(foodid);
             var verQ = Masters.GetByCond("food", e => e.Version == food.Version);
-            int allAmulet = verQ.Count;
+            int allFoods = verQ.Count;
             var gained = Data.GainedFood.Where(s => Masters.GetByID(s).Version == food.Version);
-            int gainedAmulet = gained.Count() + 1;
-            if (gainedAmulet >= allAmulet)
+            int gainedFoods = gained.Count() + 1;
+            if (gainedFoods >= allFoods)
             {
                 CheckAchiveValue("AllFood-v" + food.Version, 1);
             }
@@ -600,8 +600,8 @@ public class UserData : Singleton<UserData>
 
     public bool NoFoodForEarn()
     {
-        List<ExMasterData> qlxefood = Masters.GetByCond("food", s => s.Rarity > 0 && !Data.GainedFood.Contains(s.ID));
-        return qlxefood.Count <= 0;
+        List<ExMasterData> popFoodList = Masters.GetByCond("food", s => s.Rarity > 0 && !Data.GainedFood.Contains(s.ID));
+        return popFoodList.Count <= 0;
     }
 
     public void AddNewAmulet(string amuletid)
@@ -676,9 +676,9 @@ public class UserData : Singleton<UserData>
             {
                 var verQ = Masters.GetByCond("enemy", e => e.BossFlg == 4 && e.Version == enemy.Version);
                 int allBosses = verQ.Count;
-                var trga = Data.DictEnemy.Where(s => Masters.GetByID(s).BossFlg == 4 && Masters.GetByID(s).Version == enemy.Version);
-                int trgaCount = trga.Count() + 1;
-                if (trgaCount >= allBosses)
+                var disasters = Data.DictEnemy.Where(s => Masters.GetByID(s).BossFlg == 4 && Masters.GetByID(s).Version == enemy.Version);
+                int disasterCount = disasters.Count() + 1;
+                if (disasterCount >= allBosses)
                 {
                     CheckAchiveValue("AllDisaster-v" + enemy.Version, 1);
                 }
@@ -686,9 +686,9 @@ public class UserData : Singleton<UserData>
 
             var verQ0 = Masters.GetByCond("enemy", e => e.Version == enemy.Version);
             int allEnemies = verQ0.Count;
-            var letto = Data.DictEnemy.Where(s => Masters.GetByID(s).Version == enemy.Version);
-            int lettoCount = letto.Count() + 1;
-            if (lettoCount >= allEnemies)
+            var monsters = Data.DictEnemy.Where(s => Masters.GetByID(s).Version == enemy.Version);
+            int monsterCount = monsters.Count() + 1;
+            if (monsterCount >= allEnemies)
             {
                 CheckAchiveValue("AllMonster-v" + enemy.Version, 1);
             }

@@ -174,16 +174,16 @@ public class ControllerTown : Singleton<ControllerTown> {
             return;
         }
 
-        var rewad = Singleton<UserData>.Instance.Data.Gifts.FirstOrDefault();
-        Singleton<UserData>.Instance.Data.Gifts.Remove(rewad);
+        var reward = Singleton<UserData>.Instance.Data.Gifts.FirstOrDefault();
+        Singleton<UserData>.Instance.Data.Gifts.Remove(reward);
         
-        UserData.TakeGiftContents(rewad);
+        UserData.TakeGiftContents(reward);
         UserData.SaveDataImmediately();
 
         LblHeaderSoulstone.SetValues();
 
         DialogManager.OpenDialog(
-            L.S("TEXT_ALERT_RECEIVE_GIFT", rewad.GiftName()),
+            L.S("TEXT_ALERT_RECEIVE_GIFT", reward.GiftName()),
             L.S("WORD_CLOSE"),
             () => {
                 OpenGifts();

@@ -205,7 +205,7 @@ public class RoomProgressManager : GridPanelBase
 
 			}
 
-		} else if (ControllerMain.CurrentChara.ProgressRooms [idx].ContainAnyRomaer ()) {
+		} else if (ControllerMain.CurrentChara.ProgressRooms [idx].ContainAnyRoamer ()) {
 			if (DeployManager.HasInternet && UserData.Instance.Data.UseRanking) {
 				LoadingManager.OpenLoading ();
 				LoadingManager.SetPercent (0f);

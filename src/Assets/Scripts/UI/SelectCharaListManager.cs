@@ -74,7 +74,7 @@ public class SelectCharaListManager : GridPanelBase
 				if (double.Parse (r1.score) <= 0)
 					continue;
 
-				StoredCharaData t1 = new StoredCharaData ();
+				StoredCharaData chara = new StoredCharaData ();
 				StoredCorpseData corp = r1.ThisCorpse ();
 
 				if (corp == null)
@@ -87,27 +87,27 @@ public class SelectCharaListManager : GridPanelBase
 				if (battler == null)
 					continue;
 
-				t1.ByName = battler.ByName;
-				t1.DispImage = battler.DispImage;
-				t1.JobID = battler.JobID;
-				t1.CharaBattler = battler;
+				chara.ByName = battler.ByName;
+				chara.DispImage = battler.DispImage;
+				chara.JobID = battler.JobID;
+				chara.CharaBattler = battler;
 
-				t1.CurrentFloor = corp.CurrentFloor;
-				t1.CurrentScore = r1.ThisScore ();
+				chara.CurrentFloor = corp.CurrentFloor;
+				chara.CurrentScore = r1.ThisScore ();
 
 				datas.Add (new GridSelectCharaRow.SelectCharaRowData () {
-					ThisChara = t1,
+					ThisChara = chara,
 					StateFor = ForVersus ? (int)GridSelectCharaRow.SelectCharaRowData.ForState.Versus : (int)GridSelectCharaRow.SelectCharaRowData.ForState.Ranking,
 					Ranking = chcount,
 					Score = double.Parse (r1.score),
 					HasMessage = !string.IsNullOrEmpty (corp.Message),
 					OnTapEvent = (t2, r) => {
 						DialogManager.OpenDialog (L.S ("TEXT_RANKING_RECORD_BODY", 
-							t1.ByName,
-							t1.ThisJob ().DispName,
+							chara.ByName,
+							chara.ThisJob ().DispName,
 							battler.Level.ToString(),
-							t1.CurrentScore.ToString(),
-							t1.CurrentFloor.ToString(),
+							chara.CurrentScore.ToString(),
+							chara.CurrentFloor.ToString(),
 							corp.Message
 						), L.S ("WORD_CLOSE"));
 					}

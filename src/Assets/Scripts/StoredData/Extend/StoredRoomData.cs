@@ -42,15 +42,15 @@ public class StoredRoomData : StoredData {
     }
     // 現在最新のイベントの表示状態を更新する（未入室時用）
     public void SetCurrentEventContentNo(int no) {
-        var lastEye = this.NewRoomEvents.FirstOrDefault();
-        if(lastEye != null) {
-            lastEye.RoomEventType = no;
+        var lastEve = this.NewRoomEvents.FirstOrDefault();
+        if(lastEve != null) {
+            lastEve.RoomEventType = no;
         } else {
             ControllerMain.CurrentChara.CurrentRoomEventType = no;
         }
     }
     // ローマ―があるか
-    public bool ContainAnyRomaer() {
+    public bool ContainAnyRoamer() {
         return this.NewRoomEvents.Where(r => new string[] { "roamer", "pcorpse" }.Contains(r.RoomType)).Count() > 0;
     }
     // 強敵が居るか

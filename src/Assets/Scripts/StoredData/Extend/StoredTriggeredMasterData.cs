@@ -13,8 +13,8 @@ public class StoredTriggeredMasterData : StoredData {
         }
     }
     public void AddTriggered(string trigger, double value) {
-        var json = this.Values.Keys.ToArray();
-        foreach(var k in json) {
+        var keys = this.Values.Keys.ToArray();
+        foreach(var k in keys) {
             var dat = Masters.GetByID(k);
             if(dat.TriggerKey == trigger && dat.IsActiveNow() && dat.IsInCond()) {
                 this.Values[k] += value;
@@ -23,8 +23,8 @@ public class StoredTriggeredMasterData : StoredData {
         }
     }
     public void SetTriggered(string trigger, double value) {
-        var json = this.Values.Keys.ToArray();
-        foreach(var k in json) {
+        var keys = this.Values.Keys.ToArray();
+        foreach(var k in keys) {
             var dat = Masters.GetByID(k);
             if(dat.TriggerKey == trigger && dat.IsActiveNow() && dat.IsInCond()) {
                 this.Values[k] = value;
