@@ -509,7 +509,7 @@ public class UserData : Singleton<UserData>
             return seed;
         }
         a++;
-        if (a > 2147483647)
+        if (a > int.MaxValue)
         {
             a = 0;
         }

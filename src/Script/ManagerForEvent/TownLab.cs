@@ -154,7 +154,7 @@ public class TownLabManager : MonoBehaviour
 
 		LabDetail.SetData(Singleton<UserData>.Instance.GetRemodelList(job));
 
-		if (Singleton<UserData>.Instance.GetRemodelList(job).States.Count >= 5) {
+		if (Singleton<UserData>.Instance.GetRemodelList(job).States.Count >= UserData.REMODEL_MAX) {
 			Paying = 0;
 		} else {
 			Paying = Singleton<UserData>.Instance.CostForRemodel(job);
@@ -193,7 +193,7 @@ public class TownLabManager : MonoBehaviour
 				DialogManager.OpenDialog(L.S("TEXT_NOT_ENOUGH_FOD"), L.S("WORD_CLOSE"));
 				return;
 			}
-			if (Singleton<UserData>.Instance.GetRemodelList(LastSelectedJob).States.Count >= 5) {
+			if (Singleton<UserData>.Instance.GetRemodelList(LastSelectedJob).States.Count >= UserData.REMODEL_MAX) {
 				OnClickResetRemodel();
 				return;
 			}
