@@ -10,7 +10,6 @@ public class NewsListManager : GridPanelBase
 		var news = Singleton<NewsHeadlineManager>.Instance.StockedNews.OrderByDescending(n => n.PostDate).Take(9).ToList();
 		foreach (var n in news) {
 			var obj = AddNewRow(new RowDataBase(), RowPrefab);
-			var newHL = obj.GetComponent<NewsPrefabRowManager>();
 			obj.GetComponent<Button>().onClick.RemoveAllListeners();
 			obj.GetComponentInChildren<Text>().text = n.Title;
 			obj.GetComponent<Button>().onClick.AddListener(() => {

@@ -46,8 +46,7 @@ public class TownLabManager : MonoBehaviour
 
 		DDJobs.options.Clear();
 		foreach (var job in Masters.GetAll("job")) {
-			var jdata = job as ExMasterData;
-			var text = DDJobName(jdata);
+			var text = DDJobName(job);
 			DDJobs.options.Add(new Dropdown.OptionData() { text = text });
 
 		}
@@ -204,7 +203,7 @@ public class TownLabManager : MonoBehaviour
 	public ExMasterData CurrentJob()
 	{
 		return
-			Masters.GetAll("job").Skip(DDJobs.value).FirstOrDefault() as ExMasterData;
+			Masters.GetAll("job").Skip(DDJobs.value).FirstOrDefault();
 	}
 
 	public void OpenConfirmLabResult()
@@ -239,9 +238,9 @@ public class TownLabManager : MonoBehaviour
 		var rarity = RarityForRemodel(rand, 1, 4);
 		var dataList =
 			Masters.GetByCond("lab", l => JobCategorys.Contains(l.JobCategory) && l.Rarity == rarity && l.AllowPop);
-		var res = dataList[rand.Next(0, dataList.Count)] as ExMasterData;
+		var res = dataList[rand.Next(0, dataList.Count)];
 		var effectMaster =
-			Masters.GetOneByCond("effect", e => e.ParamKey == res.ParamKey) as ExMasterData;
+			Masters.GetOneByCond("effect", e => e.ParamKey == res.ParamKey);
 		UserData.ResetDiceFreeValue("LabDice");
 
 		return new StoredStateData() {

@@ -764,13 +764,12 @@ public class ControllerTown : Singleton<ControllerTown> {
         FadeManager.OpenFade (1f, Color.black,
 			() =>
 			{
-                var ans = "Challenge";
                 Dictionary<string, object> new_dic = new Dictionary<string, object> ();
 
                 new_dic.Add ("Job", target.JobID);
                 new_dic.Add ("Food", target.FoodID);
                 new_dic.Add ("Amulet", target.AmuletID);
-                UnityEngine.Analytics.Analytics.CustomEvent (ans, (IDictionary<string, object>)new_dic);
+                UnityEngine.Analytics.Analytics.CustomEvent ("Challenge", new_dic);
                 
                 Singleton<UserData>.Instance.FinishedTutorial (1);
                 UserData.SaveDataImmediately ();

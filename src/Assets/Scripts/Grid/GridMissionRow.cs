@@ -168,7 +168,7 @@ public class GridMissionRow : GridRowBase<GridMissionRow.RowMissionData> {
 		/// </summary>
 		/// <returns>The rate.</returns>
 		public double ThisRate() {
-			return (((double)TargetData.Values[mission.ID] / mission.NeedTriggerValue) * 100);
+			return ((TargetData.Values[mission.ID] / mission.NeedTriggerValue) * 100);
 		}
 		
 		/// <summary>

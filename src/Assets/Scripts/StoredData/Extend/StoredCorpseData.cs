@@ -6,22 +6,20 @@ public class StoredCorpseData : StoredData {
     public string Message = string.Empty;
 
     public static StoredCorpseData NewInstance(StoredCharaData Chara, int state) {
-        var data = new StoredCorpseData() {
+        return new StoredCorpseData() {
             CurrentFloor = Chara.CurrentFloor,
             CurrentProgress = Chara.ProgressInFloor,
             Battler = Chara.CharaBattler,
             CorpseState = state,
             Message = Chara.LastMessage,
         };
-        return data;
     }
 
     public static StoredCorpseData NewInstanceForVersus(StoredBattlerData Battler, int Floor) {
-        var data = new StoredCorpseData() {
+        return new StoredCorpseData() {
             CurrentFloor = Floor,
             CurrentProgress = 0,
             Battler = Battler,
         };
-        return data;
     }
 }

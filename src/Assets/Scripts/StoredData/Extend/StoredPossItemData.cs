@@ -7,10 +7,9 @@ public class StoredPossItemData : StoredData {
     public Dictionary<string, double> Items = new Dictionary<string, double>();
 
     public static StoredPossItemData NewInstance(string table) {
-        var data = new StoredPossItemData() {
+        return new StoredPossItemData() {
             TargetTable = table,
         };
-        return data;
     }
 
     // 対象が増えた場合は初期化要請する

@@ -7,10 +7,9 @@ public class StoredStringSetData : StoredData {
     public List<string> Items = new List<string>();
 
     public static StoredStringSetData NewInstance(string table) {
-        var data = new StoredStringSetData() {
+        return new StoredStringSetData() {
             TargetTable = table,
         };
-        return data;
     }
 
     // 対象が増えた場合は初期化要請する
