@@ -153,11 +153,11 @@ public class GridPanelBase : MonoBehaviour
 			prefab = RowPrefab;
 		}
     var GO = GOHelper.AddLoadedUI (prefab, GridList.transform);
-    var cie = GO.GetComponent<GridRowBase<T>> ();
-		cie.Parent = this;
-		cie.SetData (row);
-   	this.SetDataForType (cie);
-		cie.ThisData.Parent = GO;
+    var gridRow = GO.GetComponent<GridRowBase<T>> ();
+		gridRow.Parent = this;
+		gridRow.SetData (row);
+   	this.SetDataForType (gridRow);
+		gridRow.ThisData.Parent = GO;
     GridRows.Add (GO.transform);
     return GO;
 	}
@@ -170,9 +170,9 @@ public class GridPanelBase : MonoBehaviour
 		}
     var GO = GOHelper.AddLoadedUI (prefab, GridList.transform);
     GridRows.Add (GO.transform);
-		var cie = GO.GetComponent<GridRowBase<T>> ();
-		cie.Parent = this;
-		cie.SetBlank ();
+		var gridRow = GO.GetComponent<GridRowBase<T>> ();
+		gridRow.Parent = this;
+		gridRow.SetBlank ();
 		return GO;
 	}
 

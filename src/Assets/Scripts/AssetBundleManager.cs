@@ -138,12 +138,12 @@ public class AssetBundleManager : Singleton<AssetBundleManager> {
             yield return null;
             
         }
-        var assset = req.asset as T;
-        if(assset == null) {
+        var asset = req.asset as T;
+        if(asset == null) {
             Debug.LogWarning("GetAsset Error! Failed to load asset.");
             OnEnd(false, default(T));
         } else {
-            OnEnd(true, assset);
+            OnEnd(true, asset);
         }
     }
 

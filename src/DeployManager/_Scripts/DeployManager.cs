@@ -21,7 +21,7 @@ public class DeployManager : Singleton<DeployManager>
 	public bool IsJapanese = true;
 	public bool DebugMode;
 	public bool AutoClearCache;
-	public bool ForceOfflile;
+	public bool ForceOffline;
 	public Text LblDebug;
 
 	public GameObject GOReporter;
@@ -419,7 +419,7 @@ public class DeployManager : Singleton<DeployManager>
 	{
 		get
 		{
-			if (Singleton<DeployManager>.Instance.ForceOfflile) { return false; }
+			if (Singleton<DeployManager>.Instance.ForceOffline) { return false; }
 			if (CompleteOfflineMode) { return false; }
 			return Application.internetReachability != NetworkReachability.NotReachable;
 		}
