@@ -117,19 +117,15 @@ public class ControllerInit : Singleton< ControllerInit >
 	public static void CheckUpdate()
 	{
 		// アプリバージョンアップ
-		string url = string.Empty;
-
-		url = "market://details?id=com.talrevex.buriedbornes";
+		string url = "market://details?id=com.talrevex.buriedbornes";
 
 		string title = L.S( "WORD_TITLE_NEW_VERSION" );
 
 		string message = L.S( "TEXT_ERROR_NEW_VERSION" );
 		string update = L.S( "WORD_BTN_DO_VERSION_UP" );
 
-		string storeURL = url;
-
 		string cancelButton = null;
 
-		MobileNative.UpgradeTest(title,message,update, cancelButton, null, storeURL);
+		MobileNative.UpgradeTest(title,message,update, cancelButton, null, url);
 	}
 }

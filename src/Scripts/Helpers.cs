@@ -19,14 +19,11 @@ public class DateHelper : ScriptableObject
 				if (target < 60) {
 						return "1分以内";
 				} else if (target < 3600) {
-						int num = Mathf.FloorToInt ((float)(target / 60));
-						return string.Format ("{0}分", num);
+						return string.Format ("{0}分", Mathf.FloorToInt ((float)(target / 60)));
 				} else if (target < 86400) {
-						int num2 = Mathf.FloorToInt ((float)(target / 3600));
-						return string.Format ("{0}時間", num2);
+						return string.Format ("{0}時間", Mathf.FloorToInt ((float)(target / 3600)));
 				} else {
-						int num3 = Mathf.FloorToInt ((float)(target / 86400));
-						return string.Format ("{0}日", num3);
+						return string.Format ("{0}日", Mathf.FloorToInt ((float)(target / 86400)));
 				}
 		}
 

@@ -63,10 +63,9 @@ public class AudioManager : Singleton<AudioManager> {
             }
 
             try {
-                var ta = ac;
                 StopBGM();
                 var newsource = Instance.gameObject.AddComponent<AudioSource>();
-                newsource.clip = ta;
+                newsource.clip = ac;
                 newsource.volume = 0f;
                 newsource.loop = true;
                 newsource.Play();

@@ -347,8 +347,7 @@ public class DeployManager : Singleton<DeployManager>
 
 	string UrlForServerTime()
 	{
-		var url = "https://apps.timeserver.example/date2.php";
-    return url;
+		return "https://apps.timeserver.example/date2.php";
   }
 
 	public void LoadServerTime(Action<bool> OnEnd)
