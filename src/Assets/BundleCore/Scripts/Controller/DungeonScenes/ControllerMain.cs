@@ -1490,16 +1490,16 @@ public class ControllerMain : Singleton<ControllerMain>
 					break;
 				case ROOM_EVENT_TYPE_IRON :
 					if(result){
-						string nita = L.S("TEXT_EVENT_GRATE");
+						string grateLog = L.S("TEXT_EVENT_GRATE");
 						if(CurrentChara.CharaBattler.GetParamValue("AvoidTrap") > 0){
-							nita = L.S("TEXT_EVENT_GRATE");
+							grateLog = L.S("TEXT_EVENT_GRATE");
 						}
 						else{
-							nita = L.S("TEXT_EVENT_GRATE");
+							grateLog = L.S("TEXT_EVENT_GRATE");
 							CurrentChara.CharaBattler.AddNewParam("Grate",1,5,0,true);
 							CurrentChara.CharaBattler.SetCurrentParamList();
 						}
-						CurrentChara.CurrentRoom.Recent().SetEvent(ROOM_EVENT_TYPE_ONLYTEXT_RESULT,nita,L.S("WORD_IMAGE_GRAVE"));
+						CurrentChara.CurrentRoom.Recent().SetEvent(ROOM_EVENT_TYPE_ONLYTEXT_RESULT,grateLog,L.S("WORD_IMAGE_GRAVE"));
 					}
 					else{
 						CurrentChara.RemoveRecentEvent();
